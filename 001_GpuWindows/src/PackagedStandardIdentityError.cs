@@ -1,0 +1,13 @@
+using System.Text.Json;
+
+namespace GpuWindows;
+
+/// <summary>
+/// Reasons a packaged Standard identity can be refused.
+/// </summary>
+public enum PackagedStandardIdentityError
+{
+    PackageIntegrity,
+    MissingPin,
+    InvalidDefinition
+}

@@ -1,0 +1,19 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace GpuWindows;
+
+/// <summary>
+/// Appending new members keeps the existing underlying values unchanged.
+/// </summary>
+public enum PrivateSharingFailure
+{
+    SavedEvidence,
+    Package,
+    Permissions,
+    Disk,
+    MissingFiles,
+    InvalidEvidence,
+    ConnectionUnavailable,
+    Network
+}
