@@ -156,7 +156,7 @@ public sealed class BuyerGpuConnectionClient : IDisposable
         // The declared length is checked first. The read loop still enforces the 32 KiB cap,
         // because the header may be absent or wrong.
         if(response.Content.Headers.ContentLength>32*1024)throw new IOException("Buyer response exceeds its limit.");
-        await using var input=await response.Content.ReadAsStreamAsync(cancellation);
+        using var input=await response.Content.ReadAsStreamAsync(cancellation);
         using var output=new MemoryStream();var block=new byte[4096];int count;
         while((count=await input.ReadAsync(block,cancellation))>0){
             if(output.Length+count>32*1024)throw new IOException("Buyer response exceeds its limit.");
@@ -180,7 +180,7 @@ public sealed class BuyerGpuConnectionClient : IDisposable
              HttpStatusCode.BadRequest=>BuyerGpuRecovery.Recapture,
              HttpStatusCode.Conflict when code=="DEVICE_MISMATCH"=>BuyerGpuRecovery.SelectGpu,
              HttpStatusCode.Conflict or HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden or HttpStatusCode.Gone=>BuyerGpuRecovery.Reconnect,
-             HttpStatusCode.TooManyRequests=>BuyerGpuRecovery.Wait,
+             (HttpStatusCode)429=>BuyerGpuRecovery.Wait,
              _=>BuyerGpuRecovery.Retry});
         }
         // Depth is capped at 8 and duplicate property names are rejected. The document is disposed

@@ -148,5 +148,6 @@ public static class OwnerStandardSummary
 public sealed record StandardIdentityPins(string ClientVersion, string WorkerSha256, string DefinitionSha256, string ProfileVersion = "standard_v1");
 public sealed class PackagedStandardIdentityException : IOException
 {
+	public PackagedStandardIdentityException(PackagedStandardIdentityError code) : base("Packaged Standard identity unavailable: " + code + ".") => Code = code;
 	public PackagedStandardIdentityError Code { get; }
 }

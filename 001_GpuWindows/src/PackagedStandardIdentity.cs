@@ -13,6 +13,24 @@ public static class PackagedStandardIdentity{public const string FileName="stand
  static readonly string[] Strings=["profile","schemaVersion","configurationVersion","loadEngine","telemetryCollectionVersion","eventEncoding","correctnessOracle","memoryOracle"];
  static readonly string[] Numbers=["deadlineSeconds","loadWorkingSetMiB","calibrationMs","cycles","idleMs","recoveryIdleMs","computeLoadMs","retainedComputeLoadMs","patternRetentionMs","memoryCapMiB","memoryPasses","memoryReadSweeps"];
  static readonly string[] Booleans=["retainedAllocationAcrossCheckedCompute","engineeringConfiguration","physicallyCalibrated","hardwareValidated"];
+ /// <summary>
+ /// Verifies the package, then reads its listed definition file and returns the pins it carries.
+ /// </summary>
+ public static StandardIdentityPins Read(string directory)
+ {
+  Package package;
+  try{package=Package.Verify(directory);}
+  catch(Exception error) when (error is IOException or UnauthorizedAccessException or JsonException or ArgumentException or NotSupportedException){throw new PackagedStandardIdentityException(PackagedStandardIdentityError.PackageIntegrity);}
+  if(!package.Files.Any(file=>file.Path==FileName))throw new PackagedStandardIdentityException(PackagedStandardIdentityError.MissingPin);
+  try
+  {
+   var path=Path.Combine(directory,FileName);Contract.SafePath(path);
+   var bytes=File.ReadAllBytes(path);if(bytes.Length>MaximumBytes)throw new InvalidDataException();
+   var (sha,profile)=ParseDefinition(bytes);
+   return new(package.ClientVersion,package.WorkerSha256,sha,profile);
+  }
+  catch(Exception error) when (error is IOException or JsonException or ArgumentException or KeyNotFoundException or UnauthorizedAccessException){throw new PackagedStandardIdentityException(PackagedStandardIdentityError.InvalidDefinition);}
+ }
  static (string Sha256,string Profile) ParseDefinition(byte[] bytes)
  {
   // Strict decoding makes invalid UTF-8 throw instead of being silently replaced.

@@ -10,13 +10,13 @@ public static partial class PairingImport
     private const string V4AdapterVersion = "standard-run-v4-to-diagnostic-v1.1";
     private const string V5AdapterVersion = "standard-run-v5-to-diagnostic-v1.0";
     private static readonly string[] Fields = ["schemaVersion", "sessionId", "nonce", "expiresAt", "uploadUrl", "uploadToken", "profileVersion", "clientVersion", "platform", "executableSha256", "definitionSha256"];
-    private static readonly Regex Digest = new("\\A[a-f0-9]{64}\\z", RegexOptions.CultureInvariant | RegexOptions.NonBacktracking);
+    private static readonly Regex Digest = new("\\A[a-f0-9]{64}\\z", RegexOptions.CultureInvariant);
     private static readonly Regex Uuid = new(
         "\\A(?:[a-fA-F0-9]{8}-[a-fA-F0-9]{4}-" +
         "[1-8][a-fA-F0-9]{3}-[89abAB][a-fA-F0-9]{3}-[a-fA-F0-9]{12}" +
         "|00000000-0000-0000-0000-000000000000|ffffffff-ffff-ffff-ffff-ffffffffffff)\\z",
-        RegexOptions.CultureInvariant | RegexOptions.NonBacktracking);
-    private static readonly Regex UtcTime = new("\\A[0-9]{4}-[0-9]{2}-[0-9]{2}T[0-9]{2}:[0-9]{2}:[0-9]{2}(?:\\.[0-9]+)?Z\\z", RegexOptions.CultureInvariant | RegexOptions.NonBacktracking);
+        RegexOptions.CultureInvariant);
+    private static readonly Regex UtcTime = new("\\A[0-9]{4}-[0-9]{2}-[0-9]{2}T[0-9]{2}:[0-9]{2}:[0-9]{2}(?:\\.[0-9]+)?Z\\z", RegexOptions.CultureInvariant);
 
     public static PairingImportResult ValidateFile(string path, PairingExpectations expected, DateTimeOffset now)
     {
@@ -24,7 +24,7 @@ public static partial class PairingImport
         {
             // Only fully qualified local paths are accepted. Paths starting with two backslashes
             // or two forward slashes are rejected before anything is opened.
-            if (string.IsNullOrEmpty(path) || !Path.IsPathFullyQualified(path) || path.StartsWith(@"\\", StringComparison.Ordinal) || path.StartsWith("//", StringComparison.Ordinal))
+            if (string.IsNullOrEmpty(path) || !(Path.IsPathRooted(path) && (Path.DirectorySeparatorChar == '/' || Path.GetPathRoot(path)!.Length >= 3)) || path.StartsWith(@"\\", StringComparison.Ordinal) || path.StartsWith("//", StringComparison.Ordinal))
             {
                 throw new PairingImportException(PairingImportError.FileUnavailable);
             }
@@ -62,6 +62,77 @@ public static partial class PairingImport
         {
             throw new PairingImportException(PairingImportError.FileUnavailable);
         }
+    }
+
+    public static PairingImportResult Validate(byte[] bytes, PairingExpectations expected, DateTimeOffset now)
+    {
+        if (bytes.Length > MaximumBytes)
+        {
+            throw new PairingImportException(PairingImportError.SizeLimit);
+        }
+        Dictionary<string, JsonElement> fields;
+        try
+        {
+            using JsonDocument document = JsonDocument.Parse(new UTF8Encoding(false, true).GetString(bytes), new JsonDocumentOptions { MaxDepth = 4 });
+            BrowserConnectionClient.Unique(document.RootElement);
+            fields = document.RootElement.EnumerateObject().ToDictionary(property => property.Name, property => property.Value.Clone(), StringComparer.Ordinal);
+        }
+        catch (Exception exception) when (exception is JsonException or IOException or ArgumentException or InvalidOperationException)
+        {
+            throw new PairingImportException(PairingImportError.InvalidSchema);
+        }
+        if (!fields.TryGetValue("schemaVersion", out JsonElement schema) || schema.ValueKind != JsonValueKind.String)
+        {
+            throw new PairingImportException(PairingImportError.InvalidSchema);
+        }
+        // v1 is unbound, v2 binds a device to Standard v4 evidence, v3 binds a device and a
+        // session to standard_v2 evidence.
+        int? ordinal = null;
+        (Dictionary<string, string> values, string format, string? adapter, string profile) = schema.GetString() switch
+        {
+            "certification-pairing-v1" => (ReadV1(fields), "standard-run-v3", null, "standard_v1"),
+            "certification-pairing-v2" => (ReadV2(fields, out ordinal), "standard-run-v4", V4AdapterVersion, "standard_v1"),
+            "certification-pairing-v3" => (ReadBound(fields, out ordinal, "standard-run-v5", V5AdapterVersion), "standard-run-v5", V5AdapterVersion, "standard_v2"),
+            _ => throw new PairingImportException(PairingImportError.UnsupportedVersion),
+        };
+        if (!Uuid.IsMatch(values["sessionId"]) || !Guid.TryParse(values["sessionId"], out Guid session) || session == Guid.Empty || !Digest.IsMatch(values["nonce"]) || !Digest.IsMatch(values["uploadToken"])
+            || !Digest.IsMatch(values["executableSha256"]) || !Digest.IsMatch(values["definitionSha256"]))
+        {
+            throw new PairingImportException(PairingImportError.InvalidSchema);
+        }
+        DateTimeOffset expires = ParseExpiry(values["expiresAt"]);
+        if (values["profileVersion"] != profile || profile != expected.ProfileVersion || values["clientVersion"] != expected.ClientVersion || values["platform"] != "windows")
+        {
+            throw new PairingImportException(PairingImportError.UnsupportedVersion);
+        }
+        if (values["executableSha256"] != expected.WorkerSha256 || values["definitionSha256"] != expected.DefinitionSha256
+            || expected.WorkerStandardDefinitionJson is { } definition && Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(definition))).ToLowerInvariant() != expected.DefinitionSha256)
+        {
+            throw new PairingImportException(PairingImportError.ArtifactMismatch);
+        }
+        // Uploads go only to the fixed evidence path of this session on the expected origin.
+        if (expected.Origin != "https://alratix.com" || values["uploadUrl"] != expected.Origin + "/api/v1/certification/sessions/" + session.ToString("D") + "/evidence")
+        {
+            throw new PairingImportException(PairingImportError.UntrustedEndpoint);
+        }
+        if (expires <= now)
+        {
+            throw new PairingImportException(PairingImportError.Expired);
+        }
+        if (ordinal is not null)
+        {
+            // A bound pairing needs a worker that reports local Standard binding support.
+            try
+            {
+                using JsonDocument version = JsonDocument.Parse(expected.WorkerCapabilitiesJson ?? throw new IOException());
+                Contract.RequireStandardCapabilities(version.RootElement);
+            }
+            catch (Exception exception) when (exception is IOException or JsonException)
+            {
+                throw new PairingImportException(PairingImportError.UnsupportedCapability);
+            }
+        }
+        return new PairingImportResult(expires, format, adapter, ordinal, profile);
     }
 
     private static Dictionary<string, string> ReadV1(Dictionary<string, JsonElement> fields)

@@ -1,5 +1,5 @@
 namespace GpuWindows;
-public sealed class PairingImportException:IOException{public PairingImportError Code{get;}}
+public sealed class PairingImportException:IOException{public PairingImportException(PairingImportError code):base("The pairing file was refused: "+code+".")=>Code=code;public PairingImportError Code{get;}}
 /// <summary>
 /// CanStartVerification is always false. A standard_v2 profile with a device index gets the
 /// session-bound text. Any other profile with an index gets the Standard v4 text, and no index gets

@@ -15,5 +15,8 @@ public enum PrivateSharingFailure
     MissingFiles,
     InvalidEvidence,
     ConnectionUnavailable,
-    Network
+    Network,
+    Failed,
+    RateLimited,
+    CapacityBlocked
 }

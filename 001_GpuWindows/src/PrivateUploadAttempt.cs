@@ -111,6 +111,38 @@ public sealed partial class PrivateUploadAttempt:IDisposable
   finally{CryptographicOperations.ZeroMemory(pairing);}
  }
  public async Task<PrivateUploadReceipt> UploadAsync(CancellationToken cancellation=default)=>await UploadWithHandlerAsync(null,cancellation);
+ /// <summary>
+ /// Sends the prepared body once, with the token, to the fixed upload URL. Nothing is sent when the
+ /// originals changed; once the request may have left, any failure needs owner review.
+ /// </summary>
+ internal async Task<PrivateUploadReceipt> UploadWithHandlerAsync(HttpMessageHandler? handler,CancellationToken cancellation)
+ {
+  cancellation.ThrowIfCancellationRequested();
+  if(!CanSubmit)throw new InvalidOperationException("This private upload is not available.");
+  AssertUnchanged(directory,originals);
+  var content=body!;var bearer=Encoding.ASCII.GetString(token!);
+  if(Interlocked.Exchange(ref sent,1)!=0)throw new InvalidOperationException("This private upload was already sent.");
+  try
+  {
+   using var http=new HttpClient(handler??new HttpClientHandler{AllowAutoRedirect=false,UseCookies=false},true){Timeout=TimeSpan.FromMinutes(5)};
+   using var request=new HttpRequestMessage(HttpMethod.Post,uploadUri){Content=new ByteArrayContent(content)};
+   request.Content.Headers.ContentType=new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
+   request.Headers.Authorization=new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",bearer);
+   using var response=await http.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,cancellation);
+   using var input=await response.Content.ReadAsStreamAsync();
+   using var reply=new BoundedMemoryStream(32768);await input.CopyToAsync(reply,4096,cancellation);
+   if(!response.IsSuccessStatusCode)throw new IOException();
+   using var document=JsonDocument.Parse(reply.ToArray());var root=document.RootElement;BrowserConnectionClient.Unique(root);
+   BrowserConnectionClient.Fields(root,"schemaVersion","sessionId","state");
+   if(root.GetProperty("schemaVersion").GetString()!="report-upload-receipt-v1"||root.GetProperty("sessionId").GetString()!=session.ToString("D")||root.GetProperty("state").GetString()!="received")throw new IOException();
+   return new PrivateUploadReceipt(true);
+  }
+  catch(Exception)
+  {
+   RequiresOwnerReview=true;
+   throw new PrivateUploadException();
+  }
+ }
  static FileStream Open(string directory,string name,long limit)
  {Contract.SafePath(directory);var p=Path.Combine(directory,name);Contract.SafePath(p);var s=new FileStream(p,FileMode.Open,FileAccess.Read,FileShare.Read);if(s.Length<=0||s.Length>limit){s.Dispose();throw new IOException();}return s;}
  /// <summary>
@@ -137,7 +169,7 @@ public sealed partial class PrivateUploadAttempt:IDisposable
  {
   // Null, blank, over 160 runes, control characters or any casing of "unknown" all collapse to
   // "unknown".
-  static string Label(JsonElement adapter,string key){var raw=adapter.GetProperty(key).GetString()?.Trim();return string.IsNullOrWhiteSpace(raw)||raw.EnumerateRunes().Count()>160||raw.Any(char.IsControl)||raw.ToLowerInvariant()=="unknown"?"unknown":raw;}
+  static string Label(JsonElement adapter,string key){var raw=adapter.GetProperty(key).GetString()?.Trim();return string.IsNullOrWhiteSpace(raw)||Encoding.UTF32.GetByteCount(raw)/4>160||raw.Any(char.IsControl)||raw.ToLowerInvariant()=="unknown"?"unknown":raw;}
   var fixedFields=new[]{"vendor","model","os","driver","memoryMb"};var hasIdentity=device.TryGetProperty("identity",out var identity);BrowserConnectionClient.Fields(device,hasIdentity?[..fixedFields,"identity"]:fixedFields);
   var expectedVendor=adapter.GetProperty("vendorId").GetUInt32() switch{0x10de=>"NVIDIA",0x1002=>"AMD",0x8086=>"Intel",_=>"unknown"};
   // driverInfo is preferred and driver is used only when it yields "unknown".
@@ -161,8 +193,8 @@ long? expectedMemoryMb=adapter.GetProperty("telemetryBinding").GetString()=="uni
 sealed class BoundedMemoryStream(long maximum):MemoryStream
 {
  public override void Write(byte[] buffer,int offset,int count){if(Length+count>maximum)throw new IOException();base.Write(buffer,offset,count);}
- public override void Write(ReadOnlySpan<byte> buffer){if(Length+buffer.Length>maximum)throw new IOException();base.Write(buffer);}
- public override ValueTask WriteAsync(ReadOnlyMemory<byte> buffer,CancellationToken cancellationToken=default){cancellationToken.ThrowIfCancellationRequested();Write(buffer.Span);return ValueTask.CompletedTask;}
+ public void Write(ReadOnlySpan<byte> buffer){if(Length+buffer.Length>maximum)throw new IOException();base.Write(buffer.ToArray(),0,buffer.Length);}
+ public ValueTask WriteAsync(ReadOnlyMemory<byte> buffer,CancellationToken cancellationToken=default){cancellationToken.ThrowIfCancellationRequested();Write(buffer.Span);return ValueTask.CompletedTask;}
  public override Task WriteAsync(byte[] buffer,int offset,int count,CancellationToken cancellationToken){cancellationToken.ThrowIfCancellationRequested();Write(buffer,offset,count);return Task.CompletedTask;}
 }
 }

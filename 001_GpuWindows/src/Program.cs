@@ -89,11 +89,11 @@ public sealed class SharingRecoverySummary
         // with ==. It therefore depends on UserRecovery equality matching what Describe returns
         // for the same input. The review case is tried first, then cancellation, then every
         // category in enum order.
-        if (recovery == PrivateSharingRecovery.Describe(new PrivateUploadException(), requiresReview: true))
+        if (recovery == PrivateSharingRecovery.Describe(new PrivateUploadException(), requiresOwnerReview: true))
         {
             return new SharingRecoverySummary(PrivateSharingFailure.SavedEvidence, true);
         }
-        if (recovery == PrivateSharingRecovery.Describe(new OperationCanceledException(), requiresReview: false))
+        if (recovery == PrivateSharingRecovery.Describe(new OperationCanceledException(), requiresOwnerReview: false))
         {
             return new SharingRecoverySummary(
                 PrivateSharingFailure.SavedEvidence, false, cancelledBeforeUpload: true);
@@ -101,7 +101,7 @@ public sealed class SharingRecoverySummary
         foreach (PrivateSharingFailure category in Enum.GetValues<PrivateSharingFailure>())
         {
             if (recovery == PrivateSharingRecovery.Describe(
-                new PrivateUploadPreparationException(category), requiresReview: false))
+                new PrivateUploadPreparationException(category), requiresOwnerReview: false))
             {
                 return new SharingRecoverySummary(category, false);
             }
@@ -121,10 +121,10 @@ public static class SellerWorkflow
     /// disconnected, idle state.
     /// </summary>
     public static SellerReadiness CurrentPackage { get; } = new(
-        CanBegin: false,
-        ActionLabel: "Connect listing in browser",
-        StateLabel: "Not connected to a listing",
-        Summary: "Choose a listing in the browser before starting. Local diagnostics remain available in Advanced.",
+        CanStartVerification: false,
+        PrimaryAction: "Connect listing in browser",
+        Status: "Not connected to a listing",
+        Blocker: "Choose a listing in the browser before starting. Local diagnostics remain available in Advanced.",
         Stages: PresentLocal(new SellerLocalContext(
             false, false, SellerAttemptOutcome.None, SellerSharingState.None, false, false)).Stages);
 
@@ -368,13 +368,13 @@ public static class SellerWorkflow
         {
             new SellerStage(
                 "Connect listing",
-                context.Connected ? SellerStageStatus.Complete : SellerStageStatus.NotStarted,
+                context.Connected ? SellerStageStatus.Completed : SellerStageStatus.NotStarted,
                 context.Connected
                     ? "Connected for this desktop session."
                     : "Choose your listing in the browser. Earlier uploads do not reconnect it."),
             new SellerStage(
                 "Run verification",
-                running ? SellerStageStatus.Current : terminal && retained ? SellerStageStatus.Complete : SellerStageStatus.Pending,
+                running ? SellerStageStatus.Current : terminal && retained ? SellerStageStatus.Completed : SellerStageStatus.Pending,
                 running
                     ? "Listing verification is running. Cancellation remains available."
                     : terminal && retained
@@ -425,7 +425,7 @@ public static class SellerWorkflow
         // problem.
         var uploadReview = local.UploadNeedsReview || summary.RequiresWebsiteReview;
         var reviewRecovery = uploadReview
-            ? PrivateSharingRecovery.Describe(new PrivateUploadException(), requiresReview: true)
+            ? PrivateSharingRecovery.Describe(new PrivateUploadException(), requiresOwnerReview: true)
             : summary.Recovery;
         var reviewed = local with
         {
@@ -466,12 +466,35 @@ public static class SellerWorkflow
         // The allowlist compares exact host names, so a subdomain of an allowed host is rejected.
         var host = origin.IdnHost;
         if (host is not "seller-portal.example" and not ("staging.seller-portal.example") and
-            not ("acceptance.seller-portal.example"))
+            not ("acceptance.seller-portal.example") and not "alratix.example")
         {
             return null;
         }
         return new Uri(origin, "/dashboard/reports");
     }
+    /// <summary>
+    /// The owner's status page of the session recorded in report-binding.json, or null when the
+    /// attempt was not bound to a listing on AlraTix or the binding names another worker or GPU.
+    /// </summary>
+    public static Uri? OriginalSessionStatusUri(string bindingJson, string workerHash, int device, string? origin)
+    {
+        if (origin != "https://alratix.com") return null;
+        try
+        {
+            using var document = JsonDocument.Parse(bindingJson, new JsonDocumentOptions { MaxDepth = 8 });
+            var root = document.RootElement;
+            BrowserConnectionClient.Unique(root);
+            return root.ValueKind == JsonValueKind.Object
+                && root.TryGetProperty("schemaVersion", out var schema) && schema.ValueKind == JsonValueKind.String && schema.GetString() == "report-binding-v1"
+                && root.TryGetProperty("sessionId", out var id) && id.ValueKind == JsonValueKind.String && Guid.TryParseExact(id.GetString(), "D", out var session) && session != Guid.Empty
+                && root.TryGetProperty("executableSha256", out var worker) && worker.ValueKind == JsonValueKind.String && worker.GetString() == workerHash
+                && root.TryGetProperty("deviceIndex", out var index) && index.ValueKind == JsonValueKind.Number && index.TryGetInt32(out var ordinal) && ordinal == device
+                ? new Uri(origin + "/dashboard/certification/" + session.ToString("D"))
+                : null;
+        }
+        catch (JsonException) { return null; }
+    }
+
     /// <summary>
     /// Requires exactly 64 characters, digits and lowercase a to f only; an uppercase hex digest is
     /// rejected.

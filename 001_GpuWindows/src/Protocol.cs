@@ -9,6 +9,22 @@ using System.Text.Json;
 namespace GpuWindows;
 
 public sealed partial record BuyerActivationIntent(Guid? OrderId, Guid? RequestId) { public string Uri => IsReturn ? $"alratix://buyer/return?request={RequestId:D}&order={OrderId:D}" : OrderId is { } order ? $"alratix://buyer/check?order={order:D}" : "alratix://buyer/check"; }
+public sealed partial record BuyerActivationIntent { public bool IsReturn => RequestId is not null; }
+/// <summary>The user text for each buyer recovery step.</summary>
+public static class EdgeText
+{
+    public static string Repair(BuyerGpuRecovery recovery) => recovery switch
+    {
+        BuyerGpuRecovery.Reconnect => "This connection expired or was cancelled. Connect to the order again in the browser.",
+        BuyerGpuRecovery.Recapture => "The identifiers were not accepted. Read the GPU identifiers again, then review and send them.",
+        BuyerGpuRecovery.CheckClock => "This computer's date or time looks wrong. Set the clock automatically, then read the identifiers again.",
+        BuyerGpuRecovery.Wait => "Too many attempts. Wait a few minutes, then try again.",
+        BuyerGpuRecovery.UpdatePackage => "This app package cannot check a received GPU. Install the current reviewed package, then try again.",
+        BuyerGpuRecovery.CheckDriver => "The GPU could not be read. Check that it is connected and its driver is installed, then retry GPU discovery.",
+        BuyerGpuRecovery.SelectGpu => "The GPU list changed or another GPU was selected. Choose the GPU that came with this order.",
+        _ => "AlraTix could not be reached. Check your internet connection, then try again.",
+    };
+}
 public static class BuyerActivation
 {
     public const int MaximumBytes = 256;
@@ -143,7 +159,7 @@ public static class BuyerGpuIdentity
         var text = SafeLabel(value, 160);
         // SafeLabel checks single UTF-16 units, where surrogate halves are not Format. Checking by
         // rune also catches Format characters outside the BMP.
-        if (text.EnumerateRunes().Any(rune => Rune.GetUnicodeCategory(rune) == UnicodeCategory.Format)) throw new IOException("Invalid connection text.");
+        if (Enumerable.Range(0, text.Length).Any(i => CharUnicodeInfo.GetUnicodeCategory(text, i) == UnicodeCategory.Format)) throw new IOException("Invalid connection text.");
     }
     internal static string SafeLabel(JsonElement value, int maximum = 240)
     {

@@ -77,7 +77,7 @@ public static class ReportFormatter
                     }
                     // NaN, infinities, negative values and non-numbers are rejected. The raw JSON
                     // text is kept so the exact figure can be shown alongside the rounded one.
-                    if (exact.ValueKind != JsonValueKind.Number || !exact.TryGetDouble(out var number) || !double.IsFinite(number) || number < 0) throw new IOException("Invalid observation count.");
+                    if (exact.ValueKind != JsonValueKind.Number || !exact.TryGetDouble(out var number) || double.IsNaN(number) || double.IsInfinity(number) || number < 0) throw new IOException("Invalid observation count.");
                     sb.AppendLine(label + ": " + ReadableValue(key, number, exact.GetRawText()));
                 }
             }

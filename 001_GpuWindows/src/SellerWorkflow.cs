@@ -17,7 +17,7 @@ public sealed record SellerLocalPresentation(
     public bool CanStartVerification => false;
     public string? UploadStatus { get; init; }
     public bool UploadNeedsReview { get; init; }
-    public string? LocalOutcomeSummary { get; init; }
+    public string? LocalOutcomeSummary { get; set; }
 }
 
 public sealed record SellerWorkflowBinding(

@@ -23,7 +23,7 @@ public sealed class Sessions
             // A paired binding is accepted only for a Standard plan on its expected device from
             // the fixed listing origin.
             if (plan != TestPlan.Standard || standardSessionBinding.ExpectedDeviceIndex != device
-              || listingConnectionOrigin != "https://gpu-listings.example")
+              || listingConnectionOrigin != "https://alratix.com")
                 throw new IOException("Invalid paired Standard session expectation.");
         }
         Contract.SafePath(Root);

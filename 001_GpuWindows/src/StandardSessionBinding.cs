@@ -14,7 +14,7 @@ public sealed record StandardSessionBinding(string Version, string SessionId,
     /// Exactly 64 lowercase hex characters. \A and \z, unlike ^ and $, reject a trailing newline.
     /// </summary>
     static readonly Regex Digest = new(@"\A[a-f0-9]{64}\z",
-        RegexOptions.CultureInvariant | RegexOptions.NonBacktracking);
+        RegexOptions.CultureInvariant);
     /// <summary>
     /// Accepts either case with a version digit from 1 to 8 and a variant digit from 8 to b, plus
     /// the two listed special forms.
@@ -24,7 +24,7 @@ public sealed record StandardSessionBinding(string Version, string SessionId,
         @"[89abAB][a-fA-F0-9]{3}-[a-fA-F0-9]{12}|" +
         @"00000000-0000-0000-0000-000000000000|[fF]{8}-[fF]{4}-" +
         @"[fF]{4}-[fF]{4}-[fF]{12})\z",
-        RegexOptions.CultureInvariant | RegexOptions.NonBacktracking);
+        RegexOptions.CultureInvariant);
 
     public void Validate()
     {

@@ -21,11 +21,6 @@ public sealed record SharingDisclosure(string Version, string RetentionAndDeleti
 
 public readonly record struct SharingGpuIdentity(bool HasUuid, bool HasBoardSerial, bool HasVbios);
 
-public enum SharingPreviewBlocker
-{
-    DisclosureUnapproved, ConsentRequired, TransportNotImplemented
-}
-
 /// <summary>
 /// Consent counts only after an approved disclosure is acknowledged. Submission is always disabled,
 /// so the furthest Blocker state is TransportNotImplemented.
@@ -171,7 +166,6 @@ public sealed class PrivateSharingPreview
     private static bool SafeText(string? text, int maximum) => !string.IsNullOrWhiteSpace(text) && text.Length <= maximum && !text.Any(static c => char.IsControl(c) || char.GetUnicodeCategory(c) == System.Globalization.UnicodeCategory.Format);
 }
 
-public enum PrivateSharingFailure { Failed, RateLimited, CapacityBlocked }
 public sealed class PrivateUploadPreparationException : IOException
 {
     public PrivateUploadPreparationException(PrivateSharingFailure failure) : base("Private upload preparation stopped; originals are retained.") => Failure = failure;
