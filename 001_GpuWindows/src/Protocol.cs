@@ -39,12 +39,12 @@ public static class BuyerActivation
         // too.
         static Guid Id(string text) { if (!Guid.TryParseExact(text, "D", out var id) || id == Guid.Empty || id.ToString("D") != text) throw new IOException("Invalid GPUVerify opening context."); return id; }
         if (value == "alratix://buyer/check") return new(null, null);
-        if (value.StartsWith("alratix://buyer/check?order=", StringComparison.Ordinal)) return new(Id(value[30..]), null);
+        if (value.StartsWith("alratix://buyer/check?order=", StringComparison.Ordinal)) return new(Id(value[28..]), null);
         if (value.StartsWith("alratix://buyer/return?request=", StringComparison.Ordinal))
         {
             // Exactly one "&order=" is allowed; a second one gives three parts and falls through
             // to the throw.
-            var parts = value[33..].Split("&order="); if (parts.Length == 2) return new(Id(parts[1]), Id(parts[0]));
+            var parts = value[31..].Split("&order="); if (parts.Length == 2) return new(Id(parts[1]), Id(parts[0]));
         }
         throw new IOException("Invalid GPUVerify opening link.");
     }

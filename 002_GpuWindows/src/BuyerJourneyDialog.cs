@@ -121,10 +121,10 @@ internal sealed partial class BuyerJourneyDialog : Form
         StartPosition = FormStartPosition.CenterParent;
         BackColor = SystemInformation.HighContrast
             ? SystemColors.Window
-            : ElveRexTheme.Paper;
+            : ClearGpuTheme.Paper;
         ForeColor = SystemInformation.HighContrast
             ? SystemColors.WindowText
-            : ElveRexTheme.Ink;
+            : ClearGpuTheme.Ink;
         var scroll = new Panel
         {
             Dock = DockStyle.Fill,
@@ -337,7 +337,7 @@ internal sealed partial class BuyerJourneyDialog : Form
         }
         catch (IOException exception) when (exception is not BuyerGpuConnectionException)
         {
-            throw new BuyerGpuConnectionException(BuyerGpuRecovery.HostUnsuitable);
+            throw new BuyerGpuConnectionException(BuyerGpuRecovery.UpdatePackage);
         }
 
         Inventory visibleInventory;
@@ -350,7 +350,7 @@ internal sealed partial class BuyerJourneyDialog : Form
         catch (Exception exception) when (
             exception is IOException or JsonException)
         {
-            throw new BuyerGpuConnectionException(BuyerGpuRecovery.GpuUnavailable);
+            throw new BuyerGpuConnectionException(BuyerGpuRecovery.CheckDriver);
         }
 
         workerPath = verifiedWorker;
@@ -454,7 +454,7 @@ internal sealed partial class BuyerJourneyDialog : Form
         }
         catch (IOException)
         {
-            throw new BuyerGpuConnectionException(BuyerGpuRecovery.GpuInventoryChanged);
+            throw new BuyerGpuConnectionException(BuyerGpuRecovery.SelectGpu);
         }
         // Each capture gets its own random folder under the private root. Its ACL is checked
         // before the worker writes into it.
@@ -482,7 +482,7 @@ internal sealed partial class BuyerJourneyDialog : Form
             await drain;
             if (process.ExitCode != 0)
                 throw new BuyerGpuConnectionException(
-                    BuyerGpuRecovery.GpuUnavailable);
+                    BuyerGpuRecovery.CheckDriver);
         }
         catch { await process.Stop(); throw; }
         finally { worker = null; }
@@ -637,6 +637,44 @@ internal sealed partial class BuyerJourneyDialog : Form
             orderId != (grant?.OrderId ?? preferredOrderId))
             return false;
         return BuyerAppActivation.BringForward(this);
+    }
+
+    /// <summary>
+    /// Runs one step at a time with the actions disabled. A failure is shown in the status with its
+    /// recovery text and never leaves the dialog; a close requested meanwhile finishes afterwards.
+    /// </summary>
+    private async Task Run(Func<Task> step)
+    {
+        if (busy || closing) return;
+        busy = true;
+        RefreshActions();
+        try { await step(); }
+        catch (OperationCanceledException) when (closing) { }
+        catch (Exception error)
+        {
+            status.Text = error is BuyerGpuConnectionException ? error.Message : UserFeedback.Describe(error, FailureCategory.Operation).Text;
+        }
+        finally
+        {
+            busy = false;
+            if (closing) await FinishClose();
+            else RefreshActions();
+        }
+    }
+
+    /// <summary>Sends the reviewed capture once and shows the comparison that the website saved.</summary>
+    private async Task Submit()
+    {
+        if (grant is null || captureJson is null || submitted) return;
+        var saved = await client.SubmitAsync(grant, captureJson, lifetime.Token);
+        submitted = true;
+        result.Text = saved.Heading + Environment.NewLine + string.Join(Environment.NewLine, saved.Fields.Select(FieldSummary)) +
+            Environment.NewLine + "Client-reported and unverified.";
+        preview.Visible = sharingDisclosure.Visible = submit.Visible = false;
+        result.Visible = order.Visible = true;
+        progress.Text = "4 · Comparison saved";
+        status.Text = "Comparison saved on your order.";
+        browserReturn.OpenOnce(grant.OrderId, saved.Id, uri => OpenBrowser(uri));
     }
 
     /// <summary>

@@ -1,5 +1,4 @@
 using System.IO;
-using GpuWindows.Core;
 namespace GpuWindows;
 sealed partial class MainWindow : Form
 {
@@ -147,7 +146,7 @@ sealed partial class MainWindow : Form
         Controls.Add(shell);
         // Declared here but only assigned once the "required" section exists below. The
         // empty-history button lambda reads it later, by which time it is set.
-        Action<int>? revealVerificationSection = null;
+        revealVerificationSection = null;
         steps = new();
         stepStatuses = new();
         markingStage = false;
@@ -160,7 +159,7 @@ sealed partial class MainWindow : Form
             // final value of i.
             var index = i;
             var button = new JourneyButton(SellerWorkflow.CurrentPackage.Stages[i].Title) { Width = 148, Height = 76 };
-            button.Click += (_, _) => SelectStage(index);
+            button.Click += (_, _) => selectStage(index);
             var status = new Label
             {
                 AutoSize = true,
@@ -177,10 +176,10 @@ sealed partial class MainWindow : Form
             rail.Controls.Add(button);
             rail.Controls.Add(status);
         }
-        compactStage.SelectedIndexChanged += OnCompactStageChanged;
+        compactStage.SelectedIndexChanged += stageSelected;
         // Runs only after every rail button and status label exists and the compact picker's
         // handler is attached.
-        MarkStage(0);
+        select(0);
         toolbar = new ToolStrip
         {
             GripStyle = ToolStripGripStyle.Hidden,
@@ -199,9 +198,9 @@ sealed partial class MainWindow : Form
         selfTest = new("Verification") { Checked = true, AccessibleName = "Verification", Padding = new(12, 6, 12, 6) };
         saved = new("Saved attempts") { AccessibleName = "Saved attempts", Padding = new(12, 6, 12, 6) };
         var inspector = new ToolStripButton("Check a received GPU") { AccessibleName = "Buyer: check the GPU you received", Padding = new(12, 6, 12, 6) };
-        inspector.Click += OpenBuyerInspector;
-        selfTest.Click += ShowVerificationPage;
-        saved.Click += ShowSavedAttemptsPage;
+        inspector.Click += (_, _) => OpenBuyerJourney(null);
+        selfTest.Click += previousTestDetails;
+        saved.Click += previousSavedResults;
         textSize = new()
         {
             DropDownStyle = ComboBoxStyle.DropDownList,
@@ -214,22 +213,22 @@ sealed partial class MainWindow : Form
         // SelectedIndexChanged handlers are attached near the end, so building the form fires none
         // of them.
         textSize.SelectedIndex = 0;
-        textSize.SelectedIndexChanged += OnTextSizeChanged;
+        textSize.SelectedIndexChanged += fontChanged;
         help = new("&Help") { Alignment = ToolStripItemAlignment.Right, AccessibleName = "Help" };
         // Lets the form see keys such as F1 before the focused control does.
         KeyPreview = true;
-        KeyDown += OnWindowKeyDown;
-        help.DropDownItems.Add("Verification guide (F1)", null, OpenVerificationGuide);
+        KeyDown += helpKeyDown;
+        help.DropDownItems.Add("Verification guide (F1)", null, helpOpening);
         help.DropDownItems.Add("Buyer browser opening setup…", null, OpenBuyerBrowserSetup);
-        help.DropDownItems.Add("Website connection", null, OpenWebsiteConnectionHelp);
-        help.DropDownItems.Add("Privacy and limitations", null, OpenPrivacyHelp);
-        help.DropDownItems.Add("About GPUVerify", null, ShowAbout);
+        help.DropDownItems.Add("Website connection", null, websiteConnectionHelp);
+        help.DropDownItems.Add("Privacy and limitations", null, privacyHelp);
+        help.DropDownItems.Add("About GPUVerify", null, aboutHelp);
         // Overflow Never keeps the text-size picker on the bar when the window is narrow. The
         // cancel host below does the same.
         var textSizeHost = new ToolStripControlHost(textSize) { Alignment = ToolStripItemAlignment.Right, Overflow = ToolStripItemOverflow.Never, Margin = new(8, 3, 8, 3) };
         toolbar.Items.AddRange(new ToolStripItem[] { brand, new ToolStripSeparator(), selfTest, inspector, saved, textSizeHost, help });
-        toolbar.ClientSizeChanged += OnToolbarResized;
-        textSize.FontChanged += OnTextSizeFontChanged;
+        toolbar.ClientSizeChanged += toolbarResized;
+        textSize.FontChanged += profileChanged;
         cancel.Text = "&Cancel test";
         cancel.Padding = new(10, 4, 10, 4);
         // Cancel is hosted in the toolbar and starts hidden, so it can be reached outside the
@@ -249,16 +248,16 @@ sealed partial class MainWindow : Form
         footer.Controls.Add(phaseProgress, 0, 1);
         Controls.Add(footer);
         sizingFooter = false;
-        footer.ClientSizeChanged += OnFooterResized;
-        footer.FontChanged += OnFooterFontChanged;
-        assurance.FontChanged += OnAssuranceFontChanged;
-        assurance.TextChanged += OnAssuranceTextChanged;
+        footer.ClientSizeChanged += footerResized;
+        footer.FontChanged += releaseWorkflowFontChanged;
+        assurance.FontChanged += releaseWorkflowResized;
+        assurance.TextChanged += releaseInfoChanged;
         panel = new() { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new(2), AccessibleName = "Verification setup" };
         // The Fill panel is added to the tab before the Bottom action footer, so the footer docks
         // first and the scrolling setup panel gets the rest.
         run.Controls.Add(panel);
         sections = new();
-        var header = AddSection(panel, "", null);
+        var header = section(panel, "", null);
         header.Controls.Add(new Label { Text = "Verify your GPU", AutoSize = true, Font = new(Font.FontFamily, 24F, FontStyle.Bold), Margin = new(0, 0, 0, 8) });
         header.Controls.Add(localDiagnosticSetup);
         listing = new()
@@ -282,26 +281,26 @@ sealed partial class MainWindow : Form
         // Moves the listing box to index 0 so it shows above the "Verify your GPU" header in the
         // top-down flow.
         panel.Controls.SetChildIndex(listing, 0);
-        var connection = AddSection(panel, "", null);
+        var connection = section(panel, "", null);
         connection.Controls.Add(connectionStatus);
         connection.Controls.Add(openPendingConnection);
         connection.Controls.Add(managedRunStatus);
         connection.Controls.Add(disconnectListing);
-        openPendingConnection.LinkClicked += ReopenListingChooser;
+        openPendingConnection.LinkClicked += (_, _) => OpenPendingConnection();
         disconnectListing.Click += OnDisconnectListing;
         importPairing.Click += async (_, _) => await ImportPairingAsync(null);
-        var gpu = AddSection(panel, "GPU to verify", null);
+        var gpu = section(panel, "GPU to verify", null);
         gpu.Controls.Add(devices);
         gpu.Controls.Add(detectedDevice);
         gpu.Controls.Add(deviceInfo);
         gpu.Controls.Add(discover);
         gpuHelp.LinkClicked += OpenGpuSetupHelp;
         gpu.Controls.Add(gpuHelp);
-        var required = AddSection(panel, "Required verification", "One bounded verification runs the checks required for your selected listing.");
+        required = section(panel, "Required verification", "One bounded verification runs the checks required for your selected listing.");
         // Stages without their own SectionControl scroll to the "Required verification" section
         // instead.
         revealVerificationSection = index => reveal(steps[index].SectionControl ?? required);
-        var checkDetails = new Label
+        checkDetails = new Label
         {
             Text = "Choose your listing to see its required checks.",
             AutoSize = true,
@@ -327,8 +326,8 @@ sealed partial class MainWindow : Form
                 summarizedListing = selected;
             }
         };
-        var detailsLink = new LinkLabel { Text = "What will be checked?", AutoSize = true };
-        detailsLink.LinkClicked += (_, _) => showVerificationGuide(VerificationGuideTopic.RequiredCheck);
+        detailsLink = new LinkLabel { Text = "What will be checked?", AutoSize = true };
+        detailsLink.LinkClicked += (_, _) => showVerificationGuide(VerificationGuideTopic.Setup);
         required.Controls.Add(detailsLink);
         required.Controls.Add(checkDetails);
         advancedToggle = new DisclosureToggle
@@ -339,7 +338,7 @@ sealed partial class MainWindow : Form
             Margin = new(0, 2, 0, 12),
             Font = new(Font, FontStyle.Bold)
         };
-        var advanced = new Panel
+        advanced = new Panel
         {
             AutoSize = false,
             Margin = new(0, 0, 0, 12),
@@ -361,8 +360,8 @@ sealed partial class MainWindow : Form
             AutoSize = true
         });
         diagnosticAction = null;
-        advancedToggle.CheckedChanged += OnAdvancedToggled;
-        localDiagnosticSetup.Click += OnLocalDiagnosticSetup;
+        advancedToggle.CheckedChanged += advancedToggled;
+        localDiagnosticSetup.Click += showMorePlans;
         // Plan indices 0 to 5 follow this order; index 0, the quick check, is the default.
         plans.Items.AddRange(new[]
         {
@@ -404,7 +403,7 @@ sealed partial class MainWindow : Form
         start.AccessibleName = "Run local diagnostic";
         advanced.Controls.Add(status);
         advanced.Controls.Add(live);
-        var actionFooter = new Panel
+        actionFooter = new Panel
         {
             Dock = DockStyle.Bottom,
             AutoSize = false,
@@ -413,8 +412,8 @@ sealed partial class MainWindow : Form
         };
         run.Controls.Add(actionFooter);
         actionFooter.Controls.Add(advancedToggle);
-        revealConnectionFeedback = ShowConnectionFeedback;
-        var consentSection = AddSection(actionFooter, "", null);
+        revealConnectionFeedback = revealVerificationHelp;
+        consentSection = section(actionFooter, "", null);
         consent.Text = "I saved my work and consent to running the GPU tests.";
         consentSection.Controls.Add(consent);
         advanced.Controls.Add(new Label { Text = "Close other GPU apps first. Idle state is your confirmation.", AutoSize = true });
@@ -443,7 +442,7 @@ sealed partial class MainWindow : Form
         };
         diagnosticActions.Controls.AddRange(new Control[]
             { start, startHelp, reviewRequirement });
-        reviewRequirement.LinkClicked += OnReviewRequirement;
+        reviewRequirement.LinkClicked += reviewRequirementClicked;
         actionFooter.Controls.Add(primaryVerification);
         timeCommitment = new()
         {
@@ -461,25 +460,25 @@ sealed partial class MainWindow : Form
         offlineBlocker.AccessibleDescription = offlineBlocker.Text;
         actionFooter.Controls.Add(offlineBlocker);
         resizingSections = false;
-        startHelp.TextChanged += OnStartHelpTextChanged;
-        cancel.EnabledChanged += OnCancelEnabledChanged;
-        start.EnabledChanged += OnStartEnabledChanged;
-        offlineBlocker.TextChanged += OnOfflineBlockerTextChanged;
-        relayoutFieldGuide = RelayoutFieldGuide;
+        startHelp.TextChanged += startHelpChanged;
+        cancel.EnabledChanged += cancelEnabledChanged;
+        start.EnabledChanged += startEnabledChanged;
+        offlineBlocker.TextChanged += offlineBlockerChanged;
+        relayoutFieldGuide = LayoutSections;
         live.AccessibleDescription = live.Text;
-        live.TextChanged += OnLiveTextChanged;
-        run.VisibleChanged += OnRunVisibleChanged;
-        run.ClientSizeChanged += OnRunResized;
-        shell.ClientSizeChanged += OnShellResized;
-        panel.ClientSizeChanged += OnPanelResized;
-        rail.ClientSizeChanged += OnRailResized;
-        actionFooter.ClientSizeChanged += OnActionFooterResized;
-        panel.Layout += OnPanelLayout;
+        live.TextChanged += HealthChanged;
+        run.VisibleChanged += RunPanelVisibilityChanged;
+        run.ClientSizeChanged += TabSelected;
+        shell.ClientSizeChanged += MainWindowLoaded;
+        panel.ClientSizeChanged += StepSelected;
+        rail.ClientSizeChanged += FooterDockChanged;
+        actionFooter.ClientSizeChanged += ActionFooterVisibilityChanged;
+        panel.Layout += PanelLayout;
         detectedDevice.TextChanged += OnDetectedDeviceTextChanged;
         detectedDevice.FontChanged += OnDetectedDeviceFontChanged;
         plans.SizeChanged += OnPlansSizeChanged;
         results.AccessibleName = "Review results page";
-        showingResults = ShowResultsPage;
+        showingResults = ShowingResults;
         results.AutoScroll = false;
         resultViewport = new() { Dock = DockStyle.Fill, Padding = Padding.Empty, Margin = Padding.Empty, AccessibleName = "Scrollable report page" };
         results.Controls.Add(resultViewport);
@@ -495,7 +494,7 @@ sealed partial class MainWindow : Form
         resultNotice = new() { AutoSize = false, UseMnemonic = false, Visible = false, AccessibleName = "How the test ended" };
         localOutcome = new() { AutoSize = false, UseMnemonic = false, Visible = false, AccessibleName = "Local test outcome" };
         reviewTestDetails = new Button { AutoSize = false, Text = "Review test details", AccessibleName = "Review test details", Visible = false };
-        recoveryHelp = AddButton(sharingActions, "Get help with this attempt", OpenSharingRecoveryHelp, FailureCategory.Owner);
+        recoveryHelp = AddButton(sharingActions, "Get help with this attempt", OpenSharingRecoveryHelp, FailureCategory.Operation);
         recoveryHelp.Visible = false;
         uploadHelp = new LinkLabel { AutoSize = false, Visible = false };
         uploadHelpTopic = VerificationGuideTopic.Website;
@@ -504,15 +503,15 @@ sealed partial class MainWindow : Form
         showDetails = new DisclosureToggle { AutoSize = false, Text = "Test details and measurements", AccessibleName = "Show phase details and exact measurements" };
         showExports = new DisclosureToggle { AutoSize = false, Text = "Save or export a copy", AccessibleName = "Save or export a copy" };
         var exportHelp = new LinkLabel { AutoSize = false, Text = "Help with results and exports (F1)", AccessibleName = "Help with results and exports" };
-        exportHelp.LinkClicked += (_, _) => showVerificationGuide(VerificationGuideTopic.ResultsExports);
+        exportHelp.LinkClicked += (_, _) => showVerificationGuide(VerificationGuideTopic.Local);
         exportBar = new ExplicitLayoutFlowPanel() { AutoSize = false, Visible = false, AccessibleName = "Report export actions" };
-        saveReportButton = AddButton(exportBar, "&Save redacted report…", ExportReport, FailureCategory.LocalFolder);
-        privateExportButton = AddAsyncButton(exportBar, "Export &private diagnostic bundle…", ExportPrivate, FailureCategory.LocalFolder);
-        cancelExport = AddButton(exportBar, "Cancel private export", CancelPrivateExport, FailureCategory.Owner);
+        saveReportButton = AddButton(exportBar, "&Save redacted report…", ExportReport, FailureCategory.Export);
+        privateExportButton = AddAsyncButton(exportBar, "Export &private diagnostic bundle…", ExportPrivate, FailureCategory.Export);
+        cancelExport = AddButton(exportBar, "Cancel private export", CancelPrivateExport, FailureCategory.Operation);
         cancelExport.Visible = false;
-        actionHelp.TextChanged += OnActionHelpTextChanged;
-        openFolderButton = AddButton(exportBar, "Open evidence &folder", OpenFolder, FailureCategory.Owner);
-        lastExportButton = AddButton(exportBar, "Open last export &location", OpenLastExportLocation, FailureCategory.Owner);
+        actionHelp.TextChanged += CancelExportVisibilityChanged;
+        openFolderButton = AddButton(exportBar, "Open evidence &folder", OpenFolder, FailureCategory.Operation);
+        lastExportButton = AddButton(exportBar, "Open last export &location", OpenLastExportLocation, FailureCategory.Operation);
         exportBar.Controls.Add(actionHelp);
         // Moves the export status text from the end of the bar to index 3. It then sits right
         // after "Cancel private export" and ahead of the two folder buttons.
@@ -527,28 +526,28 @@ sealed partial class MainWindow : Form
         sharingActions.Controls.Add(reviewTestDetails);
         reviewTestDetails.BringToFront();
         resizingReport = false;
-        showDetails.CheckedChanged += OnShowDetailsToggled;
-        showExports.CheckedChanged += OnShowExportsToggled;
-        reviewTestDetails.Click += OnReviewTestDetails;
+        showDetails.CheckedChanged += ShowDetailsChanged;
+        showExports.CheckedChanged += ShowExportsChanged;
+        reviewTestDetails.Click += DetailsRequested;
         // Only rows present now get these hooks; a row added to reportPanel later would not
         // trigger relayout on font or text changes.
         foreach (Control row in reportPanel.Controls)
         {
-            row.FontChanged += OnResultRowFontChanged;
-            row.TextChanged += OnResultRowTextChanged;
+            row.FontChanged += ResultCleanupChanged;
+            row.TextChanged += DiagnosticServiceChanged;
         }
         foreach (Control row in sharingActions.Controls)
         {
-            row.VisibleChanged += OnSharingActionVisibleChanged;
-            row.FontChanged += OnSharingActionFontChanged;
-            row.TextChanged += OnSharingActionTextChanged;
+            row.VisibleChanged += DiagnosedVersionToggled;
+            row.FontChanged += CloudChanged;
+            row.TextChanged += AutomaticChanged;
         }
-        relayoutResults = RelayoutResults;
-        resultViewport.ClientSizeChanged += OnResultViewportResized;
-        results.VisibleChanged += OnResultsVisibleChanged;
-        actionHelp.TextChanged += OnActionHelpRelayout;
+        relayoutResults = LayoutReport;
+        resultViewport.ClientSizeChanged += OwnerTransferChanged;
+        results.VisibleChanged += PreviousExportsChanged;
+        actionHelp.TextChanged += CorrectionChanged;
         // Lays out the results page once now so it is ready before it is first shown.
-        RelayoutResults();
+        LayoutReport();
         // Rows: header auto-sized, list filling the middle, actions auto-sized at the bottom.
         historyPanel = new() { Dock = DockStyle.Fill, RowCount = 3, ColumnCount = 1, Padding = new(26, 24, 26, 20) };
         historyPanel.RowStyles.Add(new(SizeType.AutoSize));
@@ -564,7 +563,7 @@ sealed partial class MainWindow : Form
         historyState = new() { AutoSize = true, AccessibleName = "Saved attempts status", Margin = new(0, 0, 0, 12) };
         historyHeader.Controls.AddRange(new Control[] { headline, historyState });
         historyPanel.Controls.Add(historyHeader, 0, 0);
-        historyPanel.ClientSizeChanged += OnHistoryPanelResized;
+        historyPanel.ClientSizeChanged += HistoryResizeOrChange;
         emptyGuide = new()
         {
             Dock = DockStyle.Fill,
@@ -603,15 +602,15 @@ sealed partial class MainWindow : Form
         emptyHistoryView = emptyGuide;
         emptyGuide.ClientSizeChanged += OnEmptyGuideResized;
         emptyHistoryTitle.TextChanged += OnEmptyTitleTextChanged;
-        emptyHistoryGuidance.TextChanged += OnEmptyGuidanceTextChanged;
-        emptyHistoryTitle.FontChanged += OnEmptyTitleFontChanged;
-        emptyHistoryGuidance.FontChanged += OnEmptyGuidanceFontChanged;
+        emptyHistoryGuidance.TextChanged += DebugChanged;
+        emptyHistoryTitle.FontChanged += EmptyGuideFontChanged;
+        emptyHistoryGuidance.FontChanged += MainWindowFontChanged;
         var actions = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, Margin = new(0, 8, 0, 0) };
-        viewAttemptButton = AddAsyncButton(actions, "&View selected attempt", ViewSelectedAttemptAsync, FailureCategory.AttemptData);
-        deleteAttemptButton = AddButton(actions, "&Delete selected attempt…", DeleteAttempt, FailureCategory.Deletion);
+        viewAttemptButton = AddAsyncButton(actions, "&View selected attempt", ViewSelectedAttemptAsync, FailureCategory.Evidence);
+        deleteAttemptButton = AddButton(actions, "&Delete selected attempt…", DeleteAttempt, FailureCategory.Delete);
         historyPanel.Controls.Add(actions, 0, 2);
         var historyHelp = new LinkLabel { Text = "Help with saved attempts (F1)", AutoSize = true, Margin = new(8, 6, 3, 3) };
-        historyHelp.LinkClicked += (_, _) => showVerificationGuide(VerificationGuideTopic.SavedAttempt);
+        historyHelp.LinkClicked += (_, _) => showVerificationGuide(VerificationGuideTopic.Local);
         actions.Controls.Add(historyHelp);
         history.AccessibleDescription = "Select an attempt and press Enter to open it.";
         history.DrawItem += DrawHistoryItem;
@@ -651,7 +650,7 @@ sealed partial class MainWindow : Form
         finishReviewDetails.Click += (_, _) => { tabs.SelectedTab = results; showingResults(); };
         finishReturnToResults = new Button { Text = "Return to review results", AutoSize = true, Visible = false };
         finishReturnToResults.Click += (_, _) => { tabs.SelectedTab = results; showingResults(); };
-        continueWeb.Click += (_, _) => OpenSiteReports(FailureCategory.Owner);
+        continueWeb.Click += (_, _) => OpenReportsWebsite();
         listingStatus.Controls.AddRange(new Control[] { finishCustody, finishNext, continueWeb, finishReviewDetails, finishReturnToResults, finishLimitation });
         // The context label is at index 1 and custody was appended at 2. Swapping puts custody
         // directly under the title, ahead of the context.
@@ -660,7 +659,7 @@ sealed partial class MainWindow : Form
         finishRecap = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.TopDown, WrapContents = false, Visible = false, Margin = Padding.Empty };
         listingStatus.Controls.Add(recapToggle);
         listingStatus.Controls.Add(finishRecap);
-        recapToggle.CheckedChanged += OnRecapToggled;
+        recapToggle.CheckedChanged += RecapToggleChanged;
         finishStages = new();
         // One detail label per stage, kept in finishStages at the stage's index.
         foreach (var stage in SellerWorkflow.CurrentPackage.Stages)
@@ -705,15 +704,15 @@ sealed partial class MainWindow : Form
         // events.
         tabs.SelectedIndexChanged += OnTabChanged;
         scenarios.SelectedIndexChanged += OnScenarioChanged;
-        discover.Click += OnDiscoverClicked;
+        discover.Click += async (_, _) => await Discover();
         start.Click += OnStartClicked;
-        cancel.Click += OnCancelClicked;
+        cancel.Click += async (_, _) => await Cancel();
         devices.SelectedIndexChanged += OnDeviceChanged;
         engineering.Text = "I understand these diagnostics are experimental and unverified.";
         plans.SelectedIndexChanged += OnPlanChanged;
         engineering.CheckedChanged += OnEngineeringChanged;
         consent.CheckedChanged += OnConsentChanged;
-        timer.Tick += OnTimerTick;
+        timer.Tick += (_, _) => Tick();
         // Ticks every 500 ms, twice a second, from here on.
         timer.Start();
         // Runs once everything it may touch is built and wired.

@@ -154,11 +154,11 @@ sealed partial class MainWindow : Form {
     void ShowOperationError(Exception error, FailureCategory category) {
         var recovery = UserFeedback.Describe(error, category);
         // Private export failures get their own caption.
-        var page = new TaskDialogPage { Caption = category == FailureCategory.PrivateExportFailed ? "Export could not be saved" : "AlraTix | GPUVerify", Heading = recovery.Problem, Text = recovery.Remedy, Icon = TaskDialogIcon.Error, AllowCancel = true };
+        var page = new TaskDialogPage { Caption = category == FailureCategory.Export ? "Export could not be saved" : "AlraTix | GPUVerify", Heading = recovery.Problem, Text = recovery.Remedy, Icon = TaskDialogIcon.Error, AllowCancel = true };
         page.Buttons.Add(TaskDialogButton.OK);
         TaskDialog.ShowDialog(this, page, TaskDialogStartupLocation.CenterOwner);
     }
-    Button AddAsyncButton(Control panel, string text, Func<Task> action, FailureCategory operation = FailureCategory.PreflightFailed) {
+    Button AddAsyncButton(Control panel, string text, Func<Task> action, FailureCategory operation = FailureCategory.Preflight) {
         // The accessible name drops the & mnemonic marker.
         var button = new Button { AutoSize = true, Text = text, AccessibleName = text.Replace("&", "") };
         // The handler is async void. The catch keeps an error from escaping it and shows it as a
@@ -167,7 +167,7 @@ sealed partial class MainWindow : Form {
         panel.Controls.Add(button);
         return button;
     }
-    Button AddButton(Control panel, string text, Action action, FailureCategory operation = FailureCategory.PreflightFailed) {
+    Button AddButton(Control panel, string text, Action action, FailureCategory operation = FailureCategory.Preflight) {
         var button = new Button { AutoSize = true, Text = text, AccessibleName = text.Replace("&", "") };
         button.Click += (_, _) => { try { action(); } catch (Exception ex) { ShowOperationError(ex, operation); } };
         panel.Controls.Add(button);
@@ -186,7 +186,7 @@ sealed partial class MainWindow : Form {
         // after the package, version and capability checks pass. An error is therefore reported
         // against the step that raised it, and only package-stage failures set
         // packageSetupHelpNeeded.
-        discovering = true; var operation = FailureCategory.PackageInvalid;
+        discovering = true; var operation = FailureCategory.Package;
         consent.Checked = false;
         discoveryFailure = null; packageSetupHelpNeeded = false;
         standardAvailable = false;
@@ -196,7 +196,7 @@ sealed partial class MainWindow : Form {
         try {
             if (fixture) {
                 standardAvailable = true;
-                if (scenarios.SelectedIndex == 4) throw new UserActionException(FailureCategory.DevicesCommandFailed);
+                if (scenarios.SelectedIndex == 4) throw new UserActionException(FailureCategory.Discovery);
                 // Fixture mode builds a synthetic inventory, and scenario indexes 3 to 9 each
                 // substitute one case: 3 no devices, 4 devices command failure, 5 unavailable
                 // telemetry, 6 two ambiguous GPUs, 7 duplicate-evidence message, 8 two distinct
@@ -223,7 +223,7 @@ sealed partial class MainWindow : Form {
                     try { Contract.RequireStandardCapabilities(version.RootElement); standardAvailable = true; }
                     catch (IOException) { standardAvailable = false; }
                 }
-                operation = FailureCategory.DevicesCommandFailed;
+                operation = FailureCategory.Discovery;
                 string devicesText = await ChildCommand.Read(WorkerExe, new[] { "devices", "--json", "--no-network" }, TimeSpan.FromSeconds(20));
                 inventory = Inventory.Parse(devicesText);
             }
@@ -231,9 +231,9 @@ sealed partial class MainWindow : Form {
             devices.SelectedIndex = SellerWorkflow.InitialDeviceSelection(inventory.Devices.Length);
             UpdateDevicePresentation();
             status.Text = inventory.Devices.Length == 0 ? "No adapter found. Check the installed Vulkan-capable driver; no test started." : inventory.Devices.Length == 1 ? "GPU detected automatically. No test has started." : "Choose a GPU before starting a diagnostic.";
-            if (fixture && scenarios.SelectedIndex == 7) status.Text = UserFeedback.For(FailureCategory.DuplicateEvidence).Text + " Retained prior attempts are in Local attempts; no tests restarted.";
+            if (fixture && scenarios.SelectedIndex == 7) status.Text = UserFeedback.For(FailureCategory.Evidence).Text + " Retained prior attempts are in Local attempts; no tests restarted.";
         } catch (Exception ex) when (ex is IOException or JsonException or OperationCanceledException or InvalidOperationException or KeyNotFoundException or UnauthorizedAccessException or System.ComponentModel.Win32Exception) {
-            packageSetupHelpNeeded = operation == FailureCategory.PackageInvalid;
+            packageSetupHelpNeeded = operation == FailureCategory.Package;
             discoveryFailure = UserFeedback.Describe(ex, operation).Text;
             status.Text = discoveryFailure;
         } finally { discovering = false; if (reconnectAfterScan) SetConnectionFeedback("Scanning disconnected the listing. Choose your listing again when your GPU is ready."); UpdateDevicePresentation(); UpdateButtons(); }

@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.IO.Pipes;
-using GpuApp;
 
 namespace GpuWindows;
 sealed partial class MainWindow : Form

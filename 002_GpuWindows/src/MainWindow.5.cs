@@ -24,7 +24,7 @@ internal sealed partial class MainWindow : Form
             connectedListing is not null,
             busy && managedVerificationActive,
             outcome,
-            currentConnection || privateOwner ? sellerSharingState : SellerSharingState.ReadyToAsk,
+            currentConnection || privateOwner ? sellerSharingState : SellerSharingState.None,
             currentConnection || (busy && managedVerificationActive && connectedListing is not null),
             openAttempt && !privateOwner);
     }
@@ -32,7 +32,7 @@ internal sealed partial class MainWindow : Form
     private string ResultContextText()
     {
         string gpu = resultGpuName ?? (attemptNotice is not null ||
-            reviewedAttemptOutcome != SellerAttemptOutcome.NoAttempt
+            reviewedAttemptOutcome != SellerAttemptOutcome.None
                 ? "GPU identity unavailable for this attempt"
                 : "GPU identity will appear with the inspected result");
         // The connected listing's title is used only when no attempt is open, so an open attempt
@@ -114,7 +114,7 @@ internal sealed partial class MainWindow : Form
         catch (Exception exception) when (closeAfterExport)
         {
             closeAfterExport = false;
-            ShowOperationError(exception, FailureCategory.ExportConflict);
+            ShowOperationError(exception, FailureCategory.Export);
         }
         finally
         {
@@ -174,7 +174,7 @@ internal sealed partial class MainWindow : Form
             exportOutcome = null;
             currentReportAvailable = false;
             inspectedReports.Clear();
-            reviewedAttemptOutcome = SellerAttemptOutcome.NoAttempt;
+            reviewedAttemptOutcome = SellerAttemptOutcome.None;
             resultGpuName = resultListingTitle = attemptNotice = null;
             attemptIdentity.Text = "";
             reportSummary.Text = "Selected local attempt deleted. Choose another attempt or run a new self-test.";
@@ -202,7 +202,7 @@ internal sealed partial class MainWindow : Form
         // unchanged.
         try { return Package.Verify(packageDir); }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException or ArgumentException or Win32Exception)
-        { throw new UserActionException(FailureCategory.PackageFailure); }
+        { throw new UserActionException(FailureCategory.Package); }
     }
 
     /// <summary>

@@ -4,475 +4,466 @@ namespace GpuWindows;
 
 internal sealed partial class MainWindow : Form
 {
-    private sealed partial class k
+    internal void LayoutSections()
     {
-        internal void LayoutSections()
+        // LayoutSections resizes controls, and that raises layout and visibility events whose
+        // handlers call back into it. This flag makes those nested calls return at once
+        // instead of recursing.
+        if (resizingSections)
         {
-            // LayoutSections resizes controls, and that raises layout and visibility events whose
-            // handlers call back into it. This flag makes those nested calls return at once
-            // instead of recursing.
-            if (resizingSections)
-            {
-                return;
-            }
+            return;
+        }
 
-            resizingSections = true;
+        resizingSections = true;
+        try
+        {
+            using var railFont = new Font(Font, FontStyle.Bold);
+            var longestStageWord = SellerWorkflow.CurrentPackage.Stages
+                .SelectMany(stage => stage.Title.Split(' '))
+                .Max(word => TextRenderer.MeasureText(word, railFont, Size.Empty, TextFormatFlags.NoPadding).Width);
+            // The rail fits the longest single word of any stage title in bold, and is never
+            // narrower than 174. For example, a 100 px word with 16 px of padding and a 17 px
+            // scrollbar gives 100 + 44 + 16 + 17 + 4 = 181.
+            var fixedRail = Math.Max(174, longestStageWord + 44 + rail.Padding.Horizontal + SystemInformation.VerticalScrollBarWidth + 4);
+            // Below this shell width the rail is hidden and compactStage is shown. At 144 DPI
+            // the content minimum is max(600 * 144 / 96, 27 font heights), which is at least
+            // 900 px.
+            var compactShellWidth = fixedRail + Math.Max(600 * DeviceDpi / 96, Font.Height * 27);
+            var wideLayout = shell.ClientSize.Width >= compactShellWidth;
+            shell.SuspendLayout();
             try
             {
-                using var railFont = new Font(gg.window.Font, FontStyle.Bold);
-                var longestStageWord = SellerWorkflow.CurrentPackage.Stages
-                    .SelectMany(stage => stage.Title.Split(' '))
-                    .Max(word => TextRenderer.MeasureText(word, railFont, Size.Empty, TextFormatFlags.NoPadding).Width);
-                // The rail fits the longest single word of any stage title in bold, and is never
-                // narrower than 174. For example, a 100 px word with 16 px of padding and a 17 px
-                // scrollbar gives 100 + 44 + 16 + 17 + 4 = 181.
-                var fixedRail = Math.Max(174, longestStageWord + 44 + rail.Padding.Horizontal + SystemInformation.VerticalScrollBarWidth + 4);
-                // Below this shell width the rail is hidden and compactStage is shown. At 144 DPI
-                // the content minimum is max(600 * 144 / 96, 27 font heights), which is at least
-                // 900 px.
-                var compactShellWidth = fixedRail + Math.Max(600 * gg.window.DeviceDpi / 96, gg.window.Font.Height * 27);
-                var wideLayout = shell.ClientSize.Width >= compactShellWidth;
-                shell.SuspendLayout();
-                try
+                // A zero column width collapses the rail's column, so the content column takes
+                // the whole shell.
+                shell.ColumnStyles[0].Width = wideLayout ? fixedRail : 0;
+                rail.Visible = wideLayout;
+                compactStage.Visible = !wideLayout;
+            }
+            finally
+            {
+                shell.ResumeLayout(true);
+            }
+
+            // Forces the column change to apply now, so run.ClientSize below reflects the
+            // width after the rail was shown or hidden.
+            shell.PerformLayout();
+            var maximumReadingWidth = 984 * DeviceDpi / 96;
+            // Section width is the run width minus paddings and a scrollbar allowance. It is
+            // never below 220, even when the window is narrower, and never above a DPI-scaled
+            // 984 reading width.
+            var sectionWidth = Math.Clamp(
+                run.ClientSize.Width - run.Padding.Horizontal - panel.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth - 4,
+                220,
+                maximumReadingWidth);
+            foreach (Control item in sections)
+            {
+                // Setting MinimumSize and MaximumSize to the same width pins it, and a height
+                // of 0 leaves height unconstrained.
+                item.MinimumSize = new Size(sectionWidth, 0);
+                item.MaximumSize = new Size(sectionWidth, 0);
+                item.Width = sectionWidth;
+                foreach (Control child in item.Controls)
                 {
-                    // A zero column width collapses the rail's column, so the content column takes
-                    // the whole shell.
-                    shell.ColumnStyles[0].Width = wideLayout ? fixedRail : 0;
-                    rail.Visible = wideLayout;
-                    compactStage.Visible = !wideLayout;
-                }
-                finally
-                {
-                    shell.ResumeLayout(true);
+                    if (child is Label or CheckBox)
+                    {
+                        child.MaximumSize = new Size(sectionWidth, 0);
+                    }
+                    // DisclosureToggle is a CheckBox but keeps its own sizing, so it is
+                    // excluded here.
+                    if (child is CheckBox checkBox && child is not DisclosureToggle)
+                    {
+                        checkBox.AutoSize = false;
+                        checkBox.Width = sectionWidth;
+                        checkBox.CheckAlign = ContentAlignment.TopLeft;
+                        checkBox.TextAlign = ContentAlignment.TopLeft;
+                        var minimumCheckHeight = checkBox.Font.Height + 6;
+                        // The wrap width leaves 24 px for the check glyph, with an 80 px
+                        // floor, so very narrow sections still measure sensibly.
+                        var measuredCheckHeight = TextRenderer.MeasureText(
+                            checkBox.Text,
+                            checkBox.Font,
+                            new Size(Math.Max(80, sectionWidth - 24), 0),
+                            TextFormatFlags.WordBreak | TextFormatFlags.NoPadding).Height;
+                        checkBox.Height = Math.Max(minimumCheckHeight, measuredCheckHeight + 6);
+                    }
+
+                    if (child == detectedDevice)
+                    {
+                        detectedDevice.Width = sectionWidth;
+                        var height = TextRenderer.MeasureText(detectedDevice.Text, detectedDevice.Font, new Size(sectionWidth, 0), TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding).Height;
+                        detectedDevice.Height = height + 6;
+                    }
+                    if (child is ComboBox combo)
+                    {
+                        combo.Width = sectionWidth;
+                        // The drop-down opens at least as wide as the widest item plus 48 px.
+                        // DefaultIfEmpty keeps Max from throwing when the combo has no items.
+                        combo.DropDownWidth = Math.Max(sectionWidth, combo.Items.Cast<object>().Select(item => TextRenderer.MeasureText(item.ToString(), combo.Font, Size.Empty, TextFormatFlags.NoPadding).Width + 48).DefaultIfEmpty(sectionWidth).Max());
+                        combo.MinimumSize = new Size(0, combo.PreferredHeight);
+                        combo.Height = combo.PreferredHeight;
+                    }
+                    else if (child is ProgressBar)
+                    {
+                        child.Width = sectionWidth;
+                    }
                 }
 
-                // Forces the column change to apply now, so run.ClientSize below reflects the
-                // width after the rail was shown or hidden.
-                shell.PerformLayout();
-                var maximumReadingWidth = 984 * gg.window.DeviceDpi / 96;
-                // Section width is the run width minus paddings and a scrollbar allowance. It is
-                // never below 220, even when the window is narrower, and never above a DPI-scaled
-                // 984 reading width.
-                var sectionWidth = Math.Clamp(
-                    run.ClientSize.Width - run.Padding.Horizontal - panel.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth - 4,
-                    220,
-                    maximumReadingWidth);
-                foreach (Control item in sections)
+                if (item == advanced)
                 {
-                    // Setting MinimumSize and MaximumSize to the same width pins it, and a height
-                    // of 0 leaves height unconstrained.
-                    item.MinimumSize = new Size(sectionWidth, 0);
-                    item.MaximumSize = new Size(sectionWidth, 0);
-                    item.Width = sectionWidth;
-                    foreach (Control child in item.Controls)
+                    var top = advanced.Padding.Top;
+                    foreach (Control child in advanced.Controls)
                     {
-                        if (child is Label or CheckBox)
+                        // An empty pairing status is skipped, so it takes no vertical space in
+                        // the stack.
+                        if (child == pairingStatus && pairingStatus.Text.Length == 0)
                         {
-                            child.MaximumSize = new Size(sectionWidth, 0);
+                            continue;
                         }
-                        // DisclosureToggle is a CheckBox but keeps its own sizing, so it is
-                        // excluded here.
-                        if (child is CheckBox checkBox && child is not DisclosureToggle)
+
+                        // Floored at 1 so large padding or margins never give a zero or
+                        // negative width.
+                        var childWidth = Math.Max(1, sectionWidth - advanced.Padding.Horizontal - child.Margin.Horizontal);
+                        child.Width = childWidth;
+                        if (child is Label advancedLabel)
                         {
-                            checkBox.AutoSize = false;
-                            checkBox.Width = sectionWidth;
-                            checkBox.CheckAlign = ContentAlignment.TopLeft;
-                            checkBox.TextAlign = ContentAlignment.TopLeft;
-                            var minimumCheckHeight = checkBox.Font.Height + 6;
-                            // The wrap width leaves 24 px for the check glyph, with an 80 px
-                            // floor, so very narrow sections still measure sensibly.
+                            advancedLabel.AutoSize = false;
+                            advancedLabel.Height = MeasuredTextHeight(advancedLabel, childWidth);
+                        }
+                        else if (child is CheckBox advancedCheck)
+                        {
+                            var minimumCheckHeight = advancedCheck.Font.Height + 6;
                             var measuredCheckHeight = TextRenderer.MeasureText(
-                                checkBox.Text,
-                                checkBox.Font,
-                                new Size(Math.Max(80, sectionWidth - 24), 0),
+                                advancedCheck.Text,
+                                advancedCheck.Font,
+                                new Size(Math.Max(80, childWidth - 24), 0),
                                 TextFormatFlags.WordBreak | TextFormatFlags.NoPadding).Height;
-                            checkBox.Height = Math.Max(minimumCheckHeight, measuredCheckHeight + 6);
+                            advancedCheck.Height = Math.Max(minimumCheckHeight, measuredCheckHeight + 6);
                         }
 
-                        if (child == gg.window.detectedDevice)
-                        {
-                            gg.window.detectedDevice.Width = sectionWidth;
-                            var height = TextRenderer.MeasureText(gg.window.detectedDevice.Text, gg.window.detectedDevice.Font, new Size(sectionWidth, 0), TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding).Height;
-                            gg.window.detectedDevice.Height = height + 6;
-                        }
-                        if (child is ComboBox combo)
-                        {
-                            combo.Width = sectionWidth;
-                            // The drop-down opens at least as wide as the widest item plus 48 px.
-                            // DefaultIfEmpty keeps Max from throwing when the combo has no items.
-                            combo.DropDownWidth = Math.Max(sectionWidth, combo.Items.Cast<object>().Select(item => TextRenderer.MeasureText(item.ToString(), combo.Font, Size.Empty, TextFormatFlags.NoPadding).Width + 48).DefaultIfEmpty(sectionWidth).Max());
-                            combo.MinimumSize = new Size(0, combo.PreferredHeight);
-                            combo.Height = combo.PreferredHeight;
-                        }
-                        else if (child is ProgressBar)
-                        {
-                            child.Width = sectionWidth;
-                        }
+                        // Children are stacked by hand, top to bottom in Controls order. Each
+                        // child's top and bottom margins are added around its height.
+                        top += child.Margin.Top;
+                        child.Location = new Point(advanced.Padding.Left + child.Margin.Left, top);
+                        top = child.Bottom + child.Margin.Bottom;
                     }
 
-                    if (item == advanced)
-                    {
-                        var top = advanced.Padding.Top;
-                        foreach (Control child in advanced.Controls)
-                        {
-                            // An empty pairing status is skipped, so it takes no vertical space in
-                            // the stack.
-                            if (child == gg.window.pairingStatus && gg.window.pairingStatus.Text.Length == 0)
-                            {
-                                continue;
-                            }
-
-                            // Floored at 1 so large padding or margins never give a zero or
-                            // negative width.
-                            var childWidth = Math.Max(1, sectionWidth - advanced.Padding.Horizontal - child.Margin.Horizontal);
-                            child.Width = childWidth;
-                            if (child is Label advancedLabel)
-                            {
-                                advancedLabel.AutoSize = false;
-                                advancedLabel.Height = WrappedHeight(advancedLabel, childWidth);
-                            }
-                            else if (child is CheckBox advancedCheck)
-                            {
-                                var minimumCheckHeight = advancedCheck.Font.Height + 6;
-                                var measuredCheckHeight = TextRenderer.MeasureText(
-                                    advancedCheck.Text,
-                                    advancedCheck.Font,
-                                    new Size(Math.Max(80, childWidth - 24), 0),
-                                    TextFormatFlags.WordBreak | TextFormatFlags.NoPadding).Height;
-                                advancedCheck.Height = Math.Max(minimumCheckHeight, measuredCheckHeight + 6);
-                            }
-
-                            // Children are stacked by hand, top to bottom in Controls order. Each
-                            // child's top and bottom margins are added around its height.
-                            top += child.Margin.Top;
-                            child.Location = new Point(advanced.Padding.Left + child.Margin.Left, top);
-                            top = child.Bottom + child.Margin.Bottom;
-                        }
-
-                        advanced.Height = top + advanced.Padding.Bottom;
-                    }
-                    else
-                    {
-                        item.PerformLayout();
-                    }
+                    advanced.Height = top + advanced.Padding.Bottom;
                 }
-
-                listing.MinimumSize = new Size(sectionWidth, 0);
-                listing.MaximumSize = new Size(sectionWidth, 0);
-                listing.Width = sectionWidth;
-                advancedToggle.MaximumSize = new Size(sectionWidth, 0);
-                LayoutStepAssembly();
-                LayoutConnectionAssembly();
-
-                foreach (var child in actionFooter.Controls)
+                else
                 {
-                    if (child is Label label)
-                    {
-                        label.AutoSize = false;
-                        label.Width = sectionWidth;
-                        label.MaximumSize = new Size(sectionWidth, 0);
-                        var textHeight = TextRenderer.MeasureText(label.Text, label.Font, new Size(sectionWidth, 0), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding).Height;
-                        label.Height = textHeight + 6;
-                    }
-                }
-                advancedToggle.AutoSize = false;
-                advancedToggle.Width = sectionWidth;
-                advancedToggle.Height = Math.Max(28, advancedToggle.Font.Height + advancedToggle.Padding.Vertical + 4);
-                consentSection.AutoSize = false;
-                consentSection.Height = gg.window.consent.Height + gg.window.consent.Margin.Vertical + consentSection.Padding.Vertical;
-                diagnosticActions.AutoSize = false;
-                gg.window.start.AutoSize = false;
-                gg.window.start.Height = Math.Max(36, gg.window.start.Font.Height + gg.window.start.Padding.Vertical + 12);
-                gg.window.start.Width = Math.Min(
-                    sectionWidth,
-                    Math.Max(320, TextRenderer.MeasureText(gg.window.start.Text, gg.window.start.Font, Size.Empty, TextFormatFlags.NoPadding).Width + gg.window.start.Padding.Horizontal + 48));
-                gg.window.start.SetBounds(0, 0, gg.window.start.Width, gg.window.start.Height);
-                gg.window.startHelp.AutoSize = false;
-                gg.window.startHelp.MaximumSize = new Size(sectionWidth, 0);
-                var helpHeight = TextRenderer.MeasureText(gg.window.startHelp.Text, gg.window.startHelp.Font, new Size(sectionWidth, 0), TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak).Height + 4;
-                gg.window.startHelp.SetBounds(0, gg.window.start.Bottom + 4, sectionWidth, helpHeight);
-                reviewRequirement.SetBounds(0, gg.window.startHelp.Bottom + 2, sectionWidth, reviewRequirement.Font.Height + 6);
-                diagnosticActions.Height = (reviewRequirement.Visible ? reviewRequirement.Bottom : gg.window.startHelp.Bottom) + diagnosticActions.Padding.Bottom;
-                gg.window.primaryVerification.AutoSize = false;
-                gg.window.primaryVerification.Height = Math.Max(48, gg.window.primaryVerification.Font.Height + gg.window.primaryVerification.Padding.Vertical + 12);
-
-                // The recognition (consent) section appears only when a listing is connected,
-                // advanced mode is on, or work is in progress.
-                var recognitionVisible = gg.window.connectedListing is not null || advancedToggle.Checked || gg.window.busy;
-                consentSection.Visible = recognitionVisible;
-                gg.window.primaryVerification.Visible = timeCommitment.Visible = !advancedToggle.Checked;
-                var differentDevice = !advancedToggle.Checked || gg.window.connectionFeedback is not null;
-                offlineBlocker.Visible = differentDevice;
-                var y = actionFooter.Padding.Top;
-                foreach (Control child in actionFooter.Controls)
-                {
-                    // These skip conditions must match the Visible assignments above.
-                    // diagnosticActions takes space only in advanced mode, and the primary
-                    // verification and time commitment only outside it.
-                    if (child == diagnosticActions && !advancedToggle.Checked
-                        || child == consentSection && !recognitionVisible
-                        || advancedToggle.Checked && (child == gg.window.primaryVerification || child == timeCommitment)
-                        || child == offlineBlocker && !differentDevice)
-                    {
-                        continue;
-                    }
-
-                    y += child.Margin.Top;
-                    // The primary verification button is sized to its text plus 56 px, at least
-                    // 240 and at most the section width. Every other footer child spans the
-                    // section.
-                    child.SetBounds(actionFooter.Padding.Left + child.Margin.Left, y,
-                        child == gg.window.primaryVerification ? Math.Min(sectionWidth, Math.Max(240, TextRenderer.MeasureText(gg.window.primaryVerification.Text, gg.window.primaryVerification.Font).Width + 56)) : sectionWidth,
-                        child.Height);
-                    y += child.Height + child.Margin.Bottom;
-                }
-
-                actionFooter.Height = y + actionFooter.Padding.Bottom;
-                // The docked footer must leave at least max(120 DPI-scaled, 7 font heights) of
-                // scrollable run area. At 96 DPI with a 15 px font that is max(120, 105) = 120 px.
-                var requiredFooterViewport = Math.Max(120 * gg.window.DeviceDpi / 96, gg.window.Font.Height * 7);
-                // The footer also stacks under the sections when nothing is connected, connecting,
-                // or giving feedback, and advanced mode is off.
-                var stackFooter = run.ClientSize.Height - actionFooter.Height < requiredFooterViewport
-                    || gg.window.connectedListing is null && !advancedToggle.Checked && gg.window.connectionFeedback is null && !gg.window.connecting;
-                if (stackFooter && actionFooter.Parent != panel)
-                {
-                    // Dock is cleared before the move so the footer is not docked inside the
-                    // scrolling panel.
-                    actionFooter.Dock = DockStyle.None;
-                    panel.Controls.Add(actionFooter);
-                    panel.Controls.SetChildIndex(actionFooter, panel.Controls.Count - 1);
-                }
-                else if (!stackFooter && actionFooter.Parent != run)
-                {
-                    run.Controls.Add(actionFooter);
-                    actionFooter.Dock = DockStyle.Bottom;
-                }
-
-                // Only the stacked footer needs an explicit width. When docked at the bottom of
-                // run, its width comes from the dock.
-                if (stackFooter)
-                {
-                    actionFooter.Width = sectionWidth;
-                }
-
-                run.PerformLayout();
-                foreach (var label in stepStatuses)
-                {
-                    label.MaximumSize = new Size(Math.Max(70, rail.ClientSize.Width - 52), 0);
-                    // Stage status lines are shown only when the rail is taller than 700 px and
-                    // the font is at most 14 pt.
-                    label.Visible = rail.ClientSize.Height > 700 && gg.window.Font.Size <= 14;
-                }
-                foreach (var button in steps)
-                {
-                    button.Width = Math.Max(120, rail.ClientSize.Width - rail.Padding.Horizontal - 2);
-                    // Stage buttons are at least 72 px tall. Text wraps in the button width minus
-                    // 44 px, with a 70 px floor.
-                    button.Height = Math.Max(72, TextRenderer.MeasureText(button.Text, railFont, new Size(Math.Max(70, button.Width - 44), 0), TextFormatFlags.WordBreak).Height + 24);
+                    item.PerformLayout();
                 }
             }
-            finally
-            {
-                // Cleared in finally so an exception during one pass does not stop every later
-                // layout.
-                resizingSections = false;
-            }
-        }
-        internal void HealthChanged(object? a, EventArgs e)
-        {
-            gg.window.live.AccessibleDescription = gg.window.live.Text;
-            // A relayout happens only when the new text would wrap to a different height than the
-            // label has now, so text updates of the same height cost nothing.
-            if (!resizingSections && gg.window.live.Width > 0 && gg.window.live.Height != WrappedHeight(gg.window.live, gg.window.live.Width))
-            {
-                LayoutSections();
-            }
-        }
-        internal void StepSelected(object? a, EventArgs e) => LayoutSections();
-        internal void TabSelected(object? a, EventArgs e) => LayoutSections();
-        internal void MainWindowLoaded(object? a, EventArgs e) => LayoutSections();
-        internal void ActionFooterVisibilityChanged(object? a, EventArgs e) => LayoutSections();
-        internal void FooterDockChanged(object? a, EventArgs e) => LayoutSections();
-        internal void RunPanelVisibilityChanged(object? a, EventArgs e) => LayoutSections();
-        internal void PanelLayout(object? a, LayoutEventArgs e)
-        {
-            // Layout events can arrive before the panel has a handle. Sizing is deferred until
-            // then, and the Load handler runs it.
-            if (panel.IsHandleCreated)
-            {
-                LayoutSections();
-            }
-        }
 
-        internal void UploadHelpRequested(object? a, LinkLabelLinkClickedEventArgs e) => gg.ShowTopic(uploadHelpTopic);
-        internal void ListingInfoRequested(object? a, LinkLabelLinkClickedEventArgs e) => OpenPublications();
+            listing.MinimumSize = new Size(sectionWidth, 0);
+            listing.MaximumSize = new Size(sectionWidth, 0);
+            listing.Width = sectionWidth;
+            advancedToggle.MaximumSize = new Size(sectionWidth, 0);
+            LayoutStepAssembly();
+            LayoutConnectionAssembly();
 
-        internal bool ShowingResults() => tabs.SelectedTab == results;
-
-        internal void CancelExportVisibilityChanged(object? a, EventArgs e) =>
-            cancelExport.Visible = gg.window.exporting;
-
-        internal void LayoutReport()
-        {
-            if (resizingReport)
+            foreach (var child in actionFooter.Controls)
             {
-                return;
-            }
-
-            resizingReport = true;
-            try
-            {
-                var viewportWidth = resultViewport.PageWidth;
-                var columnWidth = Math.Max(1, viewportWidth - reportPanel.Padding.Horizontal);
-                reportPanel.Width = viewportWidth;
-                gg.window.privateSharingStatus.Visible = showDetails.Checked;
-                var reportActions = new Control[]
+                if (child is Label label)
                 {
-                    reviewTestDetails, recoveryHelp, gg.window.ownerSharingStatusButton,
-                    uploadHelp, gg.window.cancelSharingButton, gg.window.shareResultsButton
-                };
-                // OfType drops null entries, so any of these buttons that does not exist is left
-                // out of the stack.
-                LayoutActionStack(sharingActions, reportActions.OfType<Control>(), columnWidth);
-                LayoutActionStack(exportBar, exportBar.Controls.Cast<Control>(), columnWidth);
-                var y = reportPanel.Padding.Top;
-                var tabOrder = 0;
-                // Tab order follows stacking order. Hidden children still take an index, so the
-                // order stays stable when they reappear.
-                foreach (Control child in reportPanel.Controls)
-                {
-                    child.TabIndex = tabOrder++;
-                    if (!child.Visible)
-                    {
-                        continue;
-                    }
+                    label.AutoSize = false;
+                    label.Width = sectionWidth;
+                    label.MaximumSize = new Size(sectionWidth, 0);
+                    var textHeight = TextRenderer.MeasureText(label.Text, label.Font, new Size(sectionWidth, 0), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding).Height;
+                    label.Height = textHeight + 6;
+                }
+            }
+            advancedToggle.AutoSize = false;
+            advancedToggle.Width = sectionWidth;
+            advancedToggle.Height = Math.Max(28, advancedToggle.Font.Height + advancedToggle.Padding.Vertical + 4);
+            consentSection.AutoSize = false;
+            consentSection.Height = consent.Height + consent.Margin.Vertical + consentSection.Padding.Vertical;
+            diagnosticActions.AutoSize = false;
+            start.AutoSize = false;
+            start.Height = Math.Max(36, start.Font.Height + start.Padding.Vertical + 12);
+            start.Width = Math.Min(
+                sectionWidth,
+                Math.Max(320, TextRenderer.MeasureText(start.Text, start.Font, Size.Empty, TextFormatFlags.NoPadding).Width + start.Padding.Horizontal + 48));
+            start.SetBounds(0, 0, start.Width, start.Height);
+            startHelp.AutoSize = false;
+            startHelp.MaximumSize = new Size(sectionWidth, 0);
+            var helpHeight = TextRenderer.MeasureText(startHelp.Text, startHelp.Font, new Size(sectionWidth, 0), TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak).Height + 4;
+            startHelp.SetBounds(0, start.Bottom + 4, sectionWidth, helpHeight);
+            reviewRequirement.SetBounds(0, startHelp.Bottom + 2, sectionWidth, reviewRequirement.Font.Height + 6);
+            diagnosticActions.Height = (reviewRequirement.Visible ? reviewRequirement.Bottom : startHelp.Bottom) + diagnosticActions.Padding.Bottom;
+            primaryVerification.AutoSize = false;
+            primaryVerification.Height = Math.Max(48, primaryVerification.Font.Height + primaryVerification.Padding.Vertical + 12);
 
-                    // The action stacks keep the height LayoutActionStack gave them. The report
-                    // gets at least 220 px or half the viewport height, for example 300 px in a
-                    // 600 px viewport.
-                    var childHeight = child == sharingActions || child == exportBar
-                        ? child.Height
-                        : child == gg.window.report ? Math.Max(220,
-                            resultViewport.ClientSize.Height / 2)
-                        : RegisterHeight(child, columnWidth);
-                    child.SetBounds(reportPanel.Padding.Left, y, columnWidth, childHeight);
-                    // There is a 10 px gap after resultContext and 6 px after every other child.
-                    y += childHeight + (child == gg.window.resultContext ? 10 : 6);
+            // The recognition (consent) section appears only when a listing is connected,
+            // advanced mode is on, or work is in progress.
+            var recognitionVisible = connectedListing is not null || advancedToggle.Checked || busy;
+            consentSection.Visible = recognitionVisible;
+            primaryVerification.Visible = timeCommitment.Visible = !advancedToggle.Checked;
+            var differentDevice = !advancedToggle.Checked || connectionFeedback is not null;
+            offlineBlocker.Visible = differentDevice;
+            var y = actionFooter.Padding.Top;
+            foreach (Control child in actionFooter.Controls)
+            {
+                // These skip conditions must match the Visible assignments above.
+                // diagnosticActions takes space only in advanced mode, and the primary
+                // verification and time commitment only outside it.
+                if (child == diagnosticActions && !advancedToggle.Checked
+                    || child == consentSection && !recognitionVisible
+                    || advancedToggle.Checked && (child == primaryVerification || child == timeCommitment)
+                    || child == offlineBlocker && !differentDevice)
+                {
+                    continue;
                 }
 
-                reportPanel.Height = y + reportPanel.Padding.Bottom;
-                // Called after the panel height is final, so the viewport's scroll extent matches
-                // the new content.
-                resultViewport.UpdateExtent();
+                y += child.Margin.Top;
+                // The primary verification button is sized to its text plus 56 px, at least
+                // 240 and at most the section width. Every other footer child spans the
+                // section.
+                child.SetBounds(actionFooter.Padding.Left + child.Margin.Left, y,
+                    child == primaryVerification ? Math.Min(sectionWidth, Math.Max(240, TextRenderer.MeasureText(primaryVerification.Text, primaryVerification.Font).Width + 56)) : sectionWidth,
+                    child.Height);
+                y += child.Height + child.Margin.Bottom;
             }
-            finally
+
+            actionFooter.Height = y + actionFooter.Padding.Bottom;
+            // The docked footer must leave at least max(120 DPI-scaled, 7 font heights) of
+            // scrollable run area. At 96 DPI with a 15 px font that is max(120, 105) = 120 px.
+            var requiredFooterViewport = Math.Max(120 * DeviceDpi / 96, Font.Height * 7);
+            // The footer also stacks under the sections when nothing is connected, connecting,
+            // or giving feedback, and advanced mode is off.
+            var stackFooter = run.ClientSize.Height - actionFooter.Height < requiredFooterViewport
+                || connectedListing is null && !advancedToggle.Checked && connectionFeedback is null && !connecting;
+            if (stackFooter && actionFooter.Parent != panel)
             {
-                resizingReport = false;
+                // Dock is cleared before the move so the footer is not docked inside the
+                // scrolling panel.
+                actionFooter.Dock = DockStyle.None;
+                panel.Controls.Add(actionFooter);
+                panel.Controls.SetChildIndex(actionFooter, panel.Controls.Count - 1);
             }
-        }
-
-        internal void ShowDetailsChanged(object? a, EventArgs e)
-        {
-            gg.window.report.Visible = showDetails.Checked;
-            LayoutReport();
-        }
-
-        internal void ShowExportsChanged(object? a, EventArgs e)
-        {
-            exportBar.Visible = showExports.Checked;
-            LayoutReport();
-        }
-
-        internal void RevealDetails()
-        {
-            tabs.SelectedTab = results;
-            showDetails.Checked = true;
-            resultViewport.Reveal(showDetails);
-            showDetails.Focus();
-        }
-
-        internal void DetailsRequested(object? a, EventArgs e) => RevealDetails();
-
-        internal void ResultCleanupChanged(object? a, EventArgs e)
-        {
-            LayoutReport();
-        }
-
-        internal void DiagnosticServiceChanged(object? a, EventArgs e) => LayoutReport();
-        internal void DiagnosedVersionToggled(object? a, EventArgs e) => LayoutReport();
-        internal void CloudChanged(object? a, EventArgs e) => LayoutReport();
-        internal void AutomaticChanged(object? a, EventArgs e) => LayoutReport();
-        internal void OwnerTransferChanged(object? a, EventArgs e) => LayoutReport();
-        internal void PreviousExportsChanged(object? a, EventArgs e) => LayoutReport();
-        internal void CorrectionChanged(object? a, EventArgs e) => LayoutReport();
-
-        internal void HistoryResizeOrChange(object? a, EventArgs e)
-        {
-            gg.window.historyState.MaximumSize = new Size(Math.Max(1, historyPanel.ClientSize.Width - historyPanel.Padding.Horizontal), 0);
-        }
-
-        internal void ShowAdvanced(object? a, EventArgs e)
-        {
-            SetPage(1);
-            advancedToggle.Checked = true;
-            // Opening the advanced section always clears consent.
-            gg.window.consent.Checked = false;
-            panel.ScrollControlIntoView(advanced);
-        }
-
-
-        internal void LayoutEmptyGuide()
-        {
-            // Room for a scrollbar is always reserved, and the text width never drops below 160.
-            var textWidth = Math.Max(160, emptyGuide.ClientSize.Width - emptyGuide.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth);
-            foreach (var label in new[] { gg.window.emptyHistoryTitle, gg.window.emptyHistoryGuidance })
+            else if (!stackFooter && actionFooter.Parent != run)
             {
-                label.Width = textWidth;
-                label.Height = TextRenderer.MeasureText(label.Text, label.Font, new Size(textWidth, 0), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding).Height + 6;
+                run.Controls.Add(actionFooter);
+                actionFooter.Dock = DockStyle.Bottom;
+            }
+
+            // Only the stacked footer needs an explicit width. When docked at the bottom of
+            // run, its width comes from the dock.
+            if (stackFooter)
+            {
+                actionFooter.Width = sectionWidth;
+            }
+
+            run.PerformLayout();
+            foreach (var label in stepStatuses)
+            {
+                label.MaximumSize = new Size(Math.Max(70, rail.ClientSize.Width - 52), 0);
+                // Stage status lines are shown only when the rail is taller than 700 px and
+                // the font is at most 14 pt.
+                label.Visible = rail.ClientSize.Height > 700 && Font.Size <= 14;
+            }
+            foreach (var button in steps)
+            {
+                button.Width = Math.Max(120, rail.ClientSize.Width - rail.Padding.Horizontal - 2);
+                // Stage buttons are at least 72 px tall. Text wraps in the button width minus
+                // 44 px, with a 70 px floor.
+                button.Height = Math.Max(72, TextRenderer.MeasureText(button.Text, railFont, new Size(Math.Max(70, button.Width - 44), 0), TextFormatFlags.WordBreak).Height + 24);
             }
         }
-
-        internal void EmptyGuideFontChanged(object? a, EventArgs e) => LayoutEmptyGuide();
-        internal void ClientSizeChanged(object? a, EventArgs e) => LayoutEmptyGuide();
-        internal void SelectionChanged(object? a, EventArgs e) => LayoutEmptyGuide();
-        internal void DebugChanged(object? a, EventArgs e) => LayoutEmptyGuide();
-        internal void MainWindowFontChanged(object? a, EventArgs e) => LayoutEmptyGuide();
-
-        internal async Task RunFinishCheckAsync()
+        finally
         {
-            Remind("Finish Check: review, signed save, HOUSEHOLD?, then Sync");
-            await Start();
+            // Cleared in finally so an exception during one pass does not stop every later
+            // layout.
+            resizingSections = false;
+        }
+    }
+    internal void HealthChanged(object? a, EventArgs e)
+    {
+        live.AccessibleDescription = live.Text;
+        // A relayout happens only when the new text would wrap to a different height than the
+        // label has now, so text updates of the same height cost nothing.
+        if (!resizingSections && live.Width > 0 && live.Height != MeasuredTextHeight(live, live.Width))
+        {
+            LayoutSections();
+        }
+    }
+    internal void StepSelected(object? a, EventArgs e) => LayoutSections();
+    internal void TabSelected(object? a, EventArgs e) => LayoutSections();
+    internal void MainWindowLoaded(object? a, EventArgs e) => LayoutSections();
+    internal void ActionFooterVisibilityChanged(object? a, EventArgs e) => LayoutSections();
+    internal void FooterDockChanged(object? a, EventArgs e) => LayoutSections();
+    internal void RunPanelVisibilityChanged(object? a, EventArgs e) => LayoutSections();
+    internal void PanelLayout(object? a, LayoutEventArgs e)
+    {
+        // Layout events can arrive before the panel has a handle. Sizing is deferred until
+        // then, and the Load handler runs it.
+        if (panel.IsHandleCreated)
+        {
+            LayoutSections();
+        }
+    }
+
+    internal void UploadHelpRequested(object? a, LinkLabelLinkClickedEventArgs e) => showVerificationGuide(uploadHelpTopic);
+    internal void ListingInfoRequested(object? a, LinkLabelLinkClickedEventArgs e) => OpenPublications();
+
+    internal bool ShowingResults() => tabs.SelectedTab == results;
+
+    internal void CancelExportVisibilityChanged(object? a, EventArgs e) =>
+        cancelExport.Visible = exporting;
+
+    internal void LayoutReport()
+    {
+        if (resizingReport)
+        {
+            return;
         }
 
-        internal void LinkRecognition(object? a, LinkLabelLinkClickedEventArgs e) => OpenPublications();
-
-        internal void ReportRequested(object? a, EventArgs e) => RevealDetails();
-
-        internal void HistoryRequested(object? a, EventArgs e)
+        resizingReport = true;
+        try
         {
-            tabs.SelectedTab = results;
-            // Focus can only land on a visible, enabled control, so the share button is used only
-            // in that state and showDetails otherwise.
-            Control target = gg.window.shareResultsButton is { Visible: true, Enabled: true } ? gg.window.shareResultsButton : showDetails;
-            resultViewport.Reveal(target);
-            target.Focus();
-        }
-
-        internal void RecapToggleChanged(object? a, EventArgs e) =>
-            finishRecap.Visible = recapToggle.Checked;
-
-        internal void LayoutListing()
-        {
-            // The width reserves room for a scrollbar plus 12 px, floored at 1.
-            var textWidth = Math.Max(1, listingStatus.ClientSize.Width - listingStatus.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth - 12);
-            finishRecap.MaximumSize = new Size(textWidth, 0);
-            foreach (Control control in listingStatus.Controls.Cast<Control>().Concat(finishRecap.Controls.Cast<Control>()))
+            var viewportWidth = resultViewport.PageWidth;
+            var columnWidth = Math.Max(1, viewportWidth - reportPanel.Padding.Horizontal);
+            reportPanel.Width = viewportWidth;
+            privateSharingStatus.Visible = showDetails.Checked;
+            var reportActions = new Control[]
             {
-                if (control is Label or ButtonBase)
+                reviewTestDetails, recoveryHelp, ownerSharingStatusButton,
+                uploadHelp, cancelSharingButton, shareResultsButton
+            };
+            // OfType drops null entries, so any of these buttons that does not exist is left
+            // out of the stack.
+            LayoutRows(sharingActions, reportActions.OfType<Control>(), columnWidth);
+            LayoutRows(exportBar, exportBar.Controls.Cast<Control>(), columnWidth);
+            var y = reportPanel.Padding.Top;
+            var tabOrder = 0;
+            // Tab order follows stacking order. Hidden children still take an index, so the
+            // order stays stable when they reappear.
+            foreach (Control child in reportPanel.Controls)
+            {
+                child.TabIndex = tabOrder++;
+                if (!child.Visible)
                 {
-                    control.MaximumSize = new Size(textWidth, 0);
+                    continue;
                 }
+
+                // The action stacks keep the height LayoutRows gave them. The report
+                // gets at least 220 px or half the viewport height, for example 300 px in a
+                // 600 px viewport.
+                var childHeight = child == sharingActions || child == exportBar
+                    ? child.Height
+                    : child == report ? Math.Max(220,
+                        resultViewport.ClientSize.Height / 2)
+                    : ActionRowHeight(child, columnWidth);
+                child.SetBounds(reportPanel.Padding.Left, y, columnWidth, childHeight);
+                // There is a 10 px gap after resultContext and 6 px after every other child.
+                y += childHeight + (child == resultContext ? 10 : 6);
+            }
+
+            reportPanel.Height = y + reportPanel.Padding.Bottom;
+            // Called after the panel height is final, so the viewport's scroll extent matches
+            // the new content.
+            resultViewport.UpdateExtent();
+        }
+        finally
+        {
+            resizingReport = false;
+        }
+    }
+
+    internal void ShowDetailsChanged(object? a, EventArgs e)
+    {
+        report.Visible = showDetails.Checked;
+        LayoutReport();
+    }
+
+    internal void ShowExportsChanged(object? a, EventArgs e)
+    {
+        exportBar.Visible = showExports.Checked;
+        LayoutReport();
+    }
+
+    internal void RevealDetails()
+    {
+        tabs.SelectedTab = results;
+        showDetails.Checked = true;
+        resultViewport.Reveal(showDetails);
+        showDetails.Focus();
+    }
+
+    internal void DetailsRequested(object? a, EventArgs e) => RevealDetails();
+
+    internal void ResultCleanupChanged(object? a, EventArgs e)
+    {
+        LayoutReport();
+    }
+
+    internal void DiagnosticServiceChanged(object? a, EventArgs e) => LayoutReport();
+    internal void DiagnosedVersionToggled(object? a, EventArgs e) => LayoutReport();
+    internal void CloudChanged(object? a, EventArgs e) => LayoutReport();
+    internal void AutomaticChanged(object? a, EventArgs e) => LayoutReport();
+    internal void OwnerTransferChanged(object? a, EventArgs e) => LayoutReport();
+    internal void PreviousExportsChanged(object? a, EventArgs e) => LayoutReport();
+    internal void CorrectionChanged(object? a, EventArgs e) => LayoutReport();
+
+    internal void HistoryResizeOrChange(object? a, EventArgs e)
+    {
+        historyState.MaximumSize = new Size(Math.Max(1, historyPanel.ClientSize.Width - historyPanel.Padding.Horizontal), 0);
+    }
+
+    internal void ShowAdvanced(object? a, EventArgs e)
+    {
+        SetPage(1);
+        advancedToggle.Checked = true;
+        // Opening the advanced section always clears consent.
+        consent.Checked = false;
+        panel.ScrollControlIntoView(advanced);
+    }
+
+
+    internal void LayoutEmptyGuide()
+    {
+        // Room for a scrollbar is always reserved, and the text width never drops below 160.
+        var textWidth = Math.Max(160, emptyGuide.ClientSize.Width - emptyGuide.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth);
+        foreach (var label in new[] { emptyHistoryTitle, emptyHistoryGuidance })
+        {
+            label.Width = textWidth;
+            label.Height = TextRenderer.MeasureText(label.Text, label.Font, new Size(textWidth, 0), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding).Height + 6;
+        }
+    }
+
+    internal void EmptyGuideFontChanged(object? a, EventArgs e) => LayoutEmptyGuide();
+    internal void OnEmptyGuideResized(object? a, EventArgs e) => LayoutEmptyGuide();
+    internal void OnEmptyTitleTextChanged(object? a, EventArgs e) => LayoutEmptyGuide();
+    internal void DebugChanged(object? a, EventArgs e) => LayoutEmptyGuide();
+    internal void MainWindowFontChanged(object? a, EventArgs e) => LayoutEmptyGuide();
+
+    internal void LinkRecognition(object? a, LinkLabelLinkClickedEventArgs e) => OpenPublications();
+
+    internal void ReportRequested(object? a, EventArgs e) => RevealDetails();
+
+    internal void HistoryRequested(object? a, EventArgs e)
+    {
+        tabs.SelectedTab = results;
+        // Focus can only land on a visible, enabled control, so the share button is used only
+        // in that state and showDetails otherwise.
+        Control target = shareResultsButton is { Visible: true, Enabled: true } ? shareResultsButton : showDetails;
+        resultViewport.Reveal(target);
+        target.Focus();
+    }
+
+    internal void RecapToggleChanged(object? a, EventArgs e) =>
+        finishRecap.Visible = recapToggle.Checked;
+
+    internal void LayoutListing()
+    {
+        // The width reserves room for a scrollbar plus 12 px, floored at 1.
+        var textWidth = Math.Max(1, listingStatus.ClientSize.Width - listingStatus.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth - 12);
+        finishRecap.MaximumSize = new Size(textWidth, 0);
+        foreach (Control control in listingStatus.Controls.Cast<Control>().Concat(finishRecap.Controls.Cast<Control>()))
+        {
+            if (control is Label or ButtonBase)
+            {
+                control.MaximumSize = new Size(textWidth, 0);
             }
         }
     }

@@ -42,7 +42,7 @@ sealed partial class MainWindow : Form
                         {
                             // Every listed verification failure becomes one evidence-invalid
                             // category; other exceptions propagate unchanged.
-                            throw new UserActionException(FailureCategory.EvidenceInvalid);
+                            throw new UserActionException(FailureCategory.Evidence);
                         }
                     },sharingCancellation.Token);
                     privateUpload=await connection.PreparePrivateUploadAsync(folder,BuildSharingDisclosure,token=>ConfirmSharingPackageAsync(connection,folder,verified,token),sharingCancellation.Token);
@@ -52,7 +52,7 @@ sealed partial class MainWindow : Form
                 sharingCancellation.Token.ThrowIfCancellationRequested();
                 // The awaits above let the seller switch attempt or listing. The connection
                 // captured before preparation must still be the connected one.
-                if(!HasShareableContext||!ReferenceEquals(connection,connectedListing))throw new PrivateUploadPreparationException(PrivateSharingFailure.ContextChanged);
+                if(!HasShareableContext||!ReferenceEquals(connection,connectedListing))throw new PrivateUploadPreparationException(PrivateSharingFailure.ConnectionUnavailable);
                 // The acknowledgement is cleared before each preview, so an earlier confirmation
                 // never carries into this dialog; it is set again only after OK.
                 privateUpload.Preview.Acknowledge(false);
@@ -61,21 +61,21 @@ sealed partial class MainWindow : Form
                 sharingCancellation.Token.ThrowIfCancellationRequested();
                 if(choice!=DialogResult.OK)
                 {
-                    sellerSharingState=SellerSharingState.Kept;
+                    sellerSharingState=SellerSharingState.Local;
                     preUploadRecovery=null;
                     preUploadRecoveryAttempt=null;
                     privateSharingStatus.Text="Kept on this computer. Nothing was uploaded.";
                     return;
                 }
                 privateUpload.Preview.Acknowledge(true);
-                if(!privateUpload.CanSubmit)throw new PrivateUploadPreparationException(PrivateSharingFailure.ContextChanged);
+                if(!privateUpload.CanSubmit)throw new PrivateUploadPreparationException(PrivateSharingFailure.ConnectionUnavailable);
                 sellerSharingState=SellerSharingState.Uploading;
                 privateSharingStatus.Text="Uploading this preserved attempt privately. Keep this window open; cancellation cannot recall data already received.";
                 UpdateManagedSharingStatus();
                 UpdateButtons();
                 var receipt=await privateUpload.UploadAsync(sharingCancellation.Token);
                 privateUploadSucceeded=receipt.Uploaded;
-                sellerSharingState=receipt.Uploaded?SellerSharingState.Received:privateUpload.RequiresOwnerReview?SellerSharingState.NeedsOwnerReview:SellerSharingState.Kept;
+                sellerSharingState=receipt.Uploaded?SellerSharingState.Received:privateUpload.RequiresOwnerReview?SellerSharingState.Uncertain:SellerSharingState.Local;
                 privateSharingSentOrUncertain=receipt.Uploaded||privateUpload.RequiresOwnerReview;
                 privateSharingStatus.Text=receipt.Uploaded?"Private upload received. Check AlraTix for processing status. No report was purchased and nothing was published.":"Upload was not confirmed. Check AlraTix before trying again; original files remain on this computer.";
             }
@@ -93,7 +93,7 @@ sealed partial class MainWindow : Form
                 else
                 {
                     var ownerReview=privateUpload?.RequiresOwnerReview??false;
-                    sellerSharingState=ownerReview?SellerSharingState.NeedsOwnerReview:SellerSharingState.Kept;
+                    sellerSharingState=ownerReview?SellerSharingState.Uncertain:SellerSharingState.Local;
                     preUploadRecovery=PrivateSharingRecovery.Describe(exception,ownerReview);
                     preUploadRecoveryAttempt=current;
                     privateSharingStatus.Text=preUploadRecovery.Text;
@@ -160,7 +160,7 @@ sealed partial class MainWindow : Form
         }
         catch(Exception exception)
         {
-            attemptNotice=UserFeedback.Describe(exception,FailureCategory.AttemptRecovery).Text;
+            attemptNotice=UserFeedback.Describe(exception,FailureCategory.Evidence).Text;
             report.Text+="INCOMPLETE — interrupted, missing or corrupt original evidence. Retained partial files can be exported privately. No automatic restart.";
             SetReportSummary(attemptNotice,0,false,false);
         }
@@ -170,7 +170,7 @@ sealed partial class MainWindow : Form
             var index=history.SelectedIndex;
             var outcome=reviewedAttemptOutcome switch
             {
-                SellerAttemptOutcome.Completed=>"Checks completed",
+                SellerAttemptOutcome.ChecksCompleted=>"Checks completed",
                 SellerAttemptOutcome.Mismatch=>"Checked output mismatch",
                 SellerAttemptOutcome.Incomplete=>"Incomplete checks",
                 _=>"Result unavailable"

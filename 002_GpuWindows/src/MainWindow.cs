@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows.Forms;
-using GpuWindows.Core;
 using GpuWindows.Native;
 using Microsoft.Win32;
 #pragma warning disable CA1416
@@ -207,23 +206,13 @@ internal sealed partial class MainWindow : Form {
         base.OnLoad(e);
         FitMainWindow(useDefault: true);
     }
-    protected override void OnDpiChanged(DpiChangedEventArgs e) {
-        base.OnDpiChanged(e);
-        // Deferred until the base DPI handling has returned, then the window and both dependent
-        // layouts are refitted.
-        BeginInvoke(new Action(() => {
-            FitMainWindow();
-            relayoutFieldGuide?.Invoke();
-            relayoutResults?.Invoke();
-        }));
-    }
 
     private void InitializePrivateSharing(FlowLayoutPanel actions) {
-        shareResultsButton = AddAsyncButton(actions, "Share results privately…", ShareResultsPrivately, FailureCategory.Upload);
+        shareResultsButton = AddAsyncButton(actions, "Share results privately…", SharePrivatelyAsync, FailureCategory.Operation);
         shareResultsButton.AccessibleDescription = "Review the recipient, files and retention terms before choosing whether to send this attempt.";
-        cancelSharingButton = AddButton(actions, "Cancel sharing preparation", CancelPrivateSharing, FailureCategory.Upload);
+        cancelSharingButton = AddButton(actions, "Cancel sharing preparation", CancelPrivateSharing, FailureCategory.Operation);
         cancelSharingButton.Visible = false;
-        ownerSharingStatusButton = AddButton(actions, "Check private result on AlraTix", OpenPrivateSharingStatus, FailureCategory.Upload);
+        ownerSharingStatusButton = AddButton(actions, "Check private result on AlraTix", OpenPrivateSharingStatus, FailureCategory.Operation);
         ownerSharingStatusButton.Visible = false;
         actions.Controls.Add(privateSharingStatus);
         ((Control)actions).ClientSizeChanged += (_, _) => ((Control)privateSharingStatus).MaximumSize = new(Math.Max(120, ((Control)actions).ClientSize.Width - 12), 0);
@@ -242,7 +231,7 @@ internal sealed partial class MainWindow : Form {
         if (cancelSharingButton is not null) {
             cancelSharingButton.Text = sellerSharingState switch {
                 SellerSharingState.Uploading => "Cancel private upload",
-                SellerSharingState.Cancelling => "Stopping…",
+                SellerSharingState.Stopping => "Stopping…",
                 _ => "Cancel sharing preparation"
             };
             cancelSharingButton.AccessibleName = cancelSharingButton.Text;
@@ -264,7 +253,7 @@ internal sealed partial class MainWindow : Form {
         if (cancellation is null || cancellation.IsCancellationRequested) return;
         // State and text are updated before Cancel, because Cancel may run registered callbacks
         // synchronously.
-        sellerSharingState = SellerSharingState.Cancelling;
+        sellerSharingState = SellerSharingState.Stopping;
         ((Control)privateSharingStatus).Text = "Stopping private sharing. Wait for the upload status before taking another action.";
         cancellation.Cancel();
         UpdateManagedSharingStatus();
@@ -350,7 +339,7 @@ internal sealed partial class MainWindow : Form {
         if (sharing || busy || viewing || exporting || discovering || terminationUnknown || preUploadRecovery is null || current != preUploadRecoveryAttempt) return;
         SellerLocalContext context = CurrentSellerContext();
         // No recovery help is shown while the website has yet to confirm the upload.
-        if (context.Sharing == SellerSharingState.AwaitingRemoteConfirmation) return;
+        if (context.Sharing == SellerSharingState.Received) return;
         SellerLocalPresentation recovery = SellerWorkflow.PresentRecovery(context, preUploadRecovery);
         using SharingRecoveryDialog dialog = new(new UserRecovery(recovery.Detail, recovery.NextStep), Font, fixture);
         dialog.ShowDialog(this);

@@ -106,8 +106,8 @@ internal sealed class PrivateSharingDialog : Form
         // Share starts disabled and only this handler enables it, so if either reviewed field is
         // null the agreement box cannot turn sharing on.
         acknowledge.CheckedChanged += (_, _) => share.Enabled = acknowledge.Checked && preview.ReviewedDisclosureVersion != null && preview.ReviewedRetentionAndDeletion != null;
-        ElveRexTheme.Apply(this, share, keep);
-        ElveRexTheme.Primary(share);
+        ClearGpuTheme.Apply(this, share, keep);
+        ClearGpuTheme.Primary(share);
         // This is only a template. The fonts derived from it are separate instances, so disposing
         // it at the end of the constructor leaves them usable. At 9 pt the auxiliary size is about
         // 7.4 pt.
@@ -204,7 +204,7 @@ internal sealed class PrivateSharingDialog : Form
         share.EnabledChanged += (_, _) =>
         {
             // In high contrast the system colours are left alone.
-            if (!SystemInformation.HighContrast) share.BackColor = share.Enabled ? ElveRexTheme.Teal : Color.FromArgb(190, 210, 202);
+            if (!SystemInformation.HighContrast) share.BackColor = share.Enabled ? ClearGpuTheme.Teal : Color.FromArgb(190, 210, 202);
         };
         // Measured again once shown, when Visible is true and the final screen is known. Focus
         // goes to the terms so keyboard reading starts there rather than at a button.

@@ -7,6 +7,8 @@ using System.ComponentModel;
 /// <summary>Accessible recovery help for one interrupted sharing attempt.</summary>
 internal sealed class SharingRecoveryDialog : Form
 {
+    // Mono's Windows Forms has no Control.DeviceDpi; the screen's DPI stands in for it.
+    private new int DeviceDpi => DisplayDpi.Value;
     internal SharingRecoveryDialog(UserRecovery recovery, Font ownerFont, bool synthetic)
     {
         var summary = SharingRecoverySummary.FromRecovery(recovery);
@@ -106,7 +108,7 @@ internal sealed class SharingRecoveryDialog : Form
         details.Font = compactFont;
         details.Visible = false;
         details.Text = "Keep the original evidence on this computer. Reconnecting a listing does not authorize sending this earlier attempt.\r\n\r\nContact support@gpuhelp.example if you need help. Review any additional information before sharing it; diagnostic bundles may contain identifiers. The safe summary contains none of those identifiers." +
-            (summary.Category == PrivateSharingFailure.LocalAppInstallationIncomplete && !summary.RequiresWebsiteReview ? "\r\n\r\nAsk support for the complete matching reviewed GPUVerify app package if you need to restore it." : "") +
+            (summary.Category == PrivateSharingFailure.Package && !summary.RequiresWebsiteReview ? "\r\n\r\nAsk support for the complete matching reviewed GPUVerify app package if you need to restore it." : "") +
             (synthetic ? "\r\n\r\nSYNTHETIC example. No real attempt, upload or support message." : "");
         content.Controls.AddRange(new Control[] { heading, uploadState, instructions, previewLabel, preview, support, guide, detailsToggle, details });
 
@@ -355,7 +357,6 @@ internal sealed class SharingRecoveryDialog : Form
         };
         Load += (_, _) => { LayoutContent(initial: true); initialized = true; };
         ClientSizeChanged += (_, _) => { if (initialized) LayoutContent(); };
-        DpiChanged += (_, _) => { if (initialized) LayoutContent(); };
         // Start keyboard focus at the top of the instructions.
         Shown += (_, _) =>
         {

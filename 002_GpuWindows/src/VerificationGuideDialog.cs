@@ -6,13 +6,14 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Windows.Forms;
-using GpuWindows.Core;
 
 namespace GpuWindows;
 
 /// <summary>Auditable recovery and troubleshooting instructions without external help links or release-claiming copy.</summary>
 internal sealed class VerificationGuideDialog : Form
 {
+    // Mono's Windows Forms has no Control.DeviceDpi; the screen's DPI stands in for it.
+    private new int DeviceDpi => DisplayDpi.Value;
     internal VerificationGuideDialog(Font ownerFont, VerificationGuideTopic topic = VerificationGuideTopic.SharingRecovery)
     {
         Text = "Verification guide";
@@ -94,7 +95,7 @@ internal sealed class VerificationGuideDialog : Form
         layout.Controls.Add(body, 0, 3);
         List<(VerificationGuideTopic Topic, Panel Panel, Label Heading, Label Body)> sections = [];
 
-        void AddSection(VerificationGuideTopic sectionTopic, string heading, string text)
+        void section(VerificationGuideTopic sectionTopic, string heading, string text)
         {
             Panel panel = new();
             Label label = new()
@@ -109,35 +110,35 @@ internal sealed class VerificationGuideDialog : Form
             body.Controls.Add(panel);
         }
 
-        AddSection(
+        section(
             VerificationGuideTopic.Setup,
             "1. Connect your listing",
             "Choose your listing in the browser and sign in there if needed. Return to GPUVerify. The listing supplies its required checks. Connecting a listing never starts a GPU test.");
-        AddSection(
+        section(
             VerificationGuideTopic.Run,
             "2. Run verification",
             "Save your work and close other GPU apps. Review the detected GPU, confirm consent, then choose Start verification. If you need to stop, use the cancel action in the toolbar or press Alt+C. The progress bar tracks the current phase. GPU checks, evidence review and cleanup all add to the total time.");
-        AddSection(
+        section(
             VerificationGuideTopic.Results,
             "3. Review and share results",
             "Results remain private on this computer. To upload, review the recipient, included data and retention terms, then separately agree and choose Share results privately. Keep on this computer closes the preview without uploading. Sharing does not purchase or issue a report.");
-        AddSection(
+        section(
             VerificationGuideTopic.Website,
             "4. Check the website outcome",
             "After a received upload, check the private result on AlraTix. Processing, report eligibility, any payment, report issuance and public listing display are separate website steps. A local PASS or upload receipt does not confirm them.");
-        AddSection(
+        section(
             VerificationGuideTopic.SharingRecovery,
             "If an upload is interrupted or unconfirmed",
             "Check the private result on AlraTix before another submission. The website may already have received the evidence. Do not rerun the GPU test. Keep the original files on this computer. There is no automatic retry or promised immediate deletion.");
-        AddSection(
+        section(
             VerificationGuideTopic.Gpu,
             "If your GPU is missing or blocked",
             "If multiple GPUs appear, choose the one you intend to test. If the app finds no GPU or cannot read required telemetry, check your GPU driver and select Scan again. If free GPU memory is too low, close other GPU apps and select Scan again to check the available memory.");
-        AddSection(
+        section(
             VerificationGuideTopic.Package,
             "If the GPUVerify package could not be validated",
             "Ask your AlraTix verification coordinator for the full Windows ZIP and its SHA-256. Compare the checksum and extract the entire ZIP into a private local folder. Open GpuWindows.exe from that folder. If the same message returns, tell the coordinator which package you used.");
-        AddSection(
+        section(
             VerificationGuideTopic.Local,
             "Local diagnostics and saved work",
             "Open Saved attempts to inspect completed or interrupted work. Opening an attempt never runs another test. If a result is unavailable, keep the original files and review any retained details. Save a redacted text report for a readable summary. A private ZIP may include identifiers and logs. Send it only to a recipient you trust. Local diagnostics do not qualify a listing for an issued report.");
@@ -335,12 +336,11 @@ internal sealed class VerificationGuideDialog : Form
         // New status text can wrap to a different number of lines, so row 2 and the minimum height
         // are measured again.
         status.TextChanged += (_, _) => { if (initialized) { ApplyMeasuredMinimum(); } };
-        DpiChanged += (_, _) => { if (initialized) { ApplyMeasuredMinimum(); } };
         Shown += (_, _) =>
         {
             ApplyMeasuredMinimum();
             // Single throws unless exactly one section was added for the requested topic. Each
-            // topic passed in needs exactly one AddSection call.
+            // topic passed in needs exactly one section call.
             body.ScrollToSection(sections.Single(section => section.Topic == topic).Panel);
             search.Focus();
         };

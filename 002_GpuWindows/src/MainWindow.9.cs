@@ -1,0 +1,184 @@
+using System.Drawing;
+
+namespace GpuWindows;
+
+internal sealed partial class MainWindow : Form
+{
+    // Mono's Windows Forms has no Control.DeviceDpi; the screen's DPI stands in for it.
+    private new int DeviceDpi => DisplayDpi.Value;
+
+    /// <summary>The connected listing and the required checks that the setup page summarizes.</summary>
+    private (ConnectedListing? ActiveConnection, string RequiredCheckSummary) CurrentFieldGuide
+    {
+        get
+        {
+            var listing = connectedListing is { } connection && connection.Validation.ExpiresAt > DateTimeOffset.UtcNow ? connection : null;
+            if (listing is null) return (null, OwnerStandardSummary.BeforeConnection);
+            if (listing.AttemptStarted) return (listing, "Selected-listing evidence recorded: this connection's attempt is retained on this computer.");
+            try { return (listing, OwnerStandardSummary.Read(packageDir)); }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or ArgumentException or InvalidOperationException)
+            { return (listing, "The required checks could not be read from this package. Reconnect your listing with the complete matching GPUVerify package."); }
+        }
+    }
+
+    private void reveal(Control target)
+    {
+        tabs.SelectedTab = run;
+        panel.ScrollControlIntoView(target);
+    }
+
+    private void showVerificationGuide(VerificationGuideTopic topic)
+    {
+        using var guide = new VerificationGuideDialog(Font, topic);
+        guide.ShowDialog(this);
+    }
+
+    /// <summary>The guide topic for the results page: sharing recovery, website status or results.</summary>
+    private VerificationGuideTopic verificationView() =>
+        preUploadRecovery is not null && current == preUploadRecoveryAttempt ? VerificationGuideTopic.SharingRecovery
+        : HasCurrentSharingStatusLink || HasHistoricalStatusLink ? VerificationGuideTopic.Website
+        : VerificationGuideTopic.Results;
+
+    private void SetPage(int step)
+    {
+        selectStage(step);
+        select(step);
+    }
+
+    private void OpenPublications() => tabs.SelectedTab = publication;
+
+    private void LayoutStepAssembly()
+    {
+        // The check summary wraps inside the listing's width.
+        checkDetails.MaximumSize = new Size(Math.Max(1, listing.Width), 0);
+        detailsLink.MaximumSize = checkDetails.MaximumSize;
+    }
+
+    private void LayoutConnectionAssembly()
+    {
+        // The listing name takes what the heading and the connect link leave of the listing row.
+        var fixedColumns = listing.Padding.Horizontal + listing.GetColumnWidths()[0] + connectListing.Width + connectListing.Margin.Horizontal + listingName.Margin.Horizontal;
+        listingName.MaximumSize = new Size(Math.Max(60, listing.Width - fixedColumns), 0);
+    }
+
+    private void OnDetectedDeviceTextChanged(object? sender, EventArgs e) => LayoutSections();
+    private void OnDetectedDeviceFontChanged(object? sender, EventArgs e) => LayoutSections();
+    private void OnPlansSizeChanged(object? sender, EventArgs e) => LayoutSections();
+    private void OnListingStatusResized(object? sender, EventArgs e) => LayoutListing();
+
+    private void OnTabChanged(object? sender, EventArgs e)
+    {
+        // The rail, the compact picker and the toolbar follow the page shown.
+        select(tabs.SelectedTab == run ? selectedVerificationView ?? suggestedVerificationView : tabs.SelectedTab == results ? 2 : tabs.SelectedTab == previous ? -1 : 3);
+        selfTest.Checked = tabs.SelectedTab != previous;
+        saved.Checked = tabs.SelectedTab == previous;
+        if (tabs.SelectedTab == results) relayoutResults?.Invoke();
+        else if (tabs.SelectedTab == run) relayoutFieldGuide?.Invoke();
+        else if (tabs.SelectedTab == publication) LayoutListing();
+    }
+
+    /// <summary>Applies the seller journey wording of the current context to the rail and pages.</summary>
+    private void RefreshSellerJourney()
+    {
+        var context = CurrentSellerContext();
+        var journey = preUploadRecovery is not null && current == preUploadRecoveryAttempt
+            ? SellerWorkflow.PresentRecovery(context, preUploadRecovery)
+            : SellerWorkflow.PresentLocal(context);
+        for (var i = 0; i < journey.Stages.Count && i < steps.Count; i++)
+        {
+            var stage = journey.Stages[i];
+            stepStatuses[i].Text = stage.StatusText;
+            steps[i].AccessibleName = stage.Title + ": " + stage.StatusText;
+            finishStages[i].Text = stage.StatusText + ". " + stage.Detail;
+        }
+        suggestedVerificationView = Math.Min(journey.CurrentStage, 1);
+        resultHeadline.Text = journey.Headline;
+        localOutcome.Text = journey.LocalOutcomeSummary ?? "";
+        localOutcome.Visible = journey.LocalOutcomeSummary is not null;
+        resultCustody.Text = journey.UploadStatus is { } upload ? journey.Detail + "\r\n" + upload : journey.Detail;
+        resultContext.Text = ResultContextText();
+        resultNotice.Text = attemptNotice ?? "";
+        resultNotice.Visible = attemptNotice is not null;
+        resultNextStep.Text = journey.NextStep;
+        finishContext.Text = ResultContextText();
+        finishCustody.Text = journey.UploadStatus ?? journey.Detail;
+        finishNext.Text = journey.NextStep;
+        finishReviewDetails.Visible = current is not null && journey.UploadNeedsReview;
+        finishReturnToResults.Visible = current is not null && !journey.UploadNeedsReview;
+        if (tabs.SelectedTab == run) select(selectedVerificationView ?? suggestedVerificationView);
+        relayoutResults?.Invoke();
+    }
+
+    private void OnPrivateSharingStatusChanged(object? sender, EventArgs e)
+    {
+        privateSharingStatus.AccessibleDescription = privateSharingStatus.Text;
+        refreshSellerJourney?.Invoke();
+    }
+
+    private void OnSharingButtonEnabledChanged(object? sender, EventArgs e) => relayoutResults?.Invoke();
+
+    private void OnScenarioChanged(object? sender, EventArgs e) { consent.Checked = false; UpdateButtons(); }
+    private void OnDeviceChanged(object? sender, EventArgs e) { consent.Checked = false; UpdateDevicePresentation(); UpdateButtons(); }
+    private void OnPlanChanged(object? sender, EventArgs e) { consent.Checked = false; UpdateButtons(); }
+    private void OnEngineeringChanged(object? sender, EventArgs e) => UpdateButtons();
+    private void OnConsentChanged(object? sender, EventArgs e) => UpdateButtons();
+
+    private void OpenGpuSetupHelp(object? sender, LinkLabelLinkClickedEventArgs e) =>
+        showVerificationGuide(packageSetupHelpNeeded ? VerificationGuideTopic.Package : VerificationGuideTopic.Gpu);
+
+    private void ReportBackgroundFailure(Exception error)
+    {
+        if (IsDisposed) return;
+        BeginInvoke(new Action(() => UpdateHistoryState(UserFeedback.Describe(error, FailureCategory.Evidence).Text)));
+    }
+
+    private async void OnWindowShown(object? sender, EventArgs e)
+    {
+        LayoutSections();
+        await Discover();
+    }
+
+    private void OnWindowClosing(object? sender, FormClosingEventArgs e)
+    {
+        // A running test or export is stopped first; the window closes once it has ended.
+        if (busy)
+        {
+            e.Cancel = true;
+            if (closeAfterTest || !Confirm("A test is running. Stop it and close GPUVerify? Files from the unfinished test stay on this computer.", "Close GPUVerify", "Stop test and close", "Keep testing")) return;
+            closeAfterTest = true;
+            _ = Cancel();
+        }
+        else if (exporting)
+        {
+            e.Cancel = true;
+            closeAfterExport = true;
+            CancelPrivateExport();
+        }
+    }
+
+    private void OnWindowClosed(object? sender, FormClosedEventArgs e)
+    {
+        timer.Stop();
+        connectionCancellation?.Cancel();
+        ReleaseBrowserRequest();
+        connectedListing?.Dispose();
+        ResetPrivateSharing();
+        sessionLock?.Dispose();
+    }
+
+    private void OnStartClicked(object? sender, EventArgs e) => throw new NotImplementedException("Local diagnostics run: issue 5.");
+    private void OnPrimaryVerificationClick(object? sender, EventArgs e) => throw new NotImplementedException("Listing connection and verification: issues 7 and 8.");
+    private void OpenListingChooser(object? sender, LinkLabelLinkClickedEventArgs e) => throw new NotImplementedException("Listing connection: issue 7.");
+    private void OnDisconnectListing(object? sender, EventArgs e) => throw new NotImplementedException("Listing connection: issue 7.");
+    private Task ImportPairingAsync(string? path) => throw new NotImplementedException("Pairing import: issue 7.");
+    private void OpenBuyerBrowserSetup(object? sender, EventArgs e) => throw new NotImplementedException("Buyer browser opening setup: issue 9.");
+    private Task<string> ConfirmSharingPackageAsync(ConnectedListing connection, string folder, Package verified, CancellationToken cancellation) => throw new NotImplementedException("Private sharing: issue 8.");
+    private void OpenLastExportLocation() => throw new NotImplementedException("Exports: issue 6.");
+    private Task ViewSelectedAttemptAsync() => throw new NotImplementedException("Saved attempts: issue 6.");
+    private Task LoadSessionsAsync() => throw new NotImplementedException("Saved attempts: issue 6.");
+    private void DrawHistoryItem(object? sender, DrawItemEventArgs e) { }
+    private void OnHistorySelectionChanged(object? sender, EventArgs e) => UpdateButtons();
+    private void OnHistoryDoubleClick(object? sender, MouseEventArgs e) { }
+    private void OnHistoryResized(object? sender, EventArgs e) => ResizeHistoryRows();
+    private void OnHistoryFontChanged(object? sender, EventArgs e) => ResizeHistoryRows();
+}

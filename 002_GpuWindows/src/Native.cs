@@ -1,0 +1,146 @@
+using System.IO.Pipes;
+using System.Text;
+using System.Windows.Forms;
+
+namespace GpuWindows.Native;
+
+/// <summary>
+/// One running instance per account: the first launch owns a named mutex and listens on a named
+/// pipe; a later launch forwards its opening intent (possibly none) there and exits.
+/// </summary>
+internal sealed class BuyerAppActivation : IDisposable
+{
+    private readonly Mutex mutex;
+    private readonly string pipe;
+    private readonly CancellationTokenSource stopping = new();
+
+    /// <summary>Null takes this account's instance name.</summary>
+    public BuyerAppActivation(string? name)
+    {
+        name ??= "GPUVerify-" + Environment.UserName;
+        pipe = name;
+        mutex = new Mutex(true, name + ".instance", out var created);
+        OwnsInstance = created;
+    }
+
+    public bool OwnsInstance { get; }
+
+    /// <summary>True once the running instance accepted the intent.</summary>
+    public async Task<bool> Forward(BuyerActivationIntent? intent)
+    {
+        try
+        {
+            using var client = new NamedPipeClientStream(".", pipe, PipeDirection.InOut);
+            await Task.Run(() => client.Connect(5000));
+            var line = Encoding.ASCII.GetBytes((intent?.Uri ?? "") + "\n");
+            await client.WriteAsync(line, 0, line.Length);
+            await client.FlushAsync();
+            var answer = new byte[1];
+            return await client.ReadAsync(answer, 0, 1) == 1 && answer[0] == (byte)'1';
+        }
+        catch (Exception error) when (error is IOException or TimeoutException or UnauthorizedAccessException) { return false; }
+    }
+
+    /// <summary>Hands each forwarded intent to the handler and answers with its result.</summary>
+    public void Listen(Func<BuyerActivationIntent?, Task<bool>> handler) => _ = Task.Run(async () =>
+    {
+        while (!stopping.IsCancellationRequested)
+        {
+            try
+            {
+                using var server = new NamedPipeServerStream(pipe, PipeDirection.InOut, 1);
+                using (stopping.Token.Register(server.Dispose)) server.WaitForConnection();
+                var accepted = false;
+                try
+                {
+                    var text = ReadLine(server);
+                    accepted = await handler(text.Length == 0 ? null : BuyerActivation.Parse(text));
+                }
+                catch (IOException) { }
+                server.WriteByte(accepted ? (byte)'1' : (byte)'0');
+                server.Flush();
+            }
+            catch (Exception error) when (error is IOException or ObjectDisposedException or InvalidOperationException) { }
+        }
+    });
+
+    // An opening link is at most BuyerActivation.MaximumBytes ASCII characters.
+    private static string ReadLine(Stream input)
+    {
+        var text = new StringBuilder();
+        int next;
+        while ((next = input.ReadByte()) is >= 0 and not '\n')
+        {
+            if (text.Length >= BuyerActivation.MaximumBytes) throw new IOException("Opening link too long.");
+            text.Append((char)next);
+        }
+        return text.ToString();
+    }
+
+    /// <summary>Restores and activates the window; false when it is gone.</summary>
+    public static bool BringForward(Form form)
+    {
+        if (form.IsDisposed) return false;
+        if (form.WindowState == FormWindowState.Minimized) form.WindowState = FormWindowState.Normal;
+        form.Show();
+        form.BringToFront();
+        form.Activate();
+        return true;
+    }
+
+    public void Dispose()
+    {
+        stopping.Cancel();
+        if (OwnsInstance) mutex.ReleaseMutex();
+        mutex.Dispose();
+    }
+}
+
+/// <summary>Checks of the local folders that hold the package and the private evidence.</summary>
+internal static class WindowsHost
+{
+    /// <summary>
+    /// The folder must exist and no other account may write to it: Windows ACLs where the runtime
+    /// has them, else its owner and Unix mode bits.
+    /// </summary>
+    public static void ValidateAcl(string folder)
+    {
+        Contract.SafePath(folder);
+        if (!Directory.Exists(folder)) throw new UserActionException(FailureCategory.Permissions);
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+        {
+            var rules = new DirectoryInfo(folder).GetAccessControl().GetAccessRules(true, true, typeof(System.Security.Principal.SecurityIdentifier));
+            var current = System.Security.Principal.WindowsIdentity.GetCurrent().User;
+            const System.Security.AccessControl.FileSystemRights write = System.Security.AccessControl.FileSystemRights.Write | System.Security.AccessControl.FileSystemRights.Modify | System.Security.AccessControl.FileSystemRights.FullControl | System.Security.AccessControl.FileSystemRights.ChangePermissions | System.Security.AccessControl.FileSystemRights.TakeOwnership;
+            foreach (System.Security.AccessControl.FileSystemAccessRule rule in rules)
+            {
+                var sid = (System.Security.Principal.SecurityIdentifier)rule.IdentityReference;
+                var trusted = sid == current || sid.IsWellKnown(System.Security.Principal.WellKnownSidType.LocalSystemSid) || sid.IsWellKnown(System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid) || sid.IsWellKnown(System.Security.Principal.WellKnownSidType.CreatorOwnerSid);
+                if (rule.AccessControlType == System.Security.AccessControl.AccessControlType.Allow && (rule.FileSystemRights & write) != 0 && !trusted)
+                    throw new UserActionException(FailureCategory.Permissions);
+            }
+            return;
+        }
+        var info = new Mono.Unix.UnixFileInfo(folder);
+        var others = Mono.Unix.FileAccessPermissions.GroupWrite | Mono.Unix.FileAccessPermissions.OtherWrite;
+        if ((info.OwnerUserId != Mono.Unix.UnixUserInfo.GetRealUserId() && info.OwnerUserId != 0) || (info.FileAccessPermissions & others) != 0)
+            throw new UserActionException(FailureCategory.Permissions);
+    }
+
+    /// <summary>Creates the private root, checks its access and that 1 GiB is free on its drive.</summary>
+    public static void Preflight(string privateRoot)
+    {
+        Contract.SafePath(privateRoot);
+        Directory.CreateDirectory(privateRoot);
+        ValidateAcl(privateRoot);
+        if (new DriveInfo(Path.GetPathRoot(Path.GetFullPath(privateRoot))!).AvailableFreeSpace < 1L << 30)
+            throw new UserActionException(FailureCategory.Disk);
+    }
+}
+
+/// <summary>This account's alratix:// opening handler.</summary>
+internal static class BuyerProtocolSetup
+{
+    public static bool Enabled() => throw new NotImplementedException("Buyer browser opening setup: issue 9.");
+    public static void Enable(string packageDirectory) => throw new NotImplementedException("Buyer browser opening setup: issue 9.");
+}
