@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Drawing;
 
 namespace GpuWindows;
@@ -173,12 +174,55 @@ internal sealed partial class MainWindow : Form
     private Task ImportPairingAsync(string? path) => throw new NotImplementedException("Pairing import: issue 7.");
     private void OpenBuyerBrowserSetup(object? sender, EventArgs e) => throw new NotImplementedException("Buyer browser opening setup: issue 9.");
     private Task<string> ConfirmSharingPackageAsync(ConnectedListing connection, string folder, Package verified, CancellationToken cancellation) => throw new NotImplementedException("Private sharing: issue 8.");
-    private void OpenLastExportLocation() => throw new NotImplementedException("Exports: issue 6.");
-    private Task ViewSelectedAttemptAsync() => throw new NotImplementedException("Saved attempts: issue 6.");
-    private Task LoadSessionsAsync() => throw new NotImplementedException("Saved attempts: issue 6.");
-    private void DrawHistoryItem(object? sender, DrawItemEventArgs e) { }
+    /// <summary>Shows the last saved export in the file manager.</summary>
+    private void OpenLastExportLocation()
+    {
+        if (savedExportPath is null || !File.Exists(savedExportPath)) return;
+        var folder = Path.GetDirectoryName(savedExportPath)!;
+        Contract.SafePath(folder);
+        Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"))
+        {
+            UseShellExecute = false,
+            ArgumentList = { "/select,", savedExportPath }
+        });
+    }
+
+    /// <summary>Re-inspects the selected attempt's original evidence and shows its results.</summary>
+    private async Task ViewSelectedAttemptAsync()
+    {
+        if (busy || viewing || exporting || terminationUnknown || history.SelectedItem is not AttemptHistory attempt) return;
+        ResetPrivateSharing(true);
+        current = sessions.Resolve(attempt.Id);
+        viewing = true;
+        UpdateButtons();
+        try { await OpenSelectedAttemptAsync(); }
+        finally { viewing = false; UpdateButtons(); refreshSellerJourney?.Invoke(); }
+        tabs.SelectedTab = results;
+        showingResults?.Invoke();
+    }
+
+    private Task LoadSessionsAsync() => Task.Run(() => { if (!IsDisposed) Invoke(new Action(RefreshHistory)); });
+
+    private void DrawHistoryItem(object? sender, DrawItemEventArgs e)
+    {
+        e.DrawBackground();
+        if (e.Index >= 0 && e.Index < history.Items.Count && history.Items[e.Index] is AttemptHistory attempt)
+        {
+            var bounds = new Rectangle(e.Bounds.X + 8, e.Bounds.Y + 5, Math.Max(1, e.Bounds.Width - 16), Math.Max(1, e.Bounds.Height - 10));
+            TextRenderer.DrawText(e.Graphics, HistoryRowText(attempt), e.Font ?? history.Font, bounds, (e.State & DrawItemState.Selected) != 0 ? SystemColors.HighlightText : history.ForeColor, HistoryTextFlags);
+        }
+        e.DrawFocusRectangle();
+    }
+
     private void OnHistorySelectionChanged(object? sender, EventArgs e) => UpdateButtons();
-    private void OnHistoryDoubleClick(object? sender, MouseEventArgs e) { }
+
+    private async void OnHistoryDoubleClick(object? sender, MouseEventArgs e)
+    {
+        if (history.IndexFromPoint(e.Location) < 0 || viewAttemptButton?.Enabled != true) return;
+        try { await ViewSelectedAttemptAsync(); }
+        catch (Exception error) { ShowOperationError(error, FailureCategory.Evidence); }
+    }
+
     private void OnHistoryResized(object? sender, EventArgs e) => ResizeHistoryRows();
     private void OnHistoryFontChanged(object? sender, EventArgs e) => ResizeHistoryRows();
 }

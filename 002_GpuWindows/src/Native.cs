@@ -6,7 +6,8 @@ namespace GpuWindows.Native;
 
 /// <summary>
 /// One running instance per account: the first launch owns a named mutex and listens on a named
-/// pipe; a later launch forwards its opening intent (possibly none) there and exits.
+/// pipe; a later launch forwards its opening intent (possibly none) there and exits. Where named
+/// mutexes are local to a process (Mono), a listening owner also marks the instance as taken.
 /// </summary>
 internal sealed class BuyerAppActivation : IDisposable
 {
@@ -20,25 +21,43 @@ internal sealed class BuyerAppActivation : IDisposable
         name ??= "GPUVerify-" + Environment.UserName;
         pipe = name;
         mutex = new Mutex(true, name + ".instance", out var created);
-        OwnsInstance = created;
+        OwnsInstance = created && !Listening(name);
+    }
+
+    // A connection closed before it sends a line is only this probe; the owner ignores it.
+    private static bool Listening(string name)
+    {
+        try { using var probe = new NamedPipeClientStream(".", name, PipeDirection.InOut); probe.Connect(300); return true; }
+        catch (Exception error) when (error is IOException or TimeoutException or UnauthorizedAccessException) { return false; }
     }
 
     public bool OwnsInstance { get; }
 
-    /// <summary>True once the running instance accepted the intent.</summary>
+    /// <summary>
+    /// True once the running instance accepted the intent. A connection that the owner dropped
+    /// before reading, as it renews its listener, is made again.
+    /// </summary>
     public async Task<bool> Forward(BuyerActivationIntent? intent)
     {
-        try
+        var line = Encoding.ASCII.GetBytes((intent?.Uri ?? "") + "\n");
+        for (var attempt = 1; ; attempt++)
         {
             using var client = new NamedPipeClientStream(".", pipe, PipeDirection.InOut);
-            await Task.Run(() => client.Connect(5000));
-            var line = Encoding.ASCII.GetBytes((intent?.Uri ?? "") + "\n");
-            await client.WriteAsync(line, 0, line.Length);
-            await client.FlushAsync();
-            var answer = new byte[1];
-            return await client.ReadAsync(answer, 0, 1) == 1 && answer[0] == (byte)'1';
+            try
+            {
+                await Task.Run(() => client.Connect(5000));
+                await client.WriteAsync(line, 0, line.Length);
+                await client.FlushAsync();
+            }
+            catch (IOException) when (attempt < 5) { await Task.Delay(200); continue; }
+            catch (Exception error) when (error is IOException or TimeoutException or UnauthorizedAccessException) { return false; }
+            try
+            {
+                var answer = new byte[1];
+                return await client.ReadAsync(answer, 0, 1) == 1 && answer[0] == (byte)'1';
+            }
+            catch (IOException) { return false; }
         }
-        catch (Exception error) when (error is IOException or TimeoutException or UnauthorizedAccessException) { return false; }
     }
 
     /// <summary>Hands each forwarded intent to the handler and answers with its result.</summary>
@@ -53,7 +72,7 @@ internal sealed class BuyerAppActivation : IDisposable
                 var accepted = false;
                 try
                 {
-                    var text = ReadLine(server);
+                    if (ReadLine(server) is not { } text) continue;
                     accepted = await handler(text.Length == 0 ? null : BuyerActivation.Parse(text));
                 }
                 catch (IOException) { }
@@ -64,13 +83,15 @@ internal sealed class BuyerAppActivation : IDisposable
         }
     });
 
-    // An opening link is at most BuyerActivation.MaximumBytes ASCII characters.
-    private static string ReadLine(Stream input)
+    // An opening link is at most BuyerActivation.MaximumBytes ASCII characters. Null when the
+    // connection closed without a line.
+    private static string? ReadLine(Stream input)
     {
         var text = new StringBuilder();
         int next;
-        while ((next = input.ReadByte()) is >= 0 and not '\n')
+        while ((next = input.ReadByte()) != '\n')
         {
+            if (next < 0) return null;
             if (text.Length >= BuyerActivation.MaximumBytes) throw new IOException("Opening link too long.");
             text.Append((char)next);
         }
@@ -91,7 +112,8 @@ internal sealed class BuyerAppActivation : IDisposable
     public void Dispose()
     {
         stopping.Cancel();
-        if (OwnsInstance) mutex.ReleaseMutex();
+        // Only the thread that created the mutex may release it.
+        if (OwnsInstance) try { mutex.ReleaseMutex(); } catch (ApplicationException) { }
         mutex.Dispose();
     }
 }
