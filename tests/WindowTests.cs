@@ -28,7 +28,7 @@ public class MainWindowTests
     static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)!.GetValue(owner)!;
 
     [Fact]
-    public void OpensOnVerificationAndNavigatesBetweenPages()
+    public void OpensOnVerificationAndNavigatesBetweenPages() => UiThread.Run(() =>
     {
         using var window = new MainWindow(false, null);
         window.Show();
@@ -51,10 +51,10 @@ public class MainWindowTests
         Assert.Same(Field<TabPage>(window, "run"), tabs.SelectedTab);
         Assert.True(Field<List<JourneyButton>>(window, "steps")[0].Current);
         window.Close();
-    }
+    });
 
     [Fact]
-    public void TextSizeScalesFromTheBaseSize()
+    public void TextSizeScalesFromTheBaseSize() => UiThread.Run(() =>
     {
         using var window = new MainWindow(false, null);
         window.Show();
@@ -64,7 +64,7 @@ public class MainWindowTests
         textSize.SelectedIndex = 0;
         Assert.Equal(11f, window.Font.Size, 1);
         window.Close();
-    }
+    });
 }
 
 public class LaunchOptionTests
