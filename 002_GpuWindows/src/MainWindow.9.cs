@@ -167,7 +167,6 @@ internal sealed partial class MainWindow : Form
         sessionLock?.Dispose();
     }
 
-    private void OnStartClicked(object? sender, EventArgs e) => throw new NotImplementedException("Local diagnostics run: issue 5.");
     private void OnPrimaryVerificationClick(object? sender, EventArgs e) => throw new NotImplementedException("Listing connection and verification: issues 7 and 8.");
     private void OpenListingChooser(object? sender, LinkLabelLinkClickedEventArgs e) => throw new NotImplementedException("Listing connection: issue 7.");
     private void OnDisconnectListing(object? sender, EventArgs e) => throw new NotImplementedException("Listing connection: issue 7.");

@@ -2,6 +2,7 @@
 // stand-in Vulkan adapter and measures nothing. It answers the commands and flags that the app
 // sends and writes the evidence files that the app's validators read.
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace GpuVerifyStandIn;
 
@@ -9,18 +10,33 @@ internal static class Program
 {
     internal const string Version = "0.1.0-alpha.1";
 
+    /// <summary>
+    /// The commands, by name. Each entry gets the whole argument list (args[0] is its name) and
+    /// returns the exit code; add a command by adding an entry.
+    /// </summary>
+    private static readonly Dictionary<string, Func<string[], int>> Commands = new(StringComparer.Ordinal)
+    {
+        ["version"] = _ => Write(VersionInfo()),
+        ["devices"] = _ => Write(new { schemaVersion = "gpu-adapters-v1", provenance = "stand_in_no_hardware", devices = Inventory(), networkUsed = false }),
+        ["test"] = args => LiveRuns.Execute(LiveRuns.Test, args),
+        ["sustained"] = args => LiveRuns.Execute(LiveRuns.Sustained, args),
+        ["thorough"] = args => LiveRuns.Execute(LiveRuns.Thorough, args),
+        ["exposure"] = args => LiveRuns.Execute(LiveRuns.Exposure, args),
+        ["standard"] = StandardRun.Execute,
+    };
+
     private static int Main(string[] args)
     {
         try
         {
-            return args.FirstOrDefault() switch
-            {
-                "version" => Write(VersionInfo()),
-                "devices" => Write(new { schemaVersion = "gpu-adapters-v1", provenance = "stand_in_no_hardware", devices = new[] { Adapter() }, networkUsed = false }),
-                _ => Usage(),
-            };
+            return args.Length > 0 && Commands.TryGetValue(args[0], out var command) ? command(args) : Usage();
         }
-        catch (Exception error) when (error is IOException or ArgumentException or InvalidOperationException or FormatException)
+        catch (UsageException error)
+        {
+            Console.Error.WriteLine("gpuverify stand-in: " + error.Message);
+            return 64;
+        }
+        catch (Exception error) when (error is IOException or ArgumentException or InvalidOperationException or FormatException or UnauthorizedAccessException)
         {
             Console.Error.WriteLine("gpuverify stand-in: " + error.Message);
             return 2;
@@ -29,7 +45,7 @@ internal static class Program
 
     private static int Usage()
     {
-        Console.Error.WriteLine("gpuverify stand-in: unknown command");
+        Console.Error.WriteLine("gpuverify stand-in: unknown command; commands: " + string.Join(", ", Commands.Keys));
         return 64;
     }
 
@@ -62,6 +78,26 @@ internal static class Program
         ["totalMemoryBytes"] = 8UL << 30,
         ["freeMemoryBytes"] = 6UL << 30,
     };
+
+    /// <summary>The adapter at this index of the inventory, or null when there is none.</summary>
+    internal static Dictionary<string, object?>? Select(int device)
+    {
+        var inventory = Inventory();
+        return device >= 0 && device < inventory.Length ? inventory[device] : null;
+    }
+
+    /// <summary>The adapters "devices" lists, in order; freshly built on every call.</summary>
+    internal static Dictionary<string, object?>[] Inventory() => [Adapter()];
+
+    /// <summary>The adapter as a JSON object with the same field names and values as in "devices".</summary>
+    internal static JsonObject AdapterJson(Dictionary<string, object?> adapter) => JsonSerializer.SerializeToNode(adapter)!.AsObject();
+
+    internal static int WriteRaw(string text)
+    {
+        Console.Out.Write(text);
+        Console.Out.Flush();
+        return 0;
+    }
 
     internal static int Write(object value)
     {
