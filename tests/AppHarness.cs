@@ -28,6 +28,7 @@ internal sealed class AppHarness : IDisposable
             Window = new MainWindow(false, null);
             Set("packageDir", Package);
             Set("sessions", new Sessions(Path.Combine(Root, "sessions")));
+            _ = Window.Handle;
         });
         return this;
     }

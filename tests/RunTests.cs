@@ -61,3 +61,27 @@ public class RunTests
         Assert.Equal(SellerAttemptOutcome.ChecksCompleted, app.Get<SellerAttemptOutcome>("reviewedAttemptOutcome"));
     }
 }
+
+public class SavedAttemptTests
+{
+    [Fact]
+    public void SavedAttemptOpensToTheReportOfItsRunWithoutRunningAgain()
+    {
+        using var app = new AppHarness().Open();
+        app.Await("Discover");
+        app.Await("RunAttemptAsync", TestPlan.Quick, null);
+        var ran = app.Get<TextBox>("report").Text;
+        var sessions = app.Get<Sessions>("sessions");
+        var before = Directory.GetFiles(sessions.Root, "*", SearchOption.AllDirectories).Length;
+        app.Await("LoadSessionsAsync");
+        var history = app.Get<ListBox>("history");
+        var attempt = Assert.IsType<AttemptHistory>(Assert.Single(history.Items.Cast<object>()));
+        Assert.Equal("Stand-in Vulkan GPU (no hardware)", attempt.Device);
+        UiThread.Run(() => history.SelectedIndex = 0);
+        app.Await("ViewSelectedAttemptAsync");
+        Assert.Contains(ran, app.Get<TextBox>("report").Text);
+        Assert.Equal(SellerAttemptOutcome.ChecksCompleted, app.Get<SellerAttemptOutcome>("reviewedAttemptOutcome"));
+        Assert.Equal("Checks completed", ((AttemptHistory)history.Items[0]).Outcome);
+        Assert.Equal(before, Directory.GetFiles(sessions.Root, "*", SearchOption.AllDirectories).Length);
+    }
+}
