@@ -167,10 +167,6 @@ internal sealed partial class MainWindow : Form
         sessionLock?.Dispose();
     }
 
-    private void OnPrimaryVerificationClick(object? sender, EventArgs e) => throw new NotImplementedException("Listing connection and verification: issues 7 and 8.");
-    private void OpenListingChooser(object? sender, LinkLabelLinkClickedEventArgs e) => throw new NotImplementedException("Listing connection: issue 7.");
-    private void OnDisconnectListing(object? sender, EventArgs e) => throw new NotImplementedException("Listing connection: issue 7.");
-    private Task ImportPairingAsync(string? path) => throw new NotImplementedException("Pairing import: issue 7.");
     private void OpenBuyerBrowserSetup(object? sender, EventArgs e) => throw new NotImplementedException("Buyer browser opening setup: issue 9.");
     private Task<string> ConfirmSharingPackageAsync(ConnectedListing connection, string folder, Package verified, CancellationToken cancellation) => throw new NotImplementedException("Private sharing: issue 8.");
     /// <summary>Shows the last saved export in the file manager.</summary>
