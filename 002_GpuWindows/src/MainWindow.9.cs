@@ -167,8 +167,8 @@ internal sealed partial class MainWindow : Form
         sessionLock?.Dispose();
     }
 
-    private void OpenBuyerBrowserSetup(object? sender, EventArgs e) => throw new NotImplementedException("Buyer browser opening setup: issue 9.");
-    private Task<string> ConfirmSharingPackageAsync(ConnectedListing connection, string folder, Package verified, CancellationToken cancellation) => throw new NotImplementedException("Private sharing: issue 8.");
+    // The buyer dialog holds the browser opening setup.
+    private void OpenBuyerBrowserSetup(object? sender, EventArgs e) => OpenBuyerJourney(null);
     /// <summary>Shows the last saved export in the file manager.</summary>
     private void OpenLastExportLocation()
     {

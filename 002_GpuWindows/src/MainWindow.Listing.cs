@@ -7,7 +7,38 @@ internal sealed partial class MainWindow : Form
     private async void OnPrimaryVerificationClick(object? sender, EventArgs e)
     {
         if (connectedListing is null) { await ChooseListingAsync(); return; }
-        throw new NotImplementedException("Listing verification: issue 8.");
+        if (!primaryVerification.Enabled || inventory is null || devices.SelectedIndex < 0) return;
+        var listing = connectedListing;
+        try
+        {
+            // One attempt per connection: it is marked started before anything runs.
+            listing.MarkAttemptStarted(devices.SelectedIndex, inventory.Devices[devices.SelectedIndex].Binding);
+            await RunAttemptAsync(TestPlan.Standard, listing);
+        }
+        catch (Exception error) { ShowOperationError(error, FailureCategory.ActiveTest); }
+    }
+
+    /// <summary>
+    /// The listing's session-bound Standard step: the paired report with standard_v2, into the
+    /// same folder as the local Standard step, bound to the listing's session.
+    /// </summary>
+    private static Step ListingStep(int device, string session, StandardSessionBinding binding) => new(
+        "Listing verification — three checked cycles",
+        ["report", "--device", device.ToString(System.Globalization.CultureInfo.InvariantCulture), "--output", Path.Combine(session, "standard"), "--confirm-idle", "--no-network",
+         "--evidence-format", "standard-run-v5", "--standard-session", binding.SessionId, "--nonce-sha256", binding.NonceSha256],
+        920, WorkerOutputMode.FinalJson, "standard_v2");
+
+    /// <summary>
+    /// Inspects the preserved listing evidence again, with the package verified just before, for
+    /// the private upload's preparation.
+    /// </summary>
+    private async Task<string> ConfirmSharingPackageAsync(ConnectedListing connection, string folder, Package verified, CancellationToken cancellation)
+    {
+        cancellation.ThrowIfCancellationRequested();
+        var record = Contract.ReadSession(Contract.BoundedText(Path.Combine(Path.GetDirectoryName(folder)!, "session.json"), 16_384));
+        if (record.WorkerHash != verified.WorkerSha256 || record.StandardSessionBinding != connection.ExpectedSessionBinding)
+            throw new UserActionException(FailureCategory.Package);
+        return await Inspect(folder, record.WorkerHash, record.Device, Contract.StandardProfile(record));
     }
 
     private async void OpenListingChooser(object? sender, LinkLabelLinkClickedEventArgs e)

@@ -51,7 +51,7 @@ internal sealed partial class MainWindow : Form
             sessionLock = new FileStream(Path.Combine(current, "session.json"), FileMode.Open, FileAccess.Read, FileShare.Read);
             var record = Contract.ReadSession(Contract.BoundedText(Path.Combine(current, "session.json"), 16_384));
             var id = Path.GetFileName(current);
-            var steps = Plans.Build(plan, device, current);
+            var steps = listing?.ExpectedSessionBinding is { } binding ? [ListingStep(device, current, binding)] : Plans.Build(plan, device, current);
             planned = steps.Length;
             foreach (var step in steps)
             {

@@ -160,9 +160,56 @@ internal static class WindowsHost
     }
 }
 
-/// <summary>This account's alratix:// opening handler.</summary>
+/// <summary>
+/// This account's alratix:// opening handler: a verified copy of the package in the account's
+/// private folder, under a folder named by the package manifest's SHA-256, registered for the
+/// scheme without administrator access.
+/// </summary>
 internal static class BuyerProtocolSetup
 {
-    public static bool Enabled() => throw new NotImplementedException("Buyer browser opening setup: issue 9.");
-    public static void Enable(string packageDirectory) => throw new NotImplementedException("Buyer browser opening setup: issue 9.");
+    private const string Key = @"Software\Classes\alratix";
+    private static string Root => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GPUVerify", "buyer-app");
+
+    /// <summary>True only when the registered handler is this app's own private copy.</summary>
+    public static bool Enabled()
+    {
+        using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Key);
+        if (key is null) return false;
+        using var command = key.OpenSubKey(@"shell\open\command");
+        return BuyerOpeningOwnership.IsOwned(key.GetValue("GPUVerifyOwner") as string, key.GetValue("GPUVerifyExecutable") as string, command?.GetValue("") as string, Root);
+    }
+
+    public static void Enable(string packageDirectory)
+    {
+        Package.Verify(packageDirectory);
+        WindowsHost.Preflight(Root);
+        var target = Path.Combine(Root, Contract.Hash(Path.Combine(packageDirectory, "package.json")));
+        if (!Directory.Exists(target))
+        {
+            // Copied beside the target first, so only a complete, verified copy takes its name.
+            var staging = target + ".partial";
+            if (Directory.Exists(staging)) Directory.Delete(staging, true);
+            Directory.CreateDirectory(staging);
+            foreach (var file in Directory.GetFiles(packageDirectory, "*", SearchOption.AllDirectories))
+            {
+                var copy = Path.Combine(staging, file.Substring(packageDirectory.TrimEnd(Path.DirectorySeparatorChar).Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+                File.Copy(file, copy);
+            }
+            Package.Verify(staging);
+            Directory.Move(staging, target);
+        }
+        Package.Verify(target);
+        var executable = Path.Combine(target, "GpuWindows.exe");
+        using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Key);
+        using var command = key.CreateSubKey(@"shell\open\command");
+        // Another app's handler is never replaced.
+        if (command.GetValue("") is string existing && key.GetValue("GPUVerifyOwner") as string != BuyerOpeningOwnership.Marker && existing.Length > 0)
+            throw new IOException("Another app already opens alratix links for this account.");
+        key.SetValue("", "URL:AlraTix GPUVerify");
+        key.SetValue("URL Protocol", "");
+        key.SetValue("GPUVerifyOwner", BuyerOpeningOwnership.Marker);
+        key.SetValue("GPUVerifyExecutable", executable);
+        command.SetValue("", BuyerOpeningOwnership.Command(executable));
+    }
 }

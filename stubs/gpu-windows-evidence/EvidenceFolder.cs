@@ -1,6 +1,9 @@
 // Stand-in for the bundled evidence verifier gpu-windows-evidence.exe: the folder checks made
 // before anything is projected. The folder must hold only plain files; SHA256SUMS must list every
 // other file exactly once as "<64 lowercase hex>  <name>" and each file must hash to its line.
+// The one exception is a file the profile names as kept outside SHA256SUMS (standard_v2's
+// report-binding.json): it may be present unlisted, is never covered by the list, and whoever reads
+// it must check its content against the listed files.
 // JSON files are read strictly (bounded size, no repeated property names) and read through typed
 // accessors that refuse a missing or mistyped field.
 using System.Security.Cryptography;
@@ -17,9 +20,12 @@ internal sealed class EvidenceFolder
     public const string Sums = "SHA256SUMS";
     private readonly string folder;
     private readonly HashSet<string> listed = new(StringComparer.Ordinal);
+    private readonly HashSet<string> outside;
 
-    public EvidenceFolder(string folder)
+    /// <param name="outside">Files that may be present without a SHA256SUMS line (and must then not have one).</param>
+    public EvidenceFolder(string folder, IEnumerable<string>? outside = null)
     {
+        this.outside = new HashSet<string>(outside ?? [], StringComparer.Ordinal);
         this.folder = Path.GetFullPath(folder);
         if (!Directory.Exists(this.folder)) throw new RefusedException("Evidence folder not found.");
         if (Directory.GetDirectories(this.folder).Length != 0) throw new RefusedException("Evidence folder holds subfolders.");
@@ -33,13 +39,13 @@ internal sealed class EvidenceFolder
             if (line.Length < 67 || line[64] != ' ' || line[65] != ' ' || !line[..64].All(c => c is (>= '0' and <= '9') or (>= 'a' and <= 'f')))
                 throw new RefusedException("Malformed SHA256SUMS line.");
             var name = line[66..];
-            if (name is "." or ".." or Sums || name.IndexOfAny(['/', '\\', ':']) >= 0 || name.Any(char.IsControl) || !listed.Add(name))
+            if (name is "." or ".." or Sums || this.outside.Contains(name) || name.IndexOfAny(['/', '\\', ':']) >= 0 || name.Any(char.IsControl) || !listed.Add(name))
                 throw new RefusedException("Invalid or repeated SHA256SUMS entry.");
             var path = Path.Combine(this.folder, name);
             if (!File.Exists(path)) throw new RefusedException("A file listed in SHA256SUMS is missing: " + name);
             if (Sha256(path) != line[..64]) throw new RefusedException("A file does not match SHA256SUMS: " + name);
         }
-        var unlisted = Directory.GetFiles(this.folder).Select(Path.GetFileName).Where(name => name != Sums && !listed.Contains(name!)).ToArray();
+        var unlisted = Directory.GetFiles(this.folder).Select(Path.GetFileName).Where(name => name != Sums && !listed.Contains(name!) && !this.outside.Contains(name!)).ToArray();
         if (unlisted.Length != 0) throw new RefusedException("Files not listed in SHA256SUMS: " + string.Join(", ", unlisted));
     }
 
@@ -56,6 +62,24 @@ internal sealed class EvidenceFolder
         using var reader = new StreamReader(stream, new UTF8Encoding(false, true), false);
         return reader.ReadToEnd();
     }
+
+    /// <summary>The names SHA256SUMS lists.</summary>
+    public IReadOnlyCollection<string> Listed => listed;
+
+    /// <summary>
+    /// A file kept outside SHA256SUMS, parsed strictly, or null when it is absent. Its content is
+    /// not integrity-checked by the list, so the caller checks it against the listed files.
+    /// </summary>
+    public JsonElement? Outside(string name, long limit)
+    {
+        if (!outside.Contains(name)) throw new RefusedException("Not a file kept outside SHA256SUMS: " + name);
+        var path = Path.Combine(folder, name);
+        return File.Exists(path) ? Parse(ReadText(path, limit)) : null;
+    }
+
+    /// <summary>A listed file's SHA-256 (checked against its SHA256SUMS line above).</summary>
+    public string Digest(string name) =>
+        listed.Contains(name) ? Sha256(Path.Combine(folder, name)) : throw new RefusedException("Required evidence file missing: " + name);
 
     /// <summary>A listed file's text (integrity-checked above).</summary>
     public string Text(string name, long limit)

@@ -33,7 +33,9 @@ internal static class Program
         }
         try
         {
-            var projection = project(new Request(new EvidenceFolder(args[0]), args[1], int.Parse(args[2], System.Globalization.CultureInfo.InvariantCulture), args[3]));
+            // standard_v2 evidence keeps report-binding.json outside its SHA256SUMS.
+            var evidence = new EvidenceFolder(args[0], args[3] == "standard_v2" ? [Projections.ReportBindingFile] : null);
+            var projection = project(new Request(evidence, args[1], int.Parse(args[2], System.Globalization.CultureInfo.InvariantCulture), args[3]));
             Console.Out.Write(projection.ToJsonString() + "\n");
             Console.Out.Flush();
             return 0;

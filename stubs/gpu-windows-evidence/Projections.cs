@@ -5,6 +5,12 @@
 // other, and recomputes every check status from the recorded counts (FAIL on any detected error,
 // PASS only for a finished stage that compared values, otherwise INCOMPLETE) instead of copying
 // the worker's own conclusion.
+// standard_v2 (session-bound Standard, standard-run-v5) evidence must also list exactly its eight
+// files (standard.json, definition.json, screening.events.jsonl and the five WGSL files), carry a
+// definition.json whose SHA-256 is the recorded definitionSha256, and keep a report-binding.json
+// outside SHA256SUMS that names this run's session, worker, definition, device, times and selected
+// GPU; the projection then carries the run's sessionBinding.
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -29,6 +35,10 @@ internal static class Projections
     public static readonly string[] SustainedChecks = ["idle", "calibration", "compute", "memory", "mixed", "recovery"];
     public static readonly string[] ThoroughChecks = ["preflight", "broad_memory", "targeted_memory", "diverse_compute", "graphics", "transfer", "transitions", "recovery"];
     public static readonly string[] ExposureChecks = ["compute", "memory", "graphics", "fp32"];
+
+    public const string ReportBindingFile = "report-binding.json";
+    /// <summary>The files that session-bound Standard evidence lists in SHA256SUMS, exactly.</summary>
+    public static readonly string[] SessionBoundFiles = ["standard.json", "definition.json", "screening.events.jsonl", "compute.wgsl", "standard-numeric.wgsl", "standard-render.wgsl", "strong-memory.wgsl", "sustained.wgsl"];
 
     // ---- the kinds ----
 
@@ -114,7 +124,10 @@ internal static class Projections
             if (names.Length != 4 || Read.Str(raw, "version") != "standard-session-binding-v1" || Read.Str(raw, "sessionId").Length == 0
                 || Read.Str(raw, "nonceSha256").Length != 64 || Read.Count(raw, "expectedDeviceIndex") != request.Device)
                 throw new RefusedException("Invalid Standard session binding.");
+            if (!Guid.TryParseExact(Read.Str(raw, "sessionId"), "D", out _) || !Read.Str(raw, "nonceSha256").All(c => c is (>= '0' and <= '9') or (>= 'a' and <= 'f')))
+                throw new RefusedException("Invalid Standard session binding.");
             binding = JsonNode.Parse(raw.GetRawText())!.AsObject();
+            SessionBoundEvidence(request, result, raw);
         }
         var definitionSha256 = Read.Str(result, "definitionSha256");
         if (definitionSha256.Length != 64 || !definitionSha256.All(c => c is (>= '0' and <= '9') or (>= 'a' and <= 'f'))) throw new RefusedException("Invalid Standard definition digest.");
@@ -152,6 +165,74 @@ internal static class Projections
         projection["limitations"] = new JsonArray("UNVERIFIED_CLIENT_MEASUREMENTS", "NOT_PHYSICAL_ATTESTATION", "NO_HEALTH_OR_WARRANTY_CONCLUSION", "PHYSICAL_STRESS_NOT_ESTABLISHED");
         if (binding is not null) projection["sessionBinding"] = binding;
         return projection;
+    }
+
+    /// <summary>
+    /// The session-bound Standard files beyond standard.json: exactly the eight listed files, the
+    /// definition the run recorded, its screening, and report-binding.json (outside SHA256SUMS, so
+    /// every field of it is checked against the listed result). report-binding.json is required
+    /// once a device was selected and refused when none was.
+    /// </summary>
+    private static void SessionBoundEvidence(Request request, JsonElement result, JsonElement session)
+    {
+        var listed = request.Evidence.Listed;
+        if (listed.Count != SessionBoundFiles.Length || SessionBoundFiles.Any(name => !listed.Contains(name)))
+            throw new RefusedException("Session-bound Standard evidence must list exactly: " + string.Join(", ", SessionBoundFiles));
+        if (Read.Str(result, "eventsFile") != "screening.events.jsonl") throw new RefusedException("Session-bound Standard events must be screening.events.jsonl.");
+        var definitionSha256 = Read.Str(result, "definitionSha256");
+        if (request.Evidence.Digest("definition.json") != definitionSha256) throw new RefusedException("definition.json is not the definition the run recorded.");
+        if (Read.Str(request.Evidence.Json("definition.json"), "profile") != request.Profile) throw new RefusedException("definition.json is for another profile.");
+        Read.Bool(Read.Field(result, "screening"), "softwareFixture");
+
+        var selected = Read.Field(result, "selectedAdapter");
+        if (request.Evidence.Outside(ReportBindingFile, 64 * 1024) is not { } binding)
+        {
+            if (selected.ValueKind != JsonValueKind.Null) throw new RefusedException("report-binding.json missing for a run that selected a device.");
+            return;
+        }
+        if (selected.ValueKind == JsonValueKind.Null) throw new RefusedException("report-binding.json names a device the run did not select.");
+        Exactly(binding, "report-binding.json", "schemaVersion", "sessionId", "executableSha256", "definitionSha256", "deviceIndex", "startedAt", "completedAt", "device");
+        if (Read.Str(binding, "schemaVersion") != "report-binding-v1" || Read.Str(binding, "sessionId") != Read.Str(session, "sessionId")
+            || Read.Str(binding, "executableSha256") != Read.Str(result, "executableSha256") || Read.Str(binding, "definitionSha256") != definitionSha256
+            || Read.Count(binding, "deviceIndex") != request.Device)
+            throw new RefusedException("report-binding.json names another session, worker, definition or device.");
+        var started = Read.Str(binding, "startedAt");
+        var completed = Read.Str(binding, "completedAt");
+        if (started != Read.Str(result, "startedAt") || completed != Read.Str(result, "completedAt")
+            || !DateTimeOffset.TryParse(started, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var from)
+            || !DateTimeOffset.TryParse(completed, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var to) || to < from)
+            throw new RefusedException("report-binding.json times are not this run's.");
+        var device = Read.Field(binding, "device");
+        Exactly(device, "report-binding.json device", "vendor", "model", "os", "driver", "memoryMb");
+        var expected = ListingDevice(selected);
+        if (Read.Str(device, "vendor") != expected.Vendor || Read.Str(device, "model") != expected.Model || Read.Str(device, "os") != "windows"
+            || Read.Str(device, "driver") != expected.Driver || Read.CountOrNull(device, "memoryMb") != expected.MemoryMb)
+            throw new RefusedException("report-binding.json describes another GPU than the selected adapter.");
+    }
+
+    /// <summary>The selected adapter as the listing names it (vendor, model, driver label, memory in MiB).</summary>
+    private static (string Vendor, string Model, string Driver, long? MemoryMb) ListingDevice(JsonElement adapter)
+    {
+        static string Label(JsonElement adapter, string key)
+        {
+            var value = Read.Field(adapter, key);
+            var text = value.ValueKind == JsonValueKind.String ? value.GetString()!.Trim() : null;
+            return string.IsNullOrWhiteSpace(text) || System.Text.Encoding.UTF32.GetByteCount(text) / 4 > 160 || text!.Any(char.IsControl)
+                || text.ToLowerInvariant() == "unknown" ? "unknown" : text;
+        }
+        var vendor = Read.Count(adapter, "vendorId") switch { 0x10DE => "NVIDIA", 0x1002 => "AMD", 0x8086 => "Intel", _ => "unknown" };
+        var driver = Label(adapter, "driverInfo");
+        if (driver == "unknown") driver = Label(adapter, "driver");
+        long? memoryMb = Read.Field(adapter, "telemetryBinding") is { ValueKind: JsonValueKind.String } binding && binding.GetString() == "unique_vendor_device_match_not_physical_attestation"
+            && Read.Field(adapter, "totalMemoryBytes") is { ValueKind: JsonValueKind.Number } total && total.TryGetInt64(out var bytes) && bytes / 1_048_576 is > 0 and <= 1_048_576
+            ? bytes / 1_048_576 : null;
+        return (vendor, Label(adapter, "name"), driver, memoryMb);
+    }
+
+    private static void Exactly(JsonElement value, string what, params string[] names)
+    {
+        var present = value.ValueKind == JsonValueKind.Object ? value.EnumerateObject().Select(p => p.Name).ToArray() : [];
+        if (present.Length != names.Length || names.Any(name => !present.Contains(name))) throw new RefusedException(what + " must hold exactly: " + string.Join(", ", names));
     }
 
     // ---- shared checks ----

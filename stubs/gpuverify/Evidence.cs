@@ -37,11 +37,23 @@ internal static class Evidence
 
     public static void WriteJson(string folder, string name, JsonNode value) => File.WriteAllText(Path.Combine(folder, name), Json(value), new UTF8Encoding(false));
 
-    public static void WriteSums(string folder)
+    public static void WriteSums(string folder) =>
+        WriteSums(folder, Directory.GetFiles(folder).Select(path => Path.GetFileName(path)!).Where(name => name != Sums));
+
+    /// <summary>Lists exactly these files of the folder (a file written later stays outside the list).</summary>
+    public static void WriteSums(string folder, IEnumerable<string> names)
     {
-        var lines = Directory.GetFiles(folder).Select(Path.GetFileName).Where(name => name != Sums).OrderBy(name => name, StringComparer.Ordinal)
-            .Select(name => Sha256(Path.Combine(folder, name!)) + "  " + name + "\n");
+        var lines = names.Distinct(StringComparer.Ordinal).OrderBy(name => name, StringComparer.Ordinal)
+            .Select(name => Sha256(Path.Combine(folder, name)) + "  " + name + "\n");
         File.WriteAllText(Path.Combine(folder, Sums), string.Concat(lines), new UTF8Encoding(false));
+    }
+
+    /// <summary>Writes a text file that must not exist yet, as UTF-8 without a byte order mark.</summary>
+    public static void WriteText(string folder, string name, string text)
+    {
+        using var stream = new FileStream(Path.Combine(folder, name), FileMode.CreateNew, FileAccess.Write, FileShare.Read);
+        var bytes = new UTF8Encoding(false).GetBytes(text);
+        stream.Write(bytes, 0, bytes.Length);
     }
 
     public static string Timestamp(DateTimeOffset time) => time.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture);

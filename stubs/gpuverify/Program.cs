@@ -23,6 +23,7 @@ internal static class Program
         ["thorough"] = args => LiveRuns.Execute(LiveRuns.Thorough, args),
         ["exposure"] = args => LiveRuns.Execute(LiveRuns.Exposure, args),
         ["standard"] = StandardRun.Execute,
+        ["report"] = ReportRun.Execute,
     };
 
     private static int Main(string[] args)

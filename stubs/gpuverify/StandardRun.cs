@@ -5,20 +5,29 @@
 // for the correctness phase (correctness_suite) and once for the load phase (the definition's
 // cycles of idle, compute, memory, mixed_interleaved and recovery); both selections are recorded
 // in deviceSelections with the adapter in its binding form (free memory null).
-// Write() is shared so a session-bound variant (another evidence format, profile and a
-// sessionBinding object) can reuse it.
+// Write() is shared with the listing's session-bound run (ReportRun.cs: the "report" command),
+// which adds its evidence format, the packaged standard_v2 definition, a sessionBinding object,
+// a screening summary, the definition and shader files, and report-binding.json outside SHA256SUMS.
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace GpuVerifyStandIn;
 
-/// <summary>The stand-in's Standard definition: what runs and its own deadline.</summary>
-internal sealed record StandardDefinition(string Profile, int Cycles, string[] Sequence, int DeadlineSeconds)
+/// <summary>
+/// The stand-in's Standard definition: what runs and its own deadline. Source is the packaged
+/// definition text when the definition came from standard-definition.json (then the digest is the
+/// SHA-256 of exactly that text); SoftwareFixture is the package's own declaration.
+/// </summary>
+internal sealed record StandardDefinition(string Profile, int Cycles, string[] Sequence, int DeadlineSeconds, string? Source = null, bool SoftwareFixture = false)
 {
+    public const string PackagedFile = "standard-definition.json";
+    private static readonly string[] Stages = ["idle", "compute", "memory", "mixed_interleaved", "recovery"];
+
     public static StandardDefinition Local => new("standard_v1", 3, ["idle", "compute", "memory", "mixed_interleaved", "recovery"], 900);
 
-    public JsonObject ToJson() => new()
+    public JsonObject ToJson() => Source is not null ? JsonNode.Parse(Source)!.AsObject() : new()
     {
         ["profile"] = Profile,
         ["cycles"] = Cycles,
@@ -27,12 +36,80 @@ internal sealed record StandardDefinition(string Profile, int Cycles, string[] S
         ["stageMs"] = Run.StageMs,
     };
 
-    public string Sha256 => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(ToJson().ToJsonString()))).ToLowerInvariant();
+    public string Sha256 => Hash(Source ?? ToJson().ToJsonString());
+
+    private static string Hash(string text) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
+
+    /// <summary>
+    /// The definition the package ships next to this executable (standard-definition.json): a
+    /// gpuverify-standard-definition-v1 wrapper for this profile whose definitionSha256 is the
+    /// SHA-256 of its definitionJson text. The run takes its cycles, stage sequence and deadline
+    /// from that text. A missing, oversized, malformed or mismatched file stops the run.
+    /// </summary>
+    public static StandardDefinition Packaged(string profile)
+    {
+        var path = Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location)!, PackagedFile);
+        if (!File.Exists(path)) throw new IOException(PackagedFile + " is missing next to the worker.");
+        var bytes = File.ReadAllBytes(path);
+        if (bytes.Length is 0 or > 64 * 1024) throw new InvalidDataException(PackagedFile + " is empty or larger than 64 KiB.");
+        static InvalidDataException Invalid(string what) => new(PackagedFile + ": " + what);
+        try
+        {
+            using var wrapper = JsonDocument.Parse(new UTF8Encoding(false, true).GetString(bytes), new JsonDocumentOptions { MaxDepth = 4 });
+            var root = wrapper.RootElement;
+            Unique(root);
+            if (Text(root, "schemaVersion") != "gpuverify-standard-definition-v1" || Text(root, "profile") != profile)
+                throw Invalid("not a gpuverify-standard-definition-v1 definition for " + profile + ".");
+            if (!root.TryGetProperty("networkUsed", out var network) || network.ValueKind != JsonValueKind.False)
+                throw Invalid("the worker runs without the network.");
+            if (!root.TryGetProperty("softwareFixture", out var fixture) || fixture.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
+                throw Invalid("softwareFixture must be true or false.");
+            var source = Text(root, "definitionJson");
+            if (Text(root, "definitionSha256") != Hash(source)) throw Invalid("definitionSha256 is not the SHA-256 of definitionJson.");
+            using var definition = JsonDocument.Parse(source, new JsonDocumentOptions { MaxDepth = 4 });
+            var values = definition.RootElement;
+            Unique(values);
+            if (Text(values, "profile") != profile) throw Invalid("the embedded definition is for another profile.");
+            var sequence = values.TryGetProperty("sequence", out var raw) && raw.ValueKind == JsonValueKind.Array
+                ? raw.EnumerateArray().Select(stage => stage.ValueKind == JsonValueKind.String && Stages.Contains(stage.GetString()) ? stage.GetString()! : throw Invalid("unknown Standard stage.")).ToArray()
+                : throw Invalid("sequence must be a list of stages.");
+            if (sequence.Length is 0 or > 16) throw Invalid("sequence must hold 1 to 16 stages.");
+            return new(profile, Int(values, "cycles", 1, 16), sequence, Int(values, "deadlineSeconds", 1, 86_400), source, fixture.GetBoolean());
+        }
+        catch (JsonException error) { throw Invalid("not valid JSON (" + error.Message + ")."); }
+
+        static string Text(JsonElement owner, string key) =>
+            owner.ValueKind == JsonValueKind.Object && owner.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.String
+                ? value.GetString()! : throw Invalid("'" + key + "' must be text.");
+        static int Int(JsonElement owner, string key, int min, int max) =>
+            owner.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var number) && number >= min && number <= max
+                ? number : throw Invalid($"'{key}' must be an integer from {min} to {max}.");
+    }
+
+    private static void Unique(JsonElement value)
+    {
+        if (value.ValueKind == JsonValueKind.Object)
+        {
+            var names = new HashSet<string>(StringComparer.Ordinal);
+            foreach (var property in value.EnumerateObject())
+            {
+                if (!names.Add(property.Name)) throw new InvalidDataException(PackagedFile + ": repeated property " + property.Name + ".");
+                Unique(property.Value);
+            }
+        }
+        else if (value.ValueKind == JsonValueKind.Array)
+            foreach (var item in value.EnumerateArray()) Unique(item);
+    }
 }
 
-/// <summary>What a Standard run writes: evidence format, profile, definition and an optional session binding.</summary>
+/// <summary>
+/// What a Standard run writes: evidence format, profile, definition and an optional session binding.
+/// Artifacts are further files (name → text) written with the result and listed in SHA256SUMS;
+/// Sealed runs once SHA256SUMS is written, with the result, for files kept outside it.
+/// </summary>
 internal sealed record StandardRequest(string Folder, int Device, string EvidenceFormat, StandardDefinition Definition,
-    JsonObject? SessionBinding = null, string ResultFile = "standard.json", string EventsFile = Evidence.Events);
+    JsonObject? SessionBinding = null, string ResultFile = "standard.json", string EventsFile = Evidence.Events,
+    IReadOnlyDictionary<string, string>? Artifacts = null, Action<JsonObject>? Sealed = null);
 
 internal static class StandardRun
 {
@@ -138,9 +215,34 @@ internal static class StandardRun
         result["checkedValues"] = run.CheckedValues;
         result["errors"] = run.Errors;
         result["checks"] = new JsonArray([.. run.Checks.Select(check => (JsonNode)check.ToJson())]);
+        if (request.SessionBinding is not null) result["screening"] = Screening(request, selected);
         Evidence.WriteJson(request.Folder, request.ResultFile, result);
-        Evidence.WriteSums(request.Folder);
+        if (request.Artifacts is null) Evidence.WriteSums(request.Folder);
+        else
+        {
+            foreach (var artifact in request.Artifacts) Evidence.WriteText(request.Folder, artifact.Key, artifact.Value);
+            Evidence.WriteSums(request.Folder, [request.ResultFile, run.EventsFile, .. request.Artifacts.Keys]);
+        }
+        request.Sealed?.Invoke(result);
         Program.WriteRaw(Evidence.Json(result));
         return exitCode;
+    }
+
+    /// <summary>
+    /// What the session-bound run screened before its measurements could count: whether the
+    /// definition was a software fixture (the package's declaration) or the selected adapter a
+    /// software renderer. Either makes softwareFixture true.
+    /// </summary>
+    private static JsonObject Screening(StandardRequest request, JsonObject? selected)
+    {
+        var adapterSoftware = selected?["software"]?.GetValue<bool>();
+        return new JsonObject
+        {
+            ["softwareFixture"] = request.Definition.SoftwareFixture || adapterSoftware == true,
+            ["definitionSoftwareFixture"] = request.Definition.SoftwareFixture,
+            ["adapterSoftware"] = adapterSoftware,
+            ["eventsFile"] = request.EventsFile,
+            ["networkUsed"] = false,
+        };
     }
 }
