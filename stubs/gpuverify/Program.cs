@@ -24,6 +24,7 @@ internal static class Program
         ["exposure"] = args => LiveRuns.Execute(LiveRuns.Exposure, args),
         ["standard"] = StandardRun.Execute,
         ["report"] = ReportRun.Execute,
+        ["identity"] = IdentityRun.Execute,
     };
 
     private static int Main(string[] args)
