@@ -598,8 +598,7 @@ internal sealed partial class BuyerJourneyDialog : Form
         {
             // Shell execution passes the URI to whatever handler is registered for its scheme,
             // including the browser.
-            Process.Start(new ProcessStartInfo(destination.AbsoluteUri)
-            { UseShellExecute = true });
+            Process.Start(ShellOpen.For(destination.AbsoluteUri));
             if (submitted) status.Text =
                 "Comparison saved. Your browser was asked to open this exact check.";
         }

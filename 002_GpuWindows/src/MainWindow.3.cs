@@ -94,7 +94,7 @@ sealed partial class MainWindow : Form {
         try {
             // UseShellExecute is needed for a URI to open in the default browser rather than being
             // run as an executable.
-            Process.Start(new ProcessStartInfo(request.AuthorizationUri.AbsoluteUri) { UseShellExecute = true });
+            Process.Start(ShellOpen.For(request.AuthorizationUri.AbsoluteUri));
             connectionStatus.Text = $"Choose your listing in the browser by {request.ExpiresAt.ToLocalTime():t}. Return here after confirming. You can reopen the same chooser if you close the tab.";
         } catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) {
             connectionStatus.Text = "Windows couldn’t open the browser. Open your default browser, then select Reopen listing chooser.";
@@ -109,7 +109,7 @@ sealed partial class MainWindow : Form {
         else if (fixture)
             MessageBox.Show(this, "Synthetic fixture: no browser was opened and no listing was connected.", "Synthetic website handoff");
         else {
-            try { Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true }); }
+            try { Process.Start(ShellOpen.For(uri.AbsoluteUri)); }
             catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) { MessageBox.Show(this, "AlraTix could not be opened. Open the website shown in Help → Website connection in your browser.", "Website unavailable"); }
         }
     }

@@ -349,7 +349,7 @@ internal sealed partial class MainWindow : Form {
         if (sharing || busy || viewing || exporting || terminationUnknown || returned is null) return;
         // UseShellExecute is required for a URI to open in the default browser, because .NET
         // defaults it to false.
-        try { Process.Start(new ProcessStartInfo(returned.AbsoluteUri) { UseShellExecute = true }); }
+        try { Process.Start(ShellOpen.For(returned.AbsoluteUri)); }
         catch (Win32Exception) {
             MessageBox.Show(this, "Windows couldn’t open the browser. Open your AlraTix account in a browser and find the original session under Reports.", "Couldn’t open AlraTix", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             ownerSharingStatusButton?.Focus();

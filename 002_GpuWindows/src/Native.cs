@@ -213,3 +213,14 @@ internal static class BuyerProtocolSetup
         command.SetValue("", BuyerOpeningOwnership.Command(executable));
     }
 }
+
+/// <summary>
+/// Hands a URL to the desktop: the shell on Windows, xdg-open elsewhere, because Mono's shell
+/// execution no longer passes URLs to xdg-open.
+/// </summary>
+internal static class ShellOpen
+{
+    public static System.Diagnostics.ProcessStartInfo For(string target) => Environment.OSVersion.Platform == PlatformID.Win32NT
+        ? new(target) { UseShellExecute = true }
+        : new("xdg-open") { UseShellExecute = false, ArgumentList = { target } };
+}

@@ -337,7 +337,7 @@ internal sealed class SharingRecoveryDialog : Form
             {
                 // Opening a mailto URI needs the shell. UseShellExecute defaults to false on .NET,
                 // and a missing mail handler raises Win32Exception.
-                Process.Start(new ProcessStartInfo("mailto:support@gpuhelp.example") { UseShellExecute = true });
+                Process.Start(ShellOpen.For("mailto:support@gpuhelp.example"));
                 ShowStatus("Your email app was requested. Review your message before sending; no summary or evidence was attached.");
             }
             catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
