@@ -65,6 +65,25 @@ public class MainWindowTests
         Assert.Equal(11f, window.Font.Size, 1);
         window.Close();
     });
+
+    [Fact]
+    public void ClosingTheBuyerCheckGivesTheMainWindowBack()
+    {
+        using var app = new AppHarness().Open();
+        UiThread.Run(() =>
+        {
+            app.Window.Show();
+            // Closes the dialog as its title bar does, once it is up.
+            using var closer = new System.Windows.Forms.Timer { Interval = 300 };
+            closer.Tick += (_, _) => { if (app.Get<BuyerJourneyDialog?>("buyerJourney") is { Visible: true } open) open.Close(); };
+            closer.Start();
+            for (var time = 0; time < 2; time++)
+            {
+                Field<ToolStrip>(app.Window, "toolbar").Items.OfType<ToolStripButton>().Single(b => b.Text == "Check a received GPU").PerformClick();
+                Assert.True(app.Window.Enabled);
+            }
+        });
+    }
 }
 
 public class LaunchOptionTests

@@ -558,7 +558,9 @@ internal sealed partial class BuyerJourneyDialog : Form
         try { await Disconnect(); } catch (Exception exception) when (
             exception is IOException or HttpRequestException or OperationCanceledException or JsonException) { }
         // allowClose must be set before Close so the closing handler lets this close through.
-        grant?.Dispose(); request?.Dispose(); captureJson = null; allowClose = true; Close();
+        // Close is posted: on Mono a Close nested in the cancelled FormClosing only hides the
+        // dialog, and FormClosed, which enables the owner again, is never raised.
+        grant?.Dispose(); request?.Dispose(); captureJson = null; allowClose = true; BeginInvoke(new Action(Close));
     }
 
     private void RefreshActions()
