@@ -69,6 +69,81 @@ public class SiteTests
         return (chosen.ValueKind == JsonValueKind.Object ? chosen : listings[0]).GetProperty("title").GetString()!;
     }
 
+    /// <summary>
+    /// Shows the window, which scans on showing, then connects the site's listing in it and runs
+    /// its verification there.
+    /// </summary>
+    private static async Task<ConnectedListing> RunListingVerification(AppHarness app, SiteStandIn site)
+    {
+        UiThread.Run(async () => { app.Window.Show(); while (app.Get<bool>("discovering")) await Task.Delay(50); });
+        var listing = await ChooseListing(app, site);
+        UiThread.Run(() => app.Set("connectedListing", listing));
+        listing.MarkAttemptStarted(0, app.Get<Inventory>("inventory").Devices[0].Binding);
+        app.Await("RunAttemptAsync", TestPlan.Standard, listing);
+        return listing;
+    }
+
+    private static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
+
+    /// <summary>
+    /// Clicks a button of the window and, while its work runs, answers each modal dialog of type
+    /// T that it opens; returns the text of every dialog answered.
+    /// </summary>
+    private static List<string> ClickAnswering<T>(AppHarness app, string button, Action<T> answer) where T : Form
+    {
+        var seen = new List<string>();
+        UiThread.Run(async () =>
+        {
+            using var answering = new System.Windows.Forms.Timer { Interval = 200 };
+            answering.Tick += (_, _) =>
+            {
+                if (Application.OpenForms.OfType<T>().FirstOrDefault(form => form.Visible) is not { } dialog) return;
+                seen.Add(string.Join(" ", All(dialog).Select(control => control.Text)));
+                answer(dialog);
+            };
+            answering.Start();
+            app.Get<Button>(button).PerformClick();
+            while (app.Get<bool>("sharing") || Application.OpenForms.OfType<T>().Any(form => form.Visible)) await Task.Delay(50);
+        });
+        return seen;
+    }
+
+    [Fact]
+    public async Task KeepingTheResultsLocalLetsTheSellerOpenThePreviewAgain()
+    {
+        using var site = new SiteStandIn();
+        using var app = new AppHarness().Open();
+        await RunListingVerification(app, site);
+        static void Keep(PrivateSharingDialog preview) => preview.CancelButton!.PerformClick();
+        Assert.Single(ClickAnswering<PrivateSharingDialog>(app, "shareResultsButton", Keep));
+        Assert.Equal(SellerSharingState.Local, app.Get<SellerSharingState>("sellerSharingState"));
+        Assert.Single(ClickAnswering<PrivateSharingDialog>(app, "shareResultsButton", Keep));
+    }
+
+    [Fact]
+    public async Task AnUnconfirmedUploadOffersRecoveryHelpInsteadOfASecondUpload()
+    {
+        using var site = new SiteStandIn();
+        using var app = new AppHarness().Open();
+        await RunListingVerification(app, site);
+        // The window sends to the fixed https://alratix.com upload URL, where no site knows this
+        // test site's session, so the outcome of the upload stays unconfirmed.
+        Assert.Single(ClickAnswering<PrivateSharingDialog>(app, "shareResultsButton", preview =>
+        {
+            All(preview).OfType<CheckBox>().Single(box => box.Text.StartsWith("I agree")).Checked = true;
+            All(preview).OfType<Button>().Single(button => button.Text == "Share results privately").PerformClick();
+        }));
+        Assert.Equal(SellerSharingState.Uncertain, app.Get<SellerSharingState>("sellerSharingState"));
+        UiThread.Run(() =>
+        {
+            Assert.False(app.Get<Button>("shareResultsButton").Visible);
+            Assert.Equal("Check private result on AlraTix", app.Get<Button>("ownerSharingStatusButton").Text);
+            Assert.True(app.Get<Button>("ownerSharingStatusButton").Visible);
+        });
+        var help = Assert.Single(ClickAnswering<SharingRecoveryDialog>(app, "recoveryHelp", dialog => dialog.Close()));
+        Assert.Contains("unconfirmed", help);
+    }
+
     [Fact]
     public async Task ChoosingAListingInTheBrowserConnectsItWithItsSessionBoundPairing()
     {
@@ -86,12 +161,7 @@ public class SiteTests
     {
         using var site = new SiteStandIn();
         using var app = new AppHarness().Open();
-        app.Await("Discover");
-        var listing = await ChooseListing(app, site);
-        var adapter = app.Get<Inventory>("inventory").Devices[0];
-        UiThread.Run(() => app.Set("connectedListing", listing));
-        listing.MarkAttemptStarted(0, adapter.Binding);
-        app.Await("RunAttemptAsync", TestPlan.Standard, listing);
+        var listing = await RunListingVerification(app, site);
         Assert.Null(app.Get<string?>("attemptNotice"));
         Assert.Equal(SellerAttemptOutcome.ChecksCompleted, app.Get<SellerAttemptOutcome>("reviewedAttemptOutcome"));
 

@@ -224,9 +224,15 @@ internal sealed partial class MainWindow : Form {
         privateSharingStatus.Visible = ownerSession || sellerSharingState == SellerSharingState.Preparing || privateSharingOwnerAttempt is null;
         if (shareResultsButton is not null) {
             // With no upload attempt, RequiresOwnerReview is null and the button may still appear.
-            bool visible = HasShareableContext && !privateUploadSucceeded && privateUpload?.RequiresOwnerReview != false;
+            bool visible = HasShareableContext && !privateUploadSucceeded && privateUpload?.RequiresOwnerReview != true;
             shareResultsButton.Visible = visible && !sharing;
             shareResultsButton.Enabled = available && visible;
+        }
+        if (recoveryHelp is not null) {
+            // Shown on the conditions that OpenSharingRecoveryHelp checks.
+            bool help = !sharing && preUploadRecovery is not null && current == preUploadRecoveryAttempt && CurrentSellerContext().Sharing != SellerSharingState.Received;
+            recoveryHelp.Visible = help;
+            recoveryHelp.Enabled = available && help;
         }
         if (cancelSharingButton is not null) {
             cancelSharingButton.Text = sellerSharingState switch {
