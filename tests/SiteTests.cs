@@ -145,6 +145,24 @@ public class SiteTests
     }
 
     [Fact]
+    public async Task ASavedListingAttemptOpensWithItsOriginalSessionLink()
+    {
+        using var site = new SiteStandIn();
+        using var app = new AppHarness().Open();
+        await RunListingVerification(app, site);
+        UiThread.Run(async () =>
+        {
+            app.Get<ToolStripButton>("saved").PerformClick();
+            app.Get<ListBox>("history").SelectedIndex = 0;
+            app.Get<Button>("viewAttemptButton").PerformClick();
+            while (app.Get<bool>("viewing")) await Task.Delay(50);
+            var status = app.Get<Button>("ownerSharingStatusButton");
+            Assert.Equal("Check original session on website", status.Text);
+            Assert.True(status.Visible && status.Enabled);
+        });
+    }
+
+    [Fact]
     public async Task ChoosingAListingInTheBrowserConnectsItWithItsSessionBoundPairing()
     {
         using var site = new SiteStandIn();

@@ -249,8 +249,10 @@ internal sealed partial class MainWindow : Form {
             // A link for the current upload takes precedence over one recovered from history.
             ownerSharingStatusButton.Text = HasCurrentSharingStatusLink ? "Check private result on AlraTix" : "Check original session on website";
             ownerSharingStatusButton.AccessibleName = ownerSharingStatusButton.Text;
-            ownerSharingStatusButton.Visible = HasCurrentSharingStatusLink || HasHistoricalStatusLink;
-            ownerSharingStatusButton.Enabled = available && ownerSharingStatusButton.Visible;
+            // The link is read again rather than Visible, which stays false while the results tab is hidden.
+            bool link = HasCurrentSharingStatusLink || HasHistoricalStatusLink;
+            ownerSharingStatusButton.Visible = link;
+            ownerSharingStatusButton.Enabled = available && link;
         }
     }
     private void CancelPrivateSharing() {
