@@ -4,6 +4,8 @@ using Xunit;
 namespace GpuWindows.Tests;
 
 /// <summary>Local diagnostics through the window's run path against the packaged stand-in worker.</summary>
+// The mismatch test sets the worker stand-in's environment for the whole process.
+[Collection("Stand-in worker")]
 public class RunTests
 {
     private static AppHarness Scanned()
@@ -62,6 +64,7 @@ public class RunTests
     }
 }
 
+[Collection("Stand-in worker")]
 public class SavedAttemptTests
 {
     [Fact]

@@ -48,6 +48,7 @@ internal sealed class SiteStandIn : IDisposable
     }
 }
 
+[Collection("Stand-in worker")]
 public class SiteTests
 {
     private static async Task<ConnectedListing> ChooseListing(AppHarness app, SiteStandIn site)
