@@ -3,8 +3,9 @@ using Xunit;
 
 namespace GpuWindows.Tests;
 
+// The mismatch test sets the worker stand-in's environment for the whole process, so every test
+// that runs the stand-in shares this collection.
 /// <summary>Local diagnostics through the window's run path against the packaged stand-in worker.</summary>
-// The mismatch test sets the worker stand-in's environment for the whole process.
 [Collection("Stand-in worker")]
 public class RunTests
 {

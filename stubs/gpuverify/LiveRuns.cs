@@ -132,14 +132,7 @@ internal static class LiveRuns
         parameters["stageMs"] = Run.StageMs;
         parameters["hostBufferBytes"] = run.BufferBytes;
         result["parameters"] = parameters;
-        result["eventsFile"] = run.EventsFile;
-        result["seed"] = run.Seed;
-        result["startedAt"] = Evidence.Timestamp(run.StartedAt);
-        result["completedAt"] = Evidence.Timestamp(DateTimeOffset.UtcNow);
-        result["elapsedMs"] = run.Clock.ElapsedMilliseconds;
-        result["deadlineMs"] = setup.DeadlineSeconds * 1000L;
-        result["execution"] = execution;
-        result["exitCode"] = exitCode;
+        run.Record(result, execution, exitCode);
         result["failure"] = failure is null or DeadlineReachedException or OperationCanceledException ? null : failure.Message;
         // Every piece of work ran synchronously in this process, so none is left running.
         result["terminationConfirmed"] = true;

@@ -98,6 +98,19 @@ internal sealed class Run : IDisposable
     }
 
     public bool Live => live is not null;
+
+    /// <summary>Writes the fields that every run record takes from the run and how it ended.</summary>
+    public void Record(JsonObject result, string execution, byte exitCode)
+    {
+        result["eventsFile"] = EventsFile;
+        result["seed"] = Seed;
+        result["startedAt"] = Evidence.Timestamp(StartedAt);
+        result["completedAt"] = Evidence.Timestamp(DateTimeOffset.UtcNow);
+        result["elapsedMs"] = Clock.ElapsedMilliseconds;
+        result["deadlineMs"] = deadlineMs;
+        result["execution"] = execution;
+        result["exitCode"] = exitCode;
+    }
     public long BufferBytes => work.MemoryBytes;
     public EventLog Events => events;
     public void Started() => live?.Started();

@@ -199,14 +199,7 @@ internal static class StandardRun
         result["selectedAdapter"] = selected;
         result["deviceSelections"] = selections;
         result["parameters"] = new JsonObject { ["confirmIdle"] = true, ["stageMs"] = Run.StageMs, ["hostBufferBytes"] = run.BufferBytes };
-        result["eventsFile"] = run.EventsFile;
-        result["seed"] = run.Seed;
-        result["startedAt"] = Evidence.Timestamp(run.StartedAt);
-        result["completedAt"] = Evidence.Timestamp(DateTimeOffset.UtcNow);
-        result["elapsedMs"] = run.Clock.ElapsedMilliseconds;
-        result["deadlineMs"] = definition.DeadlineSeconds * 1000L;
-        result["execution"] = execution;
-        result["exitCode"] = exitCode;
+        run.Record(result, execution, exitCode);
         result["failure"] = deviceChanged ? "The selected device changed between the correctness and load phases."
             : failure is null or DeadlineReachedException or OperationCanceledException ? null : failure.Message;
         result["terminationConfirmed"] = true;
