@@ -15,6 +15,7 @@ public sealed class Feedback
     public double? Utilization { get; private set; }
     public double? PowerMw { get; private set; }
     public long? SampleUnixMs { get; private set; }
+    private long? lastSampleUnixMs;
     public long ProgressCompleted { get; private set; }
     public long? ProgressTotal { get; private set; }
     public DateTimeOffset LastEvent { get; private set; } = DateTimeOffset.UtcNow;
@@ -71,10 +72,11 @@ public sealed class Feedback
                 case "telemetry":
                     if (data.TryGetProperty("sample", out var sampled)) data = sampled;
                     var time = Number(data, "sampledUnixMs");
-                    // A sample must not be older than the last one or more than 3 s ahead of now.
+                    // A sample must not be older than the last timed one or more than 3 s ahead of now.
                     // With now at 1_000_000 ms, a sample at 1_003_001 is rejected.
-                    if (time > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 3000 || time < SampleUnixMs) throw new IOException("Invalid sample order/time.");
+                    if (time > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 3000 || time < lastSampleUnixMs) throw new IOException("Invalid sample order/time.");
                     SampleUnixMs = time;
+                    lastSampleUnixMs = time ?? lastSampleUnixMs;
                     Temperature = Number(data, "coreTempC") is { } temperature ? temperature : null;
                     Utilization = Number(data, "utilizationPercent") is { } utilization ? utilization : null;
                     PowerMw = Number(data, "boardPowerMw") is { } power ? power : null;

@@ -114,7 +114,7 @@ public sealed class LiveStreamReader
 			throw new IOException("Early live termination claim.");
 		// State is committed only after every check passes, so a rejected frame leaves the
 		// previous state intact.
-		sequence = f.Sequence; elapsed = f.ElapsedMs; words = f.CheckedWords; errors = f.ErrorsObserved; coalesced = f.CoalescedUpdates; phase = f.Phase; progress = f.Progress; sampleTime = f.Metrics.SampledUnixMs;
+		sequence = f.Sequence; elapsed = f.ElapsedMs; words = f.CheckedWords; errors = f.ErrorsObserved; coalesced = f.CoalescedUpdates; phase = f.Phase; progress = f.Progress; sampleTime = f.Metrics.SampledUnixMs ?? sampleTime;
 		// Accept runs only while no fault is recorded, so clearing Fault here loses nothing.
 		lock (gate) view = new(f, DateTimeOffset.UtcNow, null, false);
 	}

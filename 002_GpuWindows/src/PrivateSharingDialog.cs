@@ -114,6 +114,9 @@ internal sealed class PrivateSharingDialog : Form
         using var auxiliaryFont = new Font(ownerFont.FontFamily, ownerFont.Size * 0.82F);
         recipient.Font = destination.Font = size.Font = retention.Font = technical.Font = keep.Font = new Font(auxiliaryFont, FontStyle.Regular);
         share.Font = new Font(auxiliaryFont, FontStyle.Bold);
+        // The form created the title and derived fonts and disposes them; the owner font belongs to
+        // the caller.
+        Disposed += (_, _) => { title.Font.Dispose(); keep.Font.Dispose(); share.Font.Dispose(); };
         // Resizing the form or labels below changes the layout's client size and raises
         // ClientSizeChanged again. This flag drops that nested call.
         bool measuring = false;
