@@ -72,8 +72,8 @@ public sealed class Feedback
                 case "telemetry":
                     if (data.TryGetProperty("sample", out var sampled)) data = sampled;
                     var time = Number(data, "sampledUnixMs");
-                    // A sample must not be older than the last timed one or more than 3 s ahead of now.
-                    // With now at 1_000_000 ms, a sample at 1_003_001 is rejected.
+                    // A sample must not be older than the last timed one or more than 3 s ahead of
+                    // now. With now at 1_000_000 ms, a sample at 1_003_001 is rejected.
                     if (time > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 3000 || time < lastSampleUnixMs) throw new IOException("Invalid sample order/time.");
                     SampleUnixMs = time;
                     lastSampleUnixMs = time ?? lastSampleUnixMs;
