@@ -11,7 +11,7 @@ namespace GpuWindows;
 public sealed class BuyerGpuConnectionClient : IDisposable
 {
     private const string Prefix="https://alratix.com/api/v1/desktop-connections/buyer";
-    private const string ExecutableSha256="43a8f55c22d750f8a85a4b8807ce706e89f5eccda9beba78bbddde656dbd86a6";
+    private const string ExecutableSha256=BuyerGpuIdentity.WorkerSha256;
     private readonly HttpClient http;
     public BuyerGpuConnectionClient(HttpMessageHandler? handler=null){
         // Redirects are off so a reply can never move a post outside the prefix that Post checks.
@@ -65,7 +65,7 @@ public sealed class BuyerGpuConnectionClient : IDisposable
         // An expired request is never polled. The caller has to start a new connection.
         if(request.ExpiresAt<=DateTimeOffset.UtcNow)throw new BuyerGpuConnectionException(BuyerGpuRecovery.Reconnect);
         using var document=await Post(
-            "https://alratix.com/api/v1/desktop-connections/buyer/"+request.Id.ToString("D")+"/exchange",
+            Prefix+"/"+request.Id.ToString("D")+"/exchange",
             new{codeVerifier=request.Verifier},cancellation);
         var root=document.RootElement;
         // A pending reply must repeat the request's expiry and the 3-second interval. Returning
@@ -79,16 +79,16 @@ public sealed class BuyerGpuConnectionClient : IDisposable
         var grant=root.GetProperty("grant");var order=root.GetProperty("order");
         BrowserConnectionClient.Fields(grant,"schemaVersion","connectionId","orderId","attemptId","challenge","uploadToken","expiresAt","expectedDeviceIndex","executableSha256","clientVersion","uploadUrl");
         BrowserConnectionClient.Fields(order,"id","title","gpuLabel","deliveredAt");
-        var order2=grant.GetProperty("orderId").GetGuid();var attempt=grant.GetProperty("attemptId").GetGuid();
+        var orderId=grant.GetProperty("orderId").GetGuid();var attempt=grant.GetProperty("attemptId").GetGuid();
         var expires=grant.GetProperty("expiresAt").GetDateTimeOffset();
-        var uploadPath="https://alratix.com/api/v1/desktop-connections/buyer/"+request.Id.ToString("D")+"/observations";
+        var uploadPath=Prefix+"/"+request.Id.ToString("D")+"/observations";
         var challenge=grant.GetProperty("challenge").GetString()!;var token=grant.GetProperty("uploadToken").GetString()!;
         // Each grant field is tied back to this request: connection id, device index, executable
         // hash, client version, preferred order if given, and a locally rebuilt upload URL. Expiry
         // must be within 61 minutes.
         if(grant.GetProperty("schemaVersion").GetString()!="buyer-gpu-upload-grant-v1"||grant.GetProperty("connectionId").GetGuid()!=request.Id
-            ||order2==Guid.Empty||attempt==Guid.Empty||order.GetProperty("id").GetGuid()!=order2
-            ||request.PreferredOrderId is Guid preferred&&preferred!=order2
+            ||orderId==Guid.Empty||attempt==Guid.Empty||order.GetProperty("id").GetGuid()!=orderId
+            ||request.PreferredOrderId is Guid preferred&&preferred!=orderId
             ||!order.GetProperty("deliveredAt").TryGetDateTimeOffset(out _)
             ||!BuyerGpuIdentity.Hex(challenge)||!BuyerGpuIdentity.Hex(token)||grant.GetProperty("uploadUrl").GetString()!=uploadPath
             ||grant.GetProperty("expectedDeviceIndex").GetInt32()!=request.Device
@@ -97,7 +97,7 @@ public sealed class BuyerGpuConnectionClient : IDisposable
             ||expires<=DateTimeOffset.UtcNow||expires>DateTimeOffset.UtcNow.AddMinutes(61))
                 throw new IOException("Invalid buyer upload grant.");
         return new ConnectedBuyerGpu(
-            request.Id,order2,attempt,
+            request.Id,orderId,attempt,
             BuyerGpuIdentity.SafeLabel(order.GetProperty("title"),240),BuyerGpuIdentity.SafeLabel(order.GetProperty("gpuLabel"),240),
             challenge,token,expires,request.Device,new Uri(uploadPath));
     }
@@ -110,16 +110,16 @@ public sealed class BuyerGpuConnectionClient : IDisposable
         using var document=await Post(grant.UploadUri.AbsoluteUri,new{uploadToken=grant.UploadToken,observation},cancellation);
         var root=document.RootElement;
         BrowserConnectionClient.Fields(root,"id","submittedAt","comparison");
-        var cmp=root.GetProperty("comparison");
-        BrowserConnectionClient.Fields(cmp,"schemaVersion","status","fields","firmwareMayHaveChanged","trust");
-        var status=cmp.GetProperty("status").GetString()!;
-        var fields=cmp.GetProperty("fields").EnumerateArray().Select(f=>{
+        var comparison=root.GetProperty("comparison");
+        BrowserConnectionClient.Fields(comparison,"schemaVersion","status","fields","firmwareMayHaveChanged","trust");
+        var status=comparison.GetProperty("status").GetString()!;
+        var fields=comparison.GetProperty("fields").EnumerateArray().Select(f=>{
             BrowserConnectionClient.Fields(f,"field","status","unavailableOn");
-            var name=f.GetProperty("field").GetString();var item=f.GetProperty("status").GetString();var side=f.GetProperty("unavailableOn").GetString();
+            var name=f.GetProperty("field").GetString();var fieldStatus=f.GetProperty("status").GetString();var side=f.GetProperty("unavailableOn").GetString();
             // unavailableOn is set exactly when the status is unavailable, and is null otherwise.
-            if(name is not("reportedUuid"or"reportedSerial"or"vbiosVersion")||item is not("match"or"mismatch"or"unavailable")||side is not(null or"both"or"seller"or"buyer")
-                ||(item=="unavailable")!=(side is not null))throw new IOException("Invalid identity comparison field.");
-            return new BuyerIdentityField(name,item,side);
+            if(name is not("reportedUuid"or"reportedSerial"or"vbiosVersion")||fieldStatus is not("match"or"mismatch"or"unavailable")||side is not(null or"both"or"seller"or"buyer")
+                ||(fieldStatus=="unavailable")!=(side is not null))throw new IOException("Invalid identity comparison field.");
+            return new BuyerIdentityField(name,fieldStatus,side);
         }).ToArray();
         // Expected overall status: any mismatch wins, then any unavailable, else matches_report.
         // For example, match, unavailable, mismatch gives mismatch.
@@ -127,10 +127,10 @@ public sealed class BuyerGpuConnectionClient : IDisposable
             "unavailable":"matches_report";
         // The saved id must equal the grant's attempt id, and there must be exactly three distinct
         // fields. firmwareMayHaveChanged must be true only when vbiosVersion mismatches.
-        if(root.GetProperty("id").GetGuid()!=grant.AttemptId||cmp.GetProperty("schemaVersion").GetString()!="gpu-identity-comparison-v1"||
-            cmp.GetProperty("trust").GetString()!="unverified_client_reported"||fields.Length!=3||
+        if(root.GetProperty("id").GetGuid()!=grant.AttemptId||comparison.GetProperty("schemaVersion").GetString()!="gpu-identity-comparison-v1"||
+            comparison.GetProperty("trust").GetString()!="unverified_client_reported"||fields.Length!=3||
             fields.Select(f=>f.Name).Distinct().Count()!=3||status!=expected||
-            cmp.GetProperty("firmwareMayHaveChanged").GetBoolean()!=fields.Any(f=>f.Name=="vbiosVersion"&&f.Status=="mismatch"))
+            comparison.GetProperty("firmwareMayHaveChanged").GetBoolean()!=fields.Any(f=>f.Name=="vbiosVersion"&&f.Status=="mismatch"))
                 throw new IOException("Invalid saved identity comparison.");
         return new BuyerIdentityResult(grant.AttemptId,root.GetProperty("submittedAt").GetDateTimeOffset(),status,fields);
     }
@@ -139,7 +139,7 @@ public sealed class BuyerGpuConnectionClient : IDisposable
     {
         // Cancel uses its own 5-second limit instead of a caller token.
         using var timeout=new CancellationTokenSource(TimeSpan.FromSeconds(5));
-        using var document=await Post("https://alratix.com/api/v1/desktop-connections/buyer/"+request.Id.ToString("D")+"/cancel",
+        using var document=await Post(Prefix+"/"+request.Id.ToString("D")+"/cancel",
             new{codeVerifier=request.Verifier},timeout.Token);
         BrowserConnectionClient.Fields(document.RootElement,"state");
         if(document.RootElement.GetProperty("state").GetString()!="cancelled")
