@@ -33,9 +33,9 @@ public sealed class Feedback
         // count.
         Errors = Math.Max(Errors, frame.ErrorsObserved);
         SampleUnixMs = frame.Metrics.SampledUnixMs;
-        Temperature = frame.Metrics.CoreTempC is { } t ? t : null;
-        Utilization = frame.Metrics.UtilizationPercent is { } u ? u : null;
-        PowerMw = frame.Metrics.BoardPowerMw is { } p ? p : null;
+        Temperature = frame.Metrics.CoreTempC;
+        Utilization = frame.Metrics.UtilizationPercent;
+        PowerMw = frame.Metrics.BoardPowerMw;
         ProgressUnit = frame.Progress.Unit;
         ProgressCompleted = frame.Progress.Completed;
         ProgressTotal = frame.Progress.Total;
@@ -77,9 +77,9 @@ public sealed class Feedback
                     if (time > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 3000 || time < lastSampleUnixMs) throw new IOException("Invalid sample order/time.");
                     SampleUnixMs = time;
                     lastSampleUnixMs = time ?? lastSampleUnixMs;
-                    Temperature = Number(data, "coreTempC") is { } temperature ? temperature : null;
-                    Utilization = Number(data, "utilizationPercent") is { } utilization ? utilization : null;
-                    PowerMw = Number(data, "boardPowerMw") is { } power ? power : null;
+                    Temperature = Number(data, "coreTempC");
+                    Utilization = Number(data, "utilizationPercent");
+                    PowerMw = Number(data, "boardPowerMw");
                     // A temperature above 150, utilization above 100 or power above 10_000_000 mW
                     // rejects the line.
                     if (Temperature > 150 || Utilization > 100 || PowerMw > 10_000_000) throw new IOException("Invalid metric bounds.");
