@@ -49,9 +49,8 @@ public sealed class LiveStreamReader
 					if (b != (byte)'\n') { if (!overflow) { if (canonicalLine.Count >= MaxLineBytes - 1) { Fault("LIVE_MESSAGE_TOO_LARGE"); canonicalLine.Clear(); overflow = true; } else canonicalLine.Add(b); } continue; }
 					// Once any fault is recorded, no later line is parsed. Parse and type errors
 					// collapse into one fault code.
-					if (!overflow && Fault0() == null) { try { Accept(canonicalLine.ToArray()); } catch (Exception ex) when (ex is IOException or JsonException or InvalidOperationException or OverflowException or KeyNotFoundException or ArgumentException) { Fault("LIVE_INCOMPATIBLE_MESSAGE"); } }
+					if (!overflow && View.Fault == null) { try { Accept(canonicalLine.ToArray()); } catch (Exception ex) when (ex is IOException or JsonException or InvalidOperationException or OverflowException or KeyNotFoundException or ArgumentException) { Fault("LIVE_INCOMPATIBLE_MESSAGE"); } }
 					canonicalLine.Clear(); overflow = false;
-					string? Fault0() => View.Fault;
 				}
 			// Bytes left without a closing LF mean the last message was cut off.
 			if (canonicalLine.Count != 0 || overflow) Fault("LIVE_TRUNCATED_MESSAGE");
@@ -72,10 +71,10 @@ public sealed class LiveStreamReader
 	private void Accept(byte[] bytes)
 	{
 		using var document = JsonDocument.Parse(bytes, new() { MaxDepth = 8 });
-		var e = document.RootElement;
-		Shape(e, ["schemaVersion", "sessionId", "sequence", "elapsedMs", "kind", "profile", "synthetic", "phase", "progress", "checkedWords", "errorsObserved", "metrics", "coalescedUpdates", "execution", "evidenceReady", "terminationConfirmed", "exitCode"]);
-		Shape(e.GetProperty("progress"), ["unit", "completed", "total"]);
-		Shape(e.GetProperty("metrics"), ["sampledUnixMs", "coreTempC", "utilizationPercent", "boardPowerMw"]);
+		var root = document.RootElement;
+		Shape(root, ["schemaVersion", "sessionId", "sequence", "elapsedMs", "kind", "profile", "synthetic", "phase", "progress", "checkedWords", "errorsObserved", "metrics", "coalescedUpdates", "execution", "evidenceReady", "terminationConfirmed", "exitCode"]);
+		Shape(root.GetProperty("progress"), ["unit", "completed", "total"]);
+		Shape(root.GetProperty("metrics"), ["sampledUnixMs", "coreTempC", "utilizationPercent", "boardPowerMw"]);
 		var f = JsonSerializer.Deserialize<LiveFrame>(bytes, Contract.Json) ?? throw new IOException();
 		// Any frame after a terminal one is rejected, and sequence numbers must step by exactly 1.
 		if (f.SchemaVersion != Version || f.SessionId != session || f.Profile != profile || f.Synthetic != synthetic || terminal
@@ -126,15 +125,15 @@ public static class OwnerStandardSummary
 	public static string Read(string directory)
 	{
 		var pins = PackagedStandardIdentity.Read(directory);
-		using var wrapper = JsonDocument.Parse(Contract.BoundedText(Path.Combine(directory, "standard-definition.json"), 65536));
+		using var wrapper = JsonDocument.Parse(Contract.BoundedText(Path.Combine(directory, PackagedStandardIdentity.FileName), PackagedStandardIdentity.MaximumBytes));
 		string definition = wrapper.RootElement.GetProperty("definitionJson").GetString() ?? throw new IOException("Missing packaged definition.");
 		// Hashes the decoded definition string as UTF-8 and compares it against the pin in
 		// lowercase hex.
 		if (Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(definition))).ToLowerInvariant() != pins.DefinitionSha256) throw new IOException("Packaged definition changed while reading.");
-		using var root = JsonDocument.Parse(definition);
-		var r = root.RootElement;
+		using var document = JsonDocument.Parse(definition);
+		var root = document.RootElement;
 		// Integer division truncates, so 959 seconds shows as 15 minutes.
-		return Build(r.GetProperty("cycles").GetInt32(), r.GetProperty("deadlineSeconds").GetInt32() / 60);
+		return Build(root.GetProperty("cycles").GetInt32(), root.GetProperty("deadlineSeconds").GetInt32() / 60);
 	}
 	/// <summary>
 	/// 3 cycles and a 900-second limit give the sample text.

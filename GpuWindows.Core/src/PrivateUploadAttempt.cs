@@ -70,18 +70,18 @@ public sealed partial class PrivateUploadAttempt:IDisposable
    if(id==Guid.Empty||identity.GetProperty("uploadUrl").GetString()!=expectedUrl||identity.GetProperty("schemaVersion").GetString()!=(connection.Validation.ProfileVersion=="standard_v2"?"certification-pairing-v3":"certification-pairing-v2")||identity.GetProperty("profileVersion").GetString()!=connection.Validation.ProfileVersion||identity.GetProperty("evidenceFormat").GetString()!=connection.Validation.EvidenceFormat||identity.GetProperty("platform").GetString()!="windows")throw new IOException();
    // The event log is left out here because it is sent compressed. SHA256SUMS is capped at 8 KiB
    // and the other files at 8 MiB.
-   var files=PrivateSharingPreview.LogicalFiles.Where(n=>n!="screening.events.jsonl").ToDictionary(n=>n,n=>ReadStrict(directory,n,n=="SHA256SUMS"?8192:8_388_608),StringComparer.Ordinal);
+   var files=PrivateSharingPreview.LogicalFiles.Where(n=>n!="screening.events.jsonl").ToDictionary(n=>n,n=>ReadStrict(directory,n,n=="SHA256SUMS"?8192:PrivateSharingPreview.MaximumArtifactBytes),StringComparer.Ordinal);
    var bindingJson=ReadStrict(directory,"report-binding.json",65536);
-   using var binding=JsonDocument.Parse(bindingJson);var b=binding.RootElement;
-   connection.ValidateRunBinding(b.GetRawText());
-   using var run=JsonDocument.Parse(files["standard.json"]);var r=run.RootElement;
+   using var binding=JsonDocument.Parse(bindingJson);var bindingRoot=binding.RootElement;
+   connection.ValidateRunBinding(bindingRoot.GetRawText());
+   using var run=JsonDocument.Parse(files["standard.json"]);var runRoot=run.RootElement;
    connection.ValidateStandardRun(files["standard.json"]);
-   if(r.GetProperty("executableSha256").GetString()!=identity.GetProperty("executableSha256").GetString()||r.GetProperty("definitionSha256").GetString()!=identity.GetProperty("definitionSha256").GetString()||r.GetProperty("screening").GetProperty("softwareFixture").GetBoolean())throw new IOException();
-   var started=DateTimeOffset.Parse(b.GetProperty("startedAt").GetString()!,CultureInfo.InvariantCulture);
-   var completed=DateTimeOffset.Parse(b.GetProperty("completedAt").GetString()!,CultureInfo.InvariantCulture);
+   if(runRoot.GetProperty("executableSha256").GetString()!=identity.GetProperty("executableSha256").GetString()||runRoot.GetProperty("definitionSha256").GetString()!=identity.GetProperty("definitionSha256").GetString()||runRoot.GetProperty("screening").GetProperty("softwareFixture").GetBoolean())throw new IOException();
+   var started=DateTimeOffset.Parse(bindingRoot.GetProperty("startedAt").GetString()!,CultureInfo.InvariantCulture);
+   var completed=DateTimeOffset.Parse(bindingRoot.GetProperty("completedAt").GetString()!,CultureInfo.InvariantCulture);
    // A completion time up to one minute ahead of the local clock is accepted.
    if(completed<started||completed>connection.Validation.ExpiresAt||completed>DateTimeOffset.UtcNow.AddMinutes(1))throw new IOException();
-   var device=b.GetProperty("device");var identityDisclosure=ValidateDevice(device,r.GetProperty("selectedAdapter"));ValidateManifest(files["SHA256SUMS"],snapshots);
+   var device=bindingRoot.GetProperty("device");var identityDisclosure=ValidateDevice(device,runRoot.GetProperty("selectedAdapter"));ValidateManifest(files["SHA256SUMS"],snapshots);
    string eventGzip;long rawBytes;
    // The compressed log is capped at 12 MiB, read from input of at most 128 MiB.
    using(var output=new BoundedMemoryStream(12_582_912))
@@ -89,14 +89,14 @@ public sealed partial class PrivateUploadAttempt:IDisposable
      // leaveOpen keeps output usable, and the gzip stream must be disposed before ToArray so its
      // final block is written.
      using(var gzip=new GZipStream(output,CompressionLevel.Optimal,true))
-     using(var input=Open(directory,"screening.events.jsonl",134_217_728)){rawBytes=input.Length;await input.CopyToAsync(gzip,65536,cancellation);}
+     using(var input=Open(directory,"screening.events.jsonl",PrivateSharingPreview.MaximumEventsBytes)){rawBytes=input.Length;await input.CopyToAsync(gzip,65536,cancellation);}
      eventGzip=Convert.ToBase64String(output.ToArray());
    }
    const string schema="certification-standard-evidence-v2";
    // The events hash is the snapshot hash of the uncompressed file, not of the gzip data.
-   var request=new{schemaVersion=schema,sessionId=id,nonce=identity.GetProperty("nonce").GetString(),startedAt=b.GetProperty("startedAt").GetString(),completedAt=b.GetProperty("completedAt").GetString(),device,files,compressedEvents=new{encoding="gzip-base64",data=eventGzip,rawBytes,sha256=snapshots["screening.events.jsonl"]}};
+   var request=new{schemaVersion=schema,sessionId=id,nonce=identity.GetProperty("nonce").GetString(),startedAt=bindingRoot.GetProperty("startedAt").GetString(),completedAt=bindingRoot.GetProperty("completedAt").GetString(),device,files,compressedEvents=new{encoding="gzip-base64",data=eventGzip,rawBytes,sha256=snapshots["screening.events.jsonl"]}};
    // The serialized request is capped at 16 MiB.
-   byte[] content; using(var output=new BoundedMemoryStream(16_777_216)){await JsonSerializer.SerializeAsync(output,request,cancellationToken:cancellation);content=output.ToArray();}
+   byte[] content; using(var output=new BoundedMemoryStream(PrivateSharingPreview.MaximumPackageBytes)){await JsonSerializer.SerializeAsync(output,request,cancellationToken:cancellation);content=output.ToArray();}
    // This second check brackets every read, so the uploaded contents match the first snapshot.
    AssertUnchanged(directory,snapshots);
    var sourcePaths=PrivateSharingPreview.LogicalFiles.Select(name=>new SharingEvidenceFile(name,new FileInfo(Path.Combine(directory,name)).Length,snapshots[name]));
@@ -155,7 +155,7 @@ public sealed partial class PrivateUploadAttempt:IDisposable
   foreach(var name in PrivateSharingPreview.LogicalFiles.Append("report-binding.json"))
   {
    // These limits match the ones used for the later reads.
-   using var stream=Open(directory,name,name=="screening.events.jsonl"?134_217_728:name=="report-binding.json"?65_536:name=="SHA256SUMS"?8192:8_388_608);
+   using var stream=Open(directory,name,name=="screening.events.jsonl"?PrivateSharingPreview.MaximumEventsBytes:name=="report-binding.json"?65_536:name=="SHA256SUMS"?8192:PrivateSharingPreview.MaximumArtifactBytes);
    // Hex is lowercased to match the manifest lines.
    result.Add(name,Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant());
   }

@@ -14,8 +14,8 @@ public static class ReportFormatter
         if (projection.Length > 1_048_576) throw new IOException("Projection exceeds limit.");
         // The document is disposed on return, so every JsonElement read from it is used only
         // inside this method.
-        using var d = JsonDocument.Parse(projection);
-        var root = d.RootElement;
+        using var document = JsonDocument.Parse(projection);
+        var root = document.RootElement;
         var version = root.GetProperty("schemaVersion");
         // Only the v1 schema is accepted, and a result marked badge-eligible is rejected. Missing
         // or wrongly typed properties throw from System.Text.Json rather than IOException.
@@ -110,17 +110,17 @@ public static class ReportFormatter
         return "Cycle " + parts[1] + " — " + stage;
     }
 
-    private static void ValidateStandard(JsonElement r)
+    private static void ValidateStandard(JsonElement root)
     {
-        if (r.GetProperty("assurance").GetString() != "Self-Tested / unverified; unsigned" || r.GetProperty("execution").GetString() is not ("completed" or "incomplete" or "interrupted" or "unsupported") || r.GetProperty("correctness").GetString() is not ("not_measured" or "no_mismatch_observed" or "mismatch_observed") || r.GetProperty("adequacy").GetString() is not ("adequate" or "incomplete" or "insufficient_telemetry" or "insufficient_load" or "not_assessed"))
+        if (root.GetProperty("assurance").GetString() != "Self-Tested / unverified; unsigned" || root.GetProperty("execution").GetString() is not ("completed" or "incomplete" or "interrupted" or "unsupported") || root.GetProperty("correctness").GetString() is not ("not_measured" or "no_mismatch_observed" or "mismatch_observed") || root.GetProperty("adequacy").GetString() is not ("adequate" or "incomplete" or "insufficient_telemetry" or "insufficient_load" or "not_assessed"))
             throw new IOException("Invalid Standard presentation contract.");
-        var limitations = r.GetProperty("limitations").EnumerateArray().Select(v => v.GetString()).ToArray();
+        var limitations = root.GetProperty("limitations").EnumerateArray().Select(v => v.GetString()).ToArray();
         if (new[] { "UNVERIFIED_CLIENT_MEASUREMENTS", "NOT_PHYSICAL_ATTESTATION", "NO_HEALTH_OR_WARRANTY_CONCLUSION", "PHYSICAL_STRESS_NOT_ESTABLISHED" }.Any(required => !limitations.Contains(required)))
             throw new IOException("Missing Standard limitations.");
         // 9007199254740991 is 2^53 − 1, the largest integer a double holds exactly. Errors may
         // never exceed checked values. PASS needs checkedValues > 0 and zero errors, FAIL needs at
         // least one error, and any error requires correctness "mismatch_observed".
-        foreach (var check in r.GetProperty("checks").EnumerateArray()) { if (!check.GetProperty("checkedValues").TryGetUInt64(out var checkedValues) || checkedValues > 9007199254740991UL || !check.GetProperty("errors").TryGetUInt64(out var errors) || errors > checkedValues) throw new IOException("Invalid Standard observation count."); var status = check.GetProperty("status").GetString(); if (status is not ("PASS" or "FAIL" or "INCOMPLETE") || status == "PASS" && (checkedValues == 0 || errors > 0) || status == "FAIL" && errors == 0 || (errors > 0 && r.GetProperty("correctness").GetString() != "mismatch_observed")) throw new IOException("Invalid Standard finding."); }
+        foreach (var check in root.GetProperty("checks").EnumerateArray()) { if (!check.GetProperty("checkedValues").TryGetUInt64(out var checkedValues) || checkedValues > 9007199254740991UL || !check.GetProperty("errors").TryGetUInt64(out var errors) || errors > checkedValues) throw new IOException("Invalid Standard observation count."); var status = check.GetProperty("status").GetString(); if (status is not ("PASS" or "FAIL" or "INCOMPLETE") || status == "PASS" && (checkedValues == 0 || errors > 0) || status == "FAIL" && errors == 0 || (errors > 0 && root.GetProperty("correctness").GetString() != "mismatch_observed")) throw new IOException("Invalid Standard finding."); }
     }
 
     /// <summary>
