@@ -17,7 +17,7 @@ public sealed record Package(string SchemaVersion, string ClientVersion,
         var package = JsonSerializer.Deserialize<Package>(
           Contract.BoundedText(Path.Combine(folder, "package.json"), 1024 * 1024), Contract.Json)
           ?? throw new IOException("Package manifest missing.");
-        if (package.SchemaVersion != Version || package.ClientVersion != "0.1.0-alpha.1"
+        if (package.SchemaVersion != Version || package.ClientVersion != Contract.ClientVersion
           || package.WorkerSha256 != Contract.Hash(Path.Combine(folder, "gpuverify.exe"))
           || package.VerifierSha256 != Contract.Hash(Path.Combine(folder, "gpu-windows-evidence.exe")))
             throw new IOException("Package version or integrity mismatch. Reinstall the matching reviewed package.");

@@ -11,7 +11,7 @@ namespace GpuWindows;
 public sealed partial record BuyerActivationIntent(Guid? OrderId, Guid? RequestId) { public string Uri => IsReturn ? $"alratix://buyer/return?request={RequestId:D}&order={OrderId:D}" : OrderId is { } order ? $"alratix://buyer/check?order={order:D}" : "alratix://buyer/check"; }
 public sealed partial record BuyerActivationIntent { public bool IsReturn => RequestId is not null; }
 /// <summary>The user text for each buyer recovery step.</summary>
-public static class EdgeText
+public static class BuyerRecoveryText
 {
     public static string Repair(BuyerGpuRecovery recovery) => recovery switch
     {
@@ -63,7 +63,7 @@ public static class BuyerActivation
 /// attempt. Because it is set before open runs, an open that throws is not retried.
 /// </summary>
 public sealed class BuyerComparisonReturn { bool attempted; public bool OpenOnce(Guid order, Guid attempt, Action<Uri> open) { if (attempted) return false; var saved = BuyerActivation.SavedComparison(order, attempt); attempted = true; open(saved); return true; } }
-public sealed class BuyerGpuConnectionException(BuyerGpuRecovery recovery) : IOException(EdgeText.Repair(recovery)) { public BuyerGpuRecovery Recovery { get; } = recovery; }
+public sealed class BuyerGpuConnectionException(BuyerGpuRecovery recovery) : IOException(BuyerRecoveryText.Repair(recovery)) { public BuyerGpuRecovery Recovery { get; } = recovery; }
 public sealed class ConnectedBuyerGpu : IDisposable
 {
     byte[]? token;
@@ -117,7 +117,7 @@ public static class BuyerGpuIdentity
         BrowserConnectionClient.Unique(root);
         // networkUsed must be the JSON literal false. A missing property makes GetProperty throw
         // instead of reporting UpdatePackage.
-        if (root.GetProperty("schemaVersion").GetString() != "client-version-v1" || root.GetProperty("version").GetString() != "0.1.0-alpha.1" ||
+        if (root.GetProperty("schemaVersion").GetString() != "client-version-v1" || root.GetProperty("version").GetString() != Contract.ClientVersion ||
             root.GetProperty("targetOs").GetString() != "windows" || root.GetProperty("targetArch").GetString() != "x86_64" ||
             root.GetProperty("networkUsed").ValueKind != JsonValueKind.False || !root.GetProperty("deliveryIdentityVersions").EnumerateArray().Any(v => v.GetString() == Format))
             throw new BuyerGpuConnectionException(BuyerGpuRecovery.UpdatePackage);

@@ -74,7 +74,7 @@ public sealed class Sessions
     {
         var folder = Resolve(id);
         // If this throws, the folder is not deleted.
-        EvidenceFiles.Inspect(folder, 1024, 256L * 1024 * 1024);
+        EvidenceFiles.Inspect(folder, 1024, EvidenceFiles.MaximumBytes);
         Directory.Delete(folder, true);
     }
 }
