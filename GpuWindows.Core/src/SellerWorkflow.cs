@@ -395,7 +395,7 @@ public static class SellerWorkflow
                     ? nextStep
                     : "Server acceptance, report issuance and listing display remain unconfirmed.")),
         };
-        var local = new SellerLocalPresentation(headline, detail, nextStep, primary, primaryIndex, Array.AsReadOnly(stages))
+        return new SellerLocalPresentation(headline, detail, nextStep, primary, primaryIndex, Array.AsReadOnly(stages))
         {
             UploadStatus = sharing switch
             {
@@ -408,7 +408,6 @@ public static class SellerWorkflow
             },
             UploadNeedsReview = sharing == SellerSharingState.Uncertain,
         };
-        return local;
     }
 
     public static SellerLocalPresentation PresentRecovery(SellerLocalContext context, UserRecovery recovery)
