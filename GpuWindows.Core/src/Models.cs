@@ -1,12 +1,3 @@
-using System.Security.Cryptography;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-
 namespace GpuWindows;
 
 /// <summary>
