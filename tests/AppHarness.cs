@@ -15,7 +15,7 @@ internal sealed class AppHarness : IDisposable
 
     public AppHarness()
     {
-        var built = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../002_GpuWindows/bin/Debug/package"));
+        var built = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../GpuWindows/bin/Debug/package"));
         Directory.CreateDirectory(Package);
         foreach (var file in Directory.GetFiles(built)) File.Copy(file, Path.Combine(Package, Path.GetFileName(file)));
     }
