@@ -159,7 +159,7 @@ sealed partial class MainWindow : Form
             // final value of i.
             var index = i;
             var button = new JourneyButton(SellerWorkflow.CurrentPackage.Stages[i].Title) { Width = 148, Height = 76 };
-            button.Click += (_, _) => selectStage(index);
+            button.Click += (_, _) => SelectStage(index);
             var status = new Label
             {
                 AutoSize = true,
@@ -176,10 +176,10 @@ sealed partial class MainWindow : Form
             rail.Controls.Add(button);
             rail.Controls.Add(status);
         }
-        compactStage.SelectedIndexChanged += stageSelected;
+        compactStage.SelectedIndexChanged += OnCompactStageChanged;
         // Runs only after every rail button and status label exists and the compact picker's
         // handler is attached.
-        select(0);
+        MarkStage(0);
         toolbar = new ToolStrip
         {
             GripStyle = ToolStripGripStyle.Hidden,
@@ -199,8 +199,8 @@ sealed partial class MainWindow : Form
         saved = new("Saved attempts") { AccessibleName = "Saved attempts", Padding = new(12, 6, 12, 6) };
         var inspector = new ToolStripButton("Check a received GPU") { AccessibleName = "Buyer: check the GPU you received", Padding = new(12, 6, 12, 6) };
         inspector.Click += (_, _) => OpenBuyerJourney(null);
-        selfTest.Click += previousTestDetails;
-        saved.Click += previousSavedResults;
+        selfTest.Click += ShowVerificationPage;
+        saved.Click += ShowSavedAttemptsPage;
         textSize = new()
         {
             DropDownStyle = ComboBoxStyle.DropDownList,
@@ -213,22 +213,22 @@ sealed partial class MainWindow : Form
         // SelectedIndexChanged handlers are attached near the end, so building the form fires none
         // of them.
         textSize.SelectedIndex = 0;
-        textSize.SelectedIndexChanged += fontChanged;
+        textSize.SelectedIndexChanged += OnTextSizeChanged;
         help = new("&Help") { Alignment = ToolStripItemAlignment.Right, AccessibleName = "Help" };
         // Lets the form see keys such as F1 before the focused control does.
         KeyPreview = true;
-        KeyDown += helpKeyDown;
-        help.DropDownItems.Add("Verification guide (F1)", null, helpOpening);
+        KeyDown += OnWindowKeyDown;
+        help.DropDownItems.Add("Verification guide (F1)", null, OpenVerificationGuide);
         help.DropDownItems.Add("Buyer browser opening setup…", null, OpenBuyerBrowserSetup);
-        help.DropDownItems.Add("Website connection", null, websiteConnectionHelp);
-        help.DropDownItems.Add("Privacy and limitations", null, privacyHelp);
-        help.DropDownItems.Add("About GPUVerify", null, aboutHelp);
+        help.DropDownItems.Add("Website connection", null, OpenWebsiteConnectionHelp);
+        help.DropDownItems.Add("Privacy and limitations", null, OpenPrivacyHelp);
+        help.DropDownItems.Add("About GPUVerify", null, ShowAbout);
         // Overflow Never keeps the text-size picker on the bar when the window is narrow. The
         // cancel host below does the same.
         var textSizeHost = new ToolStripControlHost(textSize) { Alignment = ToolStripItemAlignment.Right, Overflow = ToolStripItemOverflow.Never, Margin = new(8, 3, 8, 3) };
         toolbar.Items.AddRange(new ToolStripItem[] { brand, new ToolStripSeparator(), selfTest, inspector, saved, textSizeHost, help });
-        toolbar.ClientSizeChanged += toolbarResized;
-        textSize.FontChanged += profileChanged;
+        toolbar.ClientSizeChanged += OnToolbarResized;
+        textSize.FontChanged += OnTextSizeFontChanged;
         cancel.Text = "&Cancel test";
         cancel.Padding = new(10, 4, 10, 4);
         // Cancel is hosted in the toolbar and starts hidden, so it can be reached outside the
@@ -248,16 +248,16 @@ sealed partial class MainWindow : Form
         footer.Controls.Add(phaseProgress, 0, 1);
         Controls.Add(footer);
         sizingFooter = false;
-        footer.ClientSizeChanged += footerResized;
-        footer.FontChanged += releaseWorkflowFontChanged;
-        assurance.FontChanged += releaseWorkflowResized;
-        assurance.TextChanged += releaseInfoChanged;
+        footer.ClientSizeChanged += OnFooterResized;
+        footer.FontChanged += OnFooterFontChanged;
+        assurance.FontChanged += OnAssuranceFontChanged;
+        assurance.TextChanged += OnAssuranceTextChanged;
         panel = new() { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new(2), AccessibleName = "Verification setup" };
         // The Fill panel is added to the tab before the Bottom action footer, so the footer docks
         // first and the scrolling setup panel gets the rest.
         run.Controls.Add(panel);
         sections = new();
-        var header = section(panel, "", null);
+        var header = AddSection(panel, "", null);
         header.Controls.Add(new Label { Text = "Verify your GPU", AutoSize = true, Font = new(Font.FontFamily, 24F, FontStyle.Bold), Margin = new(0, 0, 0, 8) });
         header.Controls.Add(localDiagnosticSetup);
         listing = new()
@@ -281,7 +281,7 @@ sealed partial class MainWindow : Form
         // Moves the listing box to index 0 so it shows above the "Verify your GPU" header in the
         // top-down flow.
         panel.Controls.SetChildIndex(listing, 0);
-        var connection = section(panel, "", null);
+        var connection = AddSection(panel, "", null);
         connection.Controls.Add(connectionStatus);
         connection.Controls.Add(openPendingConnection);
         connection.Controls.Add(managedRunStatus);
@@ -289,17 +289,17 @@ sealed partial class MainWindow : Form
         openPendingConnection.LinkClicked += (_, _) => OpenPendingConnection();
         disconnectListing.Click += OnDisconnectListing;
         importPairing.Click += async (_, _) => await ImportPairingAsync(null);
-        var gpu = section(panel, "GPU to verify", null);
+        var gpu = AddSection(panel, "GPU to verify", null);
         gpu.Controls.Add(devices);
         gpu.Controls.Add(detectedDevice);
         gpu.Controls.Add(deviceInfo);
         gpu.Controls.Add(discover);
         gpuHelp.LinkClicked += OpenGpuSetupHelp;
         gpu.Controls.Add(gpuHelp);
-        required = section(panel, "Required verification", "One bounded verification runs the checks required for your selected listing.");
+        requiredSection = AddSection(panel, "Required verification", "One bounded verification runs the checks required for your selected listing.");
         // Stages without their own SectionControl scroll to the "Required verification" section
         // instead.
-        revealVerificationSection = index => reveal(steps[index].SectionControl ?? required);
+        revealVerificationSection = index => Reveal(steps[index].SectionControl ?? requiredSection);
         checkDetails = new Label
         {
             Text = "Choose your listing to see its required checks.",
@@ -327,9 +327,9 @@ sealed partial class MainWindow : Form
             }
         };
         detailsLink = new LinkLabel { Text = "What will be checked?", AutoSize = true };
-        detailsLink.LinkClicked += (_, _) => showVerificationGuide(VerificationGuideTopic.Setup);
-        required.Controls.Add(detailsLink);
-        required.Controls.Add(checkDetails);
+        detailsLink.LinkClicked += (_, _) => ShowVerificationGuide(VerificationGuideTopic.Setup);
+        requiredSection.Controls.Add(detailsLink);
+        requiredSection.Controls.Add(checkDetails);
         advancedToggle = new DisclosureToggle
         {
             Text = "Advanced diagnostics · local only",
@@ -360,8 +360,8 @@ sealed partial class MainWindow : Form
             AutoSize = true
         });
         diagnosticAction = null;
-        advancedToggle.CheckedChanged += advancedToggled;
-        localDiagnosticSetup.Click += showMorePlans;
+        advancedToggle.CheckedChanged += OnAdvancedToggled;
+        localDiagnosticSetup.Click += OnLocalDiagnosticSetup;
         // Plan indices 0 to 5 follow this order; index 0, the quick check, is the default.
         plans.Items.AddRange(new[]
         {
@@ -412,8 +412,8 @@ sealed partial class MainWindow : Form
         };
         run.Controls.Add(actionFooter);
         actionFooter.Controls.Add(advancedToggle);
-        revealConnectionFeedback = revealVerificationHelp;
-        consentSection = section(actionFooter, "", null);
+        revealConnectionFeedback = ShowConnectionFeedback;
+        consentSection = AddSection(actionFooter, "", null);
         consent.Text = "I saved my work and consent to running the GPU tests.";
         consentSection.Controls.Add(consent);
         advanced.Controls.Add(new Label { Text = "Close other GPU apps first. Idle state is your confirmation.", AutoSize = true });
@@ -442,7 +442,7 @@ sealed partial class MainWindow : Form
         };
         diagnosticActions.Controls.AddRange(new Control[]
             { start, startHelp, reviewRequirement });
-        reviewRequirement.LinkClicked += reviewRequirementClicked;
+        reviewRequirement.LinkClicked += OnReviewRequirement;
         actionFooter.Controls.Add(primaryVerification);
         timeCommitment = new()
         {
@@ -460,20 +460,20 @@ sealed partial class MainWindow : Form
         offlineBlocker.AccessibleDescription = offlineBlocker.Text;
         actionFooter.Controls.Add(offlineBlocker);
         resizingSections = false;
-        startHelp.TextChanged += startHelpChanged;
-        cancel.EnabledChanged += cancelEnabledChanged;
-        start.EnabledChanged += startEnabledChanged;
-        offlineBlocker.TextChanged += offlineBlockerChanged;
+        startHelp.TextChanged += OnStartHelpTextChanged;
+        cancel.EnabledChanged += OnCancelEnabledChanged;
+        start.EnabledChanged += OnStartEnabledChanged;
+        offlineBlocker.TextChanged += OnOfflineBlockerTextChanged;
         relayoutFieldGuide = LayoutSections;
         live.AccessibleDescription = live.Text;
-        live.TextChanged += HealthChanged;
-        run.VisibleChanged += RunPanelVisibilityChanged;
-        run.ClientSizeChanged += TabSelected;
-        shell.ClientSizeChanged += MainWindowLoaded;
-        panel.ClientSizeChanged += StepSelected;
-        rail.ClientSizeChanged += FooterDockChanged;
-        actionFooter.ClientSizeChanged += ActionFooterVisibilityChanged;
-        panel.Layout += PanelLayout;
+        live.TextChanged += OnLiveTextChanged;
+        run.VisibleChanged += OnRunVisibleChanged;
+        run.ClientSizeChanged += OnRunResized;
+        shell.ClientSizeChanged += OnShellResized;
+        panel.ClientSizeChanged += OnPanelResized;
+        rail.ClientSizeChanged += OnRailResized;
+        actionFooter.ClientSizeChanged += OnActionFooterResized;
+        panel.Layout += OnPanelLayout;
         detectedDevice.TextChanged += OnDetectedDeviceTextChanged;
         detectedDevice.FontChanged += OnDetectedDeviceFontChanged;
         plans.SizeChanged += OnPlansSizeChanged;
@@ -498,18 +498,18 @@ sealed partial class MainWindow : Form
         recoveryHelp.Visible = false;
         uploadHelp = new LinkLabel { AutoSize = false, Visible = false };
         uploadHelpTopic = VerificationGuideTopic.Website;
-        uploadHelp.LinkClicked += (_, _) => showVerificationGuide(uploadHelpTopic);
+        uploadHelp.LinkClicked += (_, _) => ShowVerificationGuide(uploadHelpTopic);
         sharingActions.Controls.Add(uploadHelp);
         showDetails = new DisclosureToggle { AutoSize = false, Text = "Test details and measurements", AccessibleName = "Show phase details and exact measurements" };
         showExports = new DisclosureToggle { AutoSize = false, Text = "Save or export a copy", AccessibleName = "Save or export a copy" };
         var exportHelp = new LinkLabel { AutoSize = false, Text = "Help with results and exports (F1)", AccessibleName = "Help with results and exports" };
-        exportHelp.LinkClicked += (_, _) => showVerificationGuide(VerificationGuideTopic.Local);
+        exportHelp.LinkClicked += (_, _) => ShowVerificationGuide(VerificationGuideTopic.Local);
         exportBar = new ExplicitLayoutFlowPanel() { AutoSize = false, Visible = false, AccessibleName = "Report export actions" };
         saveReportButton = AddButton(exportBar, "&Save redacted report…", ExportReport, FailureCategory.Export);
         privateExportButton = AddAsyncButton(exportBar, "Export &private diagnostic bundle…", ExportPrivate, FailureCategory.Export);
         cancelExport = AddButton(exportBar, "Cancel private export", CancelPrivateExport, FailureCategory.Operation);
         cancelExport.Visible = false;
-        actionHelp.TextChanged += CancelExportVisibilityChanged;
+        actionHelp.TextChanged += OnActionHelpTextChanged;
         openFolderButton = AddButton(exportBar, "Open evidence &folder", OpenFolder, FailureCategory.Operation);
         lastExportButton = AddButton(exportBar, "Open last export &location", OpenLastExportLocation, FailureCategory.Operation);
         exportBar.Controls.Add(actionHelp);
@@ -526,26 +526,26 @@ sealed partial class MainWindow : Form
         sharingActions.Controls.Add(reviewTestDetails);
         reviewTestDetails.BringToFront();
         resizingReport = false;
-        showDetails.CheckedChanged += ShowDetailsChanged;
-        showExports.CheckedChanged += ShowExportsChanged;
-        reviewTestDetails.Click += DetailsRequested;
+        showDetails.CheckedChanged += OnShowDetailsToggled;
+        showExports.CheckedChanged += OnShowExportsToggled;
+        reviewTestDetails.Click += OnReviewTestDetails;
         // Only rows present now get these hooks; a row added to reportPanel later would not
         // trigger relayout on font or text changes.
         foreach (Control row in reportPanel.Controls)
         {
-            row.FontChanged += ResultCleanupChanged;
-            row.TextChanged += DiagnosticServiceChanged;
+            row.FontChanged += OnResultRowFontChanged;
+            row.TextChanged += OnResultRowTextChanged;
         }
         foreach (Control row in sharingActions.Controls)
         {
-            row.VisibleChanged += DiagnosedVersionToggled;
-            row.FontChanged += CloudChanged;
-            row.TextChanged += AutomaticChanged;
+            row.VisibleChanged += OnSharingActionVisibleChanged;
+            row.FontChanged += OnSharingActionFontChanged;
+            row.TextChanged += OnSharingActionTextChanged;
         }
         relayoutResults = LayoutReport;
-        resultViewport.ClientSizeChanged += OwnerTransferChanged;
-        results.VisibleChanged += PreviousExportsChanged;
-        actionHelp.TextChanged += CorrectionChanged;
+        resultViewport.ClientSizeChanged += OnResultViewportResized;
+        results.VisibleChanged += OnResultsVisibleChanged;
+        actionHelp.TextChanged += OnActionHelpRelayout;
         // Lays out the results page once now so it is ready before it is first shown.
         LayoutReport();
         // Rows: header auto-sized, list filling the middle, actions auto-sized at the bottom.
@@ -563,7 +563,7 @@ sealed partial class MainWindow : Form
         historyState = new() { AutoSize = true, AccessibleName = "Saved attempts status", Margin = new(0, 0, 0, 12) };
         historyHeader.Controls.AddRange(new Control[] { headline, historyState });
         historyPanel.Controls.Add(historyHeader, 0, 0);
-        historyPanel.ClientSizeChanged += HistoryResizeOrChange;
+        historyPanel.ClientSizeChanged += OnHistoryPanelResized;
         emptyGuide = new()
         {
             Dock = DockStyle.Fill,
@@ -584,33 +584,33 @@ sealed partial class MainWindow : Form
             AutoSize = false,
             AccessibleName = "Empty saved attempts guidance"
         };
-        var go2Diag = new Button
+        var goToDiagnostics = new Button
         {
             Text = "Go to local diagnostics",
             AccessibleName = "Go to local diagnostics",
             AutoSize = true
         };
-        emptyHistoryAction = go2Diag;
+        emptyHistoryAction = goToDiagnostics;
         // Switches to the setup tab and reveals stage 0's section.
-        go2Diag.Click += (_, _) => { tabs.SelectedTab = run; revealVerificationSection(0); };
+        goToDiagnostics.Click += (_, _) => { tabs.SelectedTab = run; revealVerificationSection(0); };
         emptyGuide.Controls.Add(emptyHistoryTitle);
         emptyGuide.Controls.Add(emptyHistoryGuidance);
-        emptyGuide.Controls.Add(go2Diag);
+        emptyGuide.Controls.Add(goToDiagnostics);
         // The empty guide and the history list share one frame, both docked to fill. Which one
         // shows is decided by visibility.
         historyFrame.Controls.Add(emptyGuide);
         emptyHistoryView = emptyGuide;
         emptyGuide.ClientSizeChanged += OnEmptyGuideResized;
         emptyHistoryTitle.TextChanged += OnEmptyTitleTextChanged;
-        emptyHistoryGuidance.TextChanged += DebugChanged;
-        emptyHistoryTitle.FontChanged += EmptyGuideFontChanged;
-        emptyHistoryGuidance.FontChanged += MainWindowFontChanged;
+        emptyHistoryGuidance.TextChanged += OnEmptyGuidanceTextChanged;
+        emptyHistoryTitle.FontChanged += OnEmptyTitleFontChanged;
+        emptyHistoryGuidance.FontChanged += OnEmptyGuidanceFontChanged;
         var actions = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, Margin = new(0, 8, 0, 0) };
         viewAttemptButton = AddAsyncButton(actions, "&View selected attempt", ViewSelectedAttemptAsync, FailureCategory.Evidence);
         deleteAttemptButton = AddButton(actions, "&Delete selected attempt…", DeleteAttempt, FailureCategory.Delete);
         historyPanel.Controls.Add(actions, 0, 2);
         var historyHelp = new LinkLabel { Text = "Help with saved attempts (F1)", AutoSize = true, Margin = new(8, 6, 3, 3) };
-        historyHelp.LinkClicked += (_, _) => showVerificationGuide(VerificationGuideTopic.Local);
+        historyHelp.LinkClicked += (_, _) => ShowVerificationGuide(VerificationGuideTopic.Local);
         actions.Controls.Add(historyHelp);
         history.AccessibleDescription = "Select an attempt and press Enter to open it.";
         history.DrawItem += DrawHistoryItem;
@@ -659,7 +659,7 @@ sealed partial class MainWindow : Form
         finishRecap = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.TopDown, WrapContents = false, Visible = false, Margin = Padding.Empty };
         listingStatus.Controls.Add(recapToggle);
         listingStatus.Controls.Add(finishRecap);
-        recapToggle.CheckedChanged += RecapToggleChanged;
+        recapToggle.CheckedChanged += OnRecapToggled;
         finishStages = new();
         // One detail label per stage, kept in finishStages at the stage's index.
         foreach (var stage in SellerWorkflow.CurrentPackage.Stages)

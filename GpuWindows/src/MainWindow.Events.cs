@@ -22,28 +22,28 @@ internal sealed partial class MainWindow : Form
         }
     }
 
-    private void reveal(Control target)
+    private void Reveal(Control target)
     {
         tabs.SelectedTab = run;
         panel.ScrollControlIntoView(target);
     }
 
-    private void showVerificationGuide(VerificationGuideTopic topic)
+    private void ShowVerificationGuide(VerificationGuideTopic topic)
     {
         using var guide = new VerificationGuideDialog(Font, topic);
         guide.ShowDialog(this);
     }
 
     /// <summary>The guide topic for the results page: sharing recovery, website status or results.</summary>
-    private VerificationGuideTopic verificationView() =>
+    private VerificationGuideTopic ResultsGuideTopic() =>
         preUploadRecovery is not null && current == preUploadRecoveryAttempt ? VerificationGuideTopic.SharingRecovery
         : HasCurrentSharingStatusLink || HasHistoricalStatusLink ? VerificationGuideTopic.Website
         : VerificationGuideTopic.Results;
 
     private void SetPage(int step)
     {
-        selectStage(step);
-        select(step);
+        SelectStage(step);
+        MarkStage(step);
     }
 
     private void OpenPublications() => tabs.SelectedTab = publication;
@@ -70,7 +70,7 @@ internal sealed partial class MainWindow : Form
     private void OnTabChanged(object? sender, EventArgs e)
     {
         // The rail, the compact picker and the toolbar follow the page shown.
-        select(tabs.SelectedTab == run ? selectedVerificationView ?? suggestedVerificationView : tabs.SelectedTab == results ? 2 : tabs.SelectedTab == previous ? -1 : 3);
+        MarkStage(tabs.SelectedTab == run ? selectedVerificationView ?? suggestedVerificationView : tabs.SelectedTab == results ? 2 : tabs.SelectedTab == previous ? -1 : 3);
         selfTest.Checked = tabs.SelectedTab != previous;
         saved.Checked = tabs.SelectedTab == previous;
         if (tabs.SelectedTab == results) relayoutResults?.Invoke();
@@ -106,7 +106,7 @@ internal sealed partial class MainWindow : Form
         finishNext.Text = journey.NextStep;
         finishReviewDetails.Visible = current is not null && journey.UploadNeedsReview;
         finishReturnToResults.Visible = current is not null && !journey.UploadNeedsReview;
-        if (tabs.SelectedTab == run) select(selectedVerificationView ?? suggestedVerificationView);
+        if (tabs.SelectedTab == run) MarkStage(selectedVerificationView ?? suggestedVerificationView);
         relayoutResults?.Invoke();
     }
 
@@ -125,7 +125,7 @@ internal sealed partial class MainWindow : Form
     private void OnConsentChanged(object? sender, EventArgs e) => UpdateButtons();
 
     private void OpenGpuSetupHelp(object? sender, LinkLabelLinkClickedEventArgs e) =>
-        showVerificationGuide(packageSetupHelpNeeded ? VerificationGuideTopic.Package : VerificationGuideTopic.Gpu);
+        ShowVerificationGuide(packageSetupHelpNeeded ? VerificationGuideTopic.Package : VerificationGuideTopic.Gpu);
 
     private void ReportBackgroundFailure(Exception error)
     {

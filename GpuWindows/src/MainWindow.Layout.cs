@@ -277,7 +277,7 @@ internal sealed partial class MainWindow : Form
             resizingSections = false;
         }
     }
-    internal void HealthChanged(object? a, EventArgs e)
+    internal void OnLiveTextChanged(object? a, EventArgs e)
     {
         live.AccessibleDescription = live.Text;
         // A relayout happens only when the new text would wrap to a different height than the
@@ -287,13 +287,13 @@ internal sealed partial class MainWindow : Form
             LayoutSections();
         }
     }
-    internal void StepSelected(object? a, EventArgs e) => LayoutSections();
-    internal void TabSelected(object? a, EventArgs e) => LayoutSections();
-    internal void MainWindowLoaded(object? a, EventArgs e) => LayoutSections();
-    internal void ActionFooterVisibilityChanged(object? a, EventArgs e) => LayoutSections();
-    internal void FooterDockChanged(object? a, EventArgs e) => LayoutSections();
-    internal void RunPanelVisibilityChanged(object? a, EventArgs e) => LayoutSections();
-    internal void PanelLayout(object? a, LayoutEventArgs e)
+    internal void OnPanelResized(object? a, EventArgs e) => LayoutSections();
+    internal void OnRunResized(object? a, EventArgs e) => LayoutSections();
+    internal void OnShellResized(object? a, EventArgs e) => LayoutSections();
+    internal void OnActionFooterResized(object? a, EventArgs e) => LayoutSections();
+    internal void OnRailResized(object? a, EventArgs e) => LayoutSections();
+    internal void OnRunVisibleChanged(object? a, EventArgs e) => LayoutSections();
+    internal void OnPanelLayout(object? a, LayoutEventArgs e)
     {
         // Layout events can arrive before the panel has a handle. Sizing is deferred until
         // then, and the Load handler runs it.
@@ -303,12 +303,12 @@ internal sealed partial class MainWindow : Form
         }
     }
 
-    internal void UploadHelpRequested(object? a, LinkLabelLinkClickedEventArgs e) => showVerificationGuide(uploadHelpTopic);
+    internal void UploadHelpRequested(object? a, LinkLabelLinkClickedEventArgs e) => ShowVerificationGuide(uploadHelpTopic);
     internal void ListingInfoRequested(object? a, LinkLabelLinkClickedEventArgs e) => OpenPublications();
 
     internal bool ShowingResults() => tabs.SelectedTab == results;
 
-    internal void CancelExportVisibilityChanged(object? a, EventArgs e) =>
+    internal void OnActionHelpTextChanged(object? a, EventArgs e) =>
         cancelExport.Visible = exporting;
 
     internal void LayoutReport()
@@ -370,13 +370,13 @@ internal sealed partial class MainWindow : Form
         }
     }
 
-    internal void ShowDetailsChanged(object? a, EventArgs e)
+    internal void OnShowDetailsToggled(object? a, EventArgs e)
     {
         report.Visible = showDetails.Checked;
         LayoutReport();
     }
 
-    internal void ShowExportsChanged(object? a, EventArgs e)
+    internal void OnShowExportsToggled(object? a, EventArgs e)
     {
         exportBar.Visible = showExports.Checked;
         LayoutReport();
@@ -390,22 +390,22 @@ internal sealed partial class MainWindow : Form
         showDetails.Focus();
     }
 
-    internal void DetailsRequested(object? a, EventArgs e) => RevealDetails();
+    internal void OnReviewTestDetails(object? a, EventArgs e) => RevealDetails();
 
-    internal void ResultCleanupChanged(object? a, EventArgs e)
+    internal void OnResultRowFontChanged(object? a, EventArgs e)
     {
         LayoutReport();
     }
 
-    internal void DiagnosticServiceChanged(object? a, EventArgs e) => LayoutReport();
-    internal void DiagnosedVersionToggled(object? a, EventArgs e) => LayoutReport();
-    internal void CloudChanged(object? a, EventArgs e) => LayoutReport();
-    internal void AutomaticChanged(object? a, EventArgs e) => LayoutReport();
-    internal void OwnerTransferChanged(object? a, EventArgs e) => LayoutReport();
-    internal void PreviousExportsChanged(object? a, EventArgs e) => LayoutReport();
-    internal void CorrectionChanged(object? a, EventArgs e) => LayoutReport();
+    internal void OnResultRowTextChanged(object? a, EventArgs e) => LayoutReport();
+    internal void OnSharingActionVisibleChanged(object? a, EventArgs e) => LayoutReport();
+    internal void OnSharingActionFontChanged(object? a, EventArgs e) => LayoutReport();
+    internal void OnSharingActionTextChanged(object? a, EventArgs e) => LayoutReport();
+    internal void OnResultViewportResized(object? a, EventArgs e) => LayoutReport();
+    internal void OnResultsVisibleChanged(object? a, EventArgs e) => LayoutReport();
+    internal void OnActionHelpRelayout(object? a, EventArgs e) => LayoutReport();
 
-    internal void HistoryResizeOrChange(object? a, EventArgs e)
+    internal void OnHistoryPanelResized(object? a, EventArgs e)
     {
         historyState.MaximumSize = new Size(Math.Max(1, historyPanel.ClientSize.Width - historyPanel.Padding.Horizontal), 0);
     }
@@ -431,11 +431,11 @@ internal sealed partial class MainWindow : Form
         }
     }
 
-    internal void EmptyGuideFontChanged(object? a, EventArgs e) => LayoutEmptyGuide();
+    internal void OnEmptyTitleFontChanged(object? a, EventArgs e) => LayoutEmptyGuide();
     internal void OnEmptyGuideResized(object? a, EventArgs e) => LayoutEmptyGuide();
     internal void OnEmptyTitleTextChanged(object? a, EventArgs e) => LayoutEmptyGuide();
-    internal void DebugChanged(object? a, EventArgs e) => LayoutEmptyGuide();
-    internal void MainWindowFontChanged(object? a, EventArgs e) => LayoutEmptyGuide();
+    internal void OnEmptyGuidanceTextChanged(object? a, EventArgs e) => LayoutEmptyGuide();
+    internal void OnEmptyGuidanceFontChanged(object? a, EventArgs e) => LayoutEmptyGuide();
 
     internal void LinkRecognition(object? a, LinkLabelLinkClickedEventArgs e) => OpenPublications();
 
@@ -451,7 +451,7 @@ internal sealed partial class MainWindow : Form
         target.Focus();
     }
 
-    internal void RecapToggleChanged(object? a, EventArgs e) =>
+    internal void OnRecapToggled(object? a, EventArgs e) =>
         finishRecap.Visible = recapToggle.Checked;
 
     internal void LayoutListing()

@@ -32,7 +32,7 @@ internal sealed partial class MainWindow : Form
     public List<Control> sections;
     public FlowLayoutPanel panel;
     public TableLayoutPanel listing;
-    public FlowLayoutPanel @required;
+    public FlowLayoutPanel requiredSection;
     public ConnectedListing? summarizedListing;
     public Label checkDetails;
     public LinkLabel detailsLink;
@@ -81,26 +81,26 @@ internal sealed partial class MainWindow : Form
     public ToolStripButton saved;
     public Bitmap brandImage;
 
-    internal void select(int i)
+    internal void MarkStage(int i)
     {
-        // Programmatic index changes also raise stageSelected; this flag makes that handler
-        // skip selectStage, so select does not re-enter navigation.
+        // Programmatic index changes also raise OnCompactStageChanged; this flag makes that handler
+        // skip SelectStage, so MarkStage does not re-enter navigation.
         markingStage = true;
         // A negative index shows the saved-attempts entry in the box and marks no step as
         // current.
         compactStage.SelectedIndex = i < 0 ? savedAttemptsIndex : i;
         markingStage = false;
-        for (int a = 0; a < steps.Count; a++)
+        for (int index = 0; index < steps.Count; index++)
         {
-            steps[a].Current = a == i;
-            steps[a].AccessibleDescription = a == i
+            steps[index].Current = index == i;
+            steps[index].AccessibleDescription = index == i
                 ? "Current view. Listing completion is not established."
                 : "Not current. Listing completion is not established.";
-            steps[a].Invalidate();
+            steps[index].Invalidate();
         }
     }
 
-    internal void selectStage(int step)
+    internal void SelectStage(int step)
     {
         // Steps outside 0 through savedAttemptsIndex are ignored.
         if (step < 0 || step > savedAttemptsIndex) return;
@@ -122,77 +122,76 @@ internal sealed partial class MainWindow : Form
         if (focusStage && !compactStage.ContainsFocus) compactStage.Focus();
     }
 
-    internal void stageSelected(object? a, EventArgs? e)
+    internal void OnCompactStageChanged(object? a, EventArgs? e)
     {
-        if (!markingStage) selectStage(compactStage.SelectedIndex);
+        if (!markingStage) SelectStage(compactStage.SelectedIndex);
     }
 
-    internal void previousTestDetails(object? a, EventArgs? e)
+    internal void ShowVerificationPage(object? a, EventArgs? e)
     {
         selectedVerificationView = null;
         tabs.SelectedTab = run;
         refreshSellerJourney?.Invoke();
     }
 
-    internal void previousSavedResults(object? a, EventArgs? e)
+    internal void ShowSavedAttemptsPage(object? a, EventArgs? e)
     {
         tabs.SelectedTab = previous;
     }
 
-    internal void fontChanged(object? a, EventArgs? e)
+    internal void OnTextSizeChanged(object? a, EventArgs? e)
     {
-        Control root = this;
         // The scale always applies to baseSize, so repeated changes do not compound. Index 1
         // with a base of 9 gives 11.25; -1 or any other index gives 100%.
         float scale = textSize.SelectedIndex switch { 1 => 1.25f, 2 => 1.5f, _ => 1f };
-        ApplyTextSize(root, baseSize * scale);
+        ApplyTextSize(this, baseSize * scale);
     }
 
-    internal void helpNow()
+    internal void ShowContextHelp()
     {
         // On the run tab a busy run wins over package setup, which wins over the general
         // checks topic.
-        VerificationGuideTopic topic = tabs.SelectedTab == results ? verificationView() :
+        VerificationGuideTopic topic = tabs.SelectedTab == results ? ResultsGuideTopic() :
             (tabs.SelectedTab == previous ? VerificationGuideTopic.Local :
             (tabs.SelectedTab == publication ? VerificationGuideTopic.Website :
             (busy ? VerificationGuideTopic.Run : packageSetupHelpNeeded ? VerificationGuideTopic.Package : VerificationGuideTopic.Setup)));
-        showVerificationGuide(topic);
+        ShowVerificationGuide(topic);
     }
 
-    internal void helpKeyDown(object? a, KeyEventArgs key)
+    internal void OnWindowKeyDown(object? a, KeyEventArgs key)
     {
-        if (key.KeyCode == Keys.F1) { key.SuppressKeyPress = true; helpNow(); }
+        if (key.KeyCode == Keys.F1) { key.SuppressKeyPress = true; ShowContextHelp(); }
         // KeyData must equal Alt+H exactly, so combinations with Shift or Ctrl do not open the
         // menu.
         if (key.KeyData == (Keys.Alt | Keys.H)) { key.SuppressKeyPress = true; help.ShowDropDown(); }
     }
 
-    internal void helpOpening(object? a, EventArgs? e) => helpNow();
+    internal void OpenVerificationGuide(object? a, EventArgs? e) => ShowContextHelp();
 
-    internal void showHelpInformation(string text, string title)
+    internal void ShowHelpInformation(string text, string title)
     {
         using var dialog = new HelpInformationDialog(Font, title, text);
         dialog.ShowDialog(this);
-        (help.Owner as ToolStrip)?.Focus();
+        help.Owner?.Focus();
         help.Select();
     }
 
-    internal void websiteConnectionHelp(object? a, EventArgs? e)
+    internal void OpenWebsiteConnectionHelp(object? a, EventArgs? e)
     {
-        showHelpInformation("AlraTix production website\r\nhttps://alratix.example\r\n\r\nChoose your listing opens this website for sign-in and selection. Your connection lasts for this session and expires separately from browser sign-out.\r\n\r\nResults stay on this computer until you choose to share them. Payment and publication are separate website steps.", "Website connection");
+        ShowHelpInformation("AlraTix production website\r\nhttps://alratix.example\r\n\r\nChoose your listing opens this website for sign-in and selection. Your connection lasts for this session and expires separately from browser sign-out.\r\n\r\nResults stay on this computer until you choose to share them. Payment and publication are separate website steps.", "Website connection");
     }
 
-    internal void privacyHelp(object? a, EventArgs? e)
+    internal void OpenPrivacyHelp(object? a, EventArgs? e)
     {
-        showHelpInformation("Tests run on this computer. Results are Self-Tested / unverified. They provide no assurance about GPU health, lifespan, physical identity or warranty.\r\n\r\nPrivate diagnostic exports can contain identifiers. Review the preview before you decide whether to share results.", "Privacy and limitations");
+        ShowHelpInformation("Tests run on this computer. Results are Self-Tested / unverified. They provide no assurance about GPU health, lifespan, physical identity or warranty.\r\n\r\nPrivate diagnostic exports can contain identifiers. Review the preview before you decide whether to share results.", "Privacy and limitations");
     }
 
-    internal void aboutHelp(object? a, EventArgs? e)
+    internal void ShowAbout(object? a, EventArgs? e)
     {
-        showHelpInformation($"GPUVerify {typeof(Program).Assembly.GetName().Version?.ToString(3)}\r\nClient {Contract.ClientVersion} • Evidence contract {Contract.Version}\r\n\r\nUnsigned engineering candidate. No consumer hardware is approved.", "About GPUVerify");
+        ShowHelpInformation($"GPUVerify {typeof(Program).Assembly.GetName().Version?.ToString(3)}\r\nClient {Contract.ClientVersion} • Evidence contract {Contract.Version}\r\n\r\nUnsigned engineering candidate. No consumer hardware is approved.", "About GPUVerify");
     }
 
-    internal void fitChrome()
+    internal void FitChrome()
     {
         // Sized to the widest option text plus 36, never below 104. A 70-pixel measure gives
         // 106.
@@ -204,13 +203,13 @@ internal sealed partial class MainWindow : Form
         brand.Margin = new(0, 0, compact ? 8 : 24, 0);
     }
 
-    internal void toolbarResized(object? a, EventArgs? e) => fitChrome();
+    internal void OnToolbarResized(object? a, EventArgs? e) => FitChrome();
 
-    internal void profileChanged(object? a, EventArgs? e) => fitChrome();
+    internal void OnTextSizeFontChanged(object? a, EventArgs? e) => FitChrome();
 
-    internal void fitFooter()
+    internal void FitFooter()
     {
-        // PerformLayout can raise the resize events wired to fitFooter; the flag stops that
+        // PerformLayout can raise the resize events wired to FitFooter; the flag stops that
         // recursion, and finally clears it even if layout throws.
         if (sizingFooter) return;
         sizingFooter = true;
@@ -225,12 +224,12 @@ internal sealed partial class MainWindow : Form
         finally { sizingFooter = false; }
     }
 
-    internal void footerResized(object? a, EventArgs? e) => fitFooter();
-    internal void releaseInfoChanged(object? a, EventArgs? e) => fitFooter();
-    internal void releaseWorkflowResized(object? a, EventArgs? e) => fitFooter();
-    internal void releaseWorkflowFontChanged(object? a, EventArgs? e) => fitFooter();
+    internal void OnFooterResized(object? a, EventArgs? e) => FitFooter();
+    internal void OnAssuranceTextChanged(object? a, EventArgs? e) => FitFooter();
+    internal void OnAssuranceFontChanged(object? a, EventArgs? e) => FitFooter();
+    internal void OnFooterFontChanged(object? a, EventArgs? e) => FitFooter();
 
-    internal FlowLayoutPanel section(Control parent, string title, string? description = null)
+    internal FlowLayoutPanel AddSection(Control parent, string title, string? description = null)
     {
         var section = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = Padding.Empty, Margin = new Padding(0, 0, 0, 12) };
         // An empty title adds no heading; the heading size is fixed at 12 points.
@@ -241,14 +240,14 @@ internal sealed partial class MainWindow : Form
         return section;
     }
 
-    internal void scrollToSection(int step)
+    internal void ScrollToSection(int step)
     {
         // Step 0 scrolls to the listing; any other step scrolls to the required checks.
-        Control target = step != 0 ? @required : listing;
+        Control target = step != 0 ? requiredSection : listing;
         panel.ScrollControlIntoView(target);
     }
 
-    internal void summarizeChecks()
+    internal void SummarizeChecks()
     {
         // A missing listing and one whose validation has reached ExpiresAt are treated alike:
         // the summary is dropped and the prompt is shown.
@@ -274,23 +273,23 @@ internal sealed partial class MainWindow : Form
         checkDetails.AccessibleDescription = checkDetails.Text;
     }
 
-    internal void listingChanged(object? a, EventArgs? e)
+    internal void OnListingChanged(object? a, EventArgs? e)
     {
-        summarizeChecks();
+        SummarizeChecks();
         // A relayout is only needed while the details take up space.
         if (checkDetails.Visible) relayoutFieldGuide?.Invoke();
     }
 
-    internal void checkDetailsClicked(object? a, LinkLabelLinkClickedEventArgs? e)
+    internal void OnCheckDetailsClicked(object? a, LinkLabelLinkClickedEventArgs? e)
     {
         // Refreshed before toggling so the details are current when shown.
-        summarizeChecks();
+        SummarizeChecks();
         checkDetails.Visible = !checkDetails.Visible;
         detailsLink.Text = checkDetails.Visible ? "Hide check details" : "What will be checked?";
         relayoutFieldGuide?.Invoke();
     }
 
-    internal void advancedToggled(object? a, EventArgs? e)
+    internal void OnAdvancedToggled(object? a, EventArgs? e)
     {
         advanced.Visible = advancedToggle.Checked;
         if (diagnosticAction != null) diagnosticAction.Visible = advancedToggle.Checked;
@@ -300,14 +299,14 @@ internal sealed partial class MainWindow : Form
         relayoutFieldGuide?.Invoke();
     }
 
-    internal void showMorePlans(object? a, EventArgs? e)
+    internal void OnLocalDiagnosticSetup(object? a, EventArgs? e)
     {
         advancedToggle.Checked = true;
         panel.ScrollControlIntoView(plans);
         plans.Focus();
     }
 
-    internal void revealVerificationHelp()
+    internal void ShowConnectionFeedback()
     {
         // Scrolls only when the action footer is hosted inside the scrolling panel on the run
         // tab.
@@ -315,40 +314,39 @@ internal sealed partial class MainWindow : Form
             panel.ScrollControlIntoView(verificationHelp);
     }
 
-    internal void reviewRequirementClicked(object? a, LinkLabelLinkClickedEventArgs? e)
+    internal void OnReviewRequirement(object? a, LinkLabelLinkClickedEventArgs? e)
     {
-        MainWindow window = this;
         Control? target;
         // The order sets which blocker is shown first: a running test's Cancel, then nothing
         // while actions are unavailable or connecting, then device choice, the Standard plan,
         // the engineering box, and consent last.
-        if (window.cancel.Enabled) target = window.cancel;
-        else if (!window.ActionsAvailable || window.connecting) target = null;
-        else if (window.DeviceRequirement(window.DiagnosticPlan) != null)
-            target = window.devices.Visible && window.devices.SelectedIndex < 0 ? window.devices : window.discover;
-        else if (window.DiagnosticPlan == TestPlan.Standard && !window.standardAvailable) target = window.plans;
-        else if (!window.engineering.Checked) target = window.engineering;
-        else target = window.consent.Checked ? null : window.consent;
+        if (cancel.Enabled) target = cancel;
+        else if (!ActionsAvailable || connecting) target = null;
+        else if (DeviceRequirement(DiagnosticPlan) != null)
+            target = devices.Visible && devices.SelectedIndex < 0 ? devices : discover;
+        else if (DiagnosticPlan == TestPlan.Standard && !standardAvailable) target = plans;
+        else if (!engineering.Checked) target = engineering;
+        else target = consent.Checked ? null : consent;
 
         // This covers no target and a target that is hidden or disabled; in both cases nothing
         // changes.
         if (target?.CanFocus != true) return;
         // Cancel is focused without scrolling the panel.
-        if (target != window.cancel) panel.ScrollControlIntoView(target);
+        if (target != cancel) panel.ScrollControlIntoView(target);
         target.Focus();
     }
 
-    internal void startHelpChanged(object? a, EventArgs? e)
+    internal void OnStartHelpTextChanged(object? a, EventArgs? e)
     {
         startHelp.AccessibleDescription = startHelp.Text;
-        updateReviewRequirement();
+        UpdateReviewRequirement();
     }
 
-    internal void startEnabledChanged(object? a, EventArgs? e) => updateReviewRequirement();
+    internal void OnStartEnabledChanged(object? a, EventArgs? e) => UpdateReviewRequirement();
 
-    internal void cancelEnabledChanged(object? a, EventArgs? e) => updateReviewRequirement();
+    internal void OnCancelEnabledChanged(object? a, EventArgs? e) => UpdateReviewRequirement();
 
-    internal void updateReviewRequirement()
+    internal void UpdateReviewRequirement()
     {
         // The link shows only while Start is disabled and either a run can be cancelled or
         // actions are available and no connection is in progress.
@@ -356,7 +354,7 @@ internal sealed partial class MainWindow : Form
         LayoutSections();
     }
 
-    internal void offlineBlockerChanged(object? a, EventArgs? e)
+    internal void OnOfflineBlockerTextChanged(object? a, EventArgs? e)
     {
         offlineBlocker.AccessibleDescription = offlineBlocker.Text;
         LayoutSections();
