@@ -1,11 +1,8 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Windows.Forms;
 using GpuWindows.Native;
-using Microsoft.Win32;
 #pragma warning disable CA1416
 
 namespace GpuWindows;
@@ -215,7 +212,7 @@ internal sealed partial class MainWindow : Form {
         ownerSharingStatusButton = AddButton(actions, "Check private result on AlraTix", OpenPrivateSharingStatus, FailureCategory.Operation);
         ownerSharingStatusButton.Visible = false;
         actions.Controls.Add(privateSharingStatus);
-        ((Control)actions).ClientSizeChanged += (_, _) => ((Control)privateSharingStatus).MaximumSize = new(Math.Max(120, ((Control)actions).ClientSize.Width - 12), 0);
+        actions.ClientSizeChanged += (_, _) => privateSharingStatus.MaximumSize = new(Math.Max(120, actions.ClientSize.Width - 12), 0);
     }
     private void UpdatePrivateSharing(bool available) {
         bool ownerSession = privateSharingOwnerAttempt is not null && current == privateSharingOwnerAttempt;
@@ -262,7 +259,7 @@ internal sealed partial class MainWindow : Form {
         // State and text are updated before Cancel, because Cancel may run registered callbacks
         // synchronously.
         sellerSharingState = SellerSharingState.Stopping;
-        ((Control)privateSharingStatus).Text = "Stopping private sharing. Wait for the upload status before taking another action.";
+        privateSharingStatus.Text = "Stopping private sharing. Wait for the upload status before taking another action.";
         cancellation.Cancel();
         UpdateManagedSharingStatus();
         UpdateButtons();
@@ -337,8 +334,8 @@ internal sealed partial class MainWindow : Form {
         // Status is mirrored only while it belongs to the selected attempt and the same listing
         // connection.
         if (current != shareableAttempt || connectedListing is null || connectedListing != shareableConnection) return;
-        ((Control)managedRunStatus).Text = ((Control)connectionStatus).Text = ((Control)privateSharingStatus).Text;
-        ((Control)managedRunStatus).AccessibleDescription = ((Control)connectionStatus).AccessibleDescription = ((Control)privateSharingStatus).Text;
+        managedRunStatus.Text = connectionStatus.Text = privateSharingStatus.Text;
+        managedRunStatus.AccessibleDescription = connectionStatus.AccessibleDescription = privateSharingStatus.Text;
         relayoutFieldGuide?.Invoke();
     }
     private void OpenSharingRecoveryHelp() {
