@@ -31,7 +31,7 @@ public sealed class Sessions
         var id = Guid.NewGuid().ToString("N");
         var folder = Path.Combine(Root, id);
         Directory.CreateDirectory(folder);
-        var record = new SessionRecord("windows-gui-v1", id, hash, device,
+        var record = new SessionRecord(Contract.Version, id, hash, device,
           adapter.Binding, plan, "starting", DateTimeOffset.UtcNow, listingConnectionOrigin,
           standardSessionBinding == null ? null : "standard_v2", standardSessionBinding);
         // CreateNew throws rather than overwriting an existing session.json.

@@ -1,7 +1,5 @@
 using System.Text.Json;
 using System.Globalization;
-using System.Security.Cryptography;
-using System.IO.Pipes;
 
 namespace GpuWindows;
 sealed partial class MainWindow : Form
@@ -10,7 +8,7 @@ sealed partial class MainWindow : Form
     {
         // The session file sits one level above the evidence folder. Schema, folder name, worker
         // hash and device must all match before any evidence is opened; any mismatch throws here.
-        var session = Contract.ReadSession(Contract.BoundedText(Path.Combine(Path.GetDirectoryName(folder)!, "session.json"), 16384)); if (session.SchemaVersion != "windows-gui-v1" || session.Id != Path.GetFileName(Path.GetDirectoryName(folder)) || session.WorkerHash != hash || session.Device != device) throw new IOException("Session binding mismatch.");
+        var session = Contract.ReadSession(Contract.BoundedText(Path.Combine(Path.GetDirectoryName(folder)!, "session.json"), 16384)); if (session.SchemaVersion != Contract.Version || session.Id != Path.GetFileName(Path.GetDirectoryName(folder)) || session.WorkerHash != hash || session.Device != device) throw new IOException("Session binding mismatch.");
         if (profile is "standard_v1" or "standard_v2")
         {
             // The caller's profile must equal the one derived from the saved session, so a caller
@@ -236,12 +234,12 @@ sealed partial class MainWindow : Form
         // Scenarios 3 and 4 end before any frame is applied.
         if (scenarios.SelectedIndex is 3 or 4) { report.Text = "SYNTHETIC — no eligible device / discovery failure. No test ran."; return; }
         long sequence = 0;
-        feedback.Apply(new LiveFrame("gpuverify-live-v1", new string('0', 32), ++sequence, 0, "started", "consumer_quick", true, "starting", new("none", 0, null), 0, 0, new(null, null, null, null), 0, null, false, false, null), DateTimeOffset.UtcNow);
+        feedback.Apply(new LiveFrame(LiveStreamReader.Version, new string('0', 32), ++sequence, 0, "started", "consumer_quick", true, "starting", new("none", 0, null), 0, 0, new(null, null, null, null), 0, null, false, false, null), DateTimeOffset.UtcNow);
         for (var i = 0; i < 8 && !cancelling; i++)
         {
             // Eight 500 ms steps, about 4 seconds. Scenario 1 reports an error from the fourth
             // frame on.
-            feedback.Apply(new LiveFrame("gpuverify-live-v1", new string('0', 32), ++sequence, i * 500, "update", "consumer_quick", true, "render", new("frames", i + 1, 8), 0, scenarios.SelectedIndex == 1 && i >= 3 ? 1 : 0, new(null, null, null, null), 0, null, false, false, null), DateTimeOffset.UtcNow);
+            feedback.Apply(new LiveFrame(LiveStreamReader.Version, new string('0', 32), ++sequence, i * 500, "update", "consumer_quick", true, "render", new("frames", i + 1, 8), 0, scenarios.SelectedIndex == 1 && i >= 3 ? 1 : 0, new(null, null, null, null), 0, null, false, false, null), DateTimeOffset.UtcNow);
             await Task.Delay(500);
         }
         // An injected error outranks cancellation or corruption in the outcome line.
@@ -292,10 +290,10 @@ sealed partial class MainWindow : Form
     {
         // Measurement is skipped before the handle exists or below 80 pixels of width.
         if (!history.IsHandleCreated || history.ClientSize.Width < 80) return;
-        var rowText = history.Items.Cast<AttemptHistory>().Select(item => TextRenderer.MeasureText(HistoryRowText(item), history.Font, new Size(HistoryTextWidth, 0), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding).Height).DefaultIfEmpty(history.Font.Height).Max();
+        var rowHeight = history.Items.Cast<AttemptHistory>().Select(item => TextRenderer.MeasureText(HistoryRowText(item), history.Font, new Size(HistoryTextWidth, 0), HistoryTextFlags).Height).DefaultIfEmpty(history.Font.Height).Max();
         // ListBox.ItemHeight rejects values above 255, hence the cap. An empty list falls back to
         // the font height.
-        history.ItemHeight = Math.Min(255, rowText + 10);
+        history.ItemHeight = Math.Min(255, rowHeight + 10);
         history.Invalidate();
     }
     void UpdateHistoryState(string? notice = null)
@@ -334,10 +332,10 @@ sealed partial class MainWindow : Form
     }
     void CancelPrivateExport()
     {
-        var progress = exportCancellation;
+        var cancellation = exportCancellation;
         // A repeated cancel is a no-op.
-        if (progress is null || progress.IsCancellationRequested) return;
-        progress.Cancel();
+        if (cancellation is null || cancellation.IsCancellationRequested) return;
+        cancellation.Cancel();
         privateExportProgress = "Cancelling private export. Original evidence stays on this computer.";
         actionHelp.Text = privateExportProgress;
         UpdateActivity();

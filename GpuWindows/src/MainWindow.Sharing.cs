@@ -143,7 +143,7 @@ sealed partial class MainWindow : Form
             var record=Contract.ReadSession(Contract.BoundedText(Path.Combine(current,"session.json"),16384L));
             // A record with another schema or an id that differs from its folder name is rejected
             // as corrupt. This routes it into the incomplete-evidence path.
-            if(record.SchemaVersion!="windows-gui-v1"||record.Id!=Path.GetFileName(current))throw new IOException();
+            if(record.SchemaVersion!=Contract.Version||record.Id!=Path.GetFileName(current))throw new IOException();
             resultGpuName=JsonSerializer.Deserialize<Adapter>(record.AdapterBinding,Contract.Json)?.Name;
             // The whole package is verified before any step output is inspected.
             await Task.Run(()=>Package.Verify(packageDir));
