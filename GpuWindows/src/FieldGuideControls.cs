@@ -61,9 +61,6 @@ internal sealed class JourneyButton : Button
     }
 }
 
-/// <summary>The workspace pages; navigation happens through the rail and the toolbar.</summary>
-internal sealed class FieldGuidePages : TabControl { }
-
 /// <summary>A check box drawn as a disclosure triangle and its title.</summary>
 internal sealed class DisclosureToggle : CheckBox
 {

@@ -182,7 +182,7 @@ sealed partial class MainWindow : Form {
         // everything unchanged.
         if (reconnectAfterScan && !Confirm("Scanning again disconnects this listing. You can reconnect it after the scan. Continue?", "Scan for GPUs")) return;
         if (reconnectAfterScan) ClearListingConnection();
-        // The failure category starts as PackageInvalid and moves to DevicesCommandFailed only
+        // The failure category starts as Package and moves to Discovery only
         // after the package, version and capability checks pass. An error is therefore reported
         // against the step that raised it, and only package-stage failures set
         // packageSetupHelpNeeded.
@@ -214,7 +214,7 @@ sealed partial class MainWindow : Form {
                 // The bundled worker must report this exact schema, no network use, this exact
                 // version and a Windows x86_64 target. Any mismatch throws IOException, which the
                 // catch below reports as a package problem.
-                using (var version = JsonDocument.Parse(versionText)) if (version.RootElement.GetProperty("schemaVersion").GetString() != "client-version-v1" || version.RootElement.GetProperty("networkUsed").GetBoolean() || version.RootElement.GetProperty("version").GetString() != "0.1.0-alpha.1" || version.RootElement.GetProperty("targetOs").GetString() != "windows" || version.RootElement.GetProperty("targetArch").GetString() != "x86_64") throw new IOException("Incompatible bundled worker version/target.");
+                using (var version = JsonDocument.Parse(versionText)) if (version.RootElement.GetProperty("schemaVersion").GetString() != "client-version-v1" || version.RootElement.GetProperty("networkUsed").GetBoolean() || version.RootElement.GetProperty("version").GetString() != Contract.ClientVersion || version.RootElement.GetProperty("targetOs").GetString() != "windows" || version.RootElement.GetProperty("targetArch").GetString() != "x86_64") throw new IOException("Incompatible bundled worker version/target.");
                 else {
                     Contract.RequireWorkerCapabilities(version.RootElement);
                     // Standard capabilities are optional: their absence only turns off the

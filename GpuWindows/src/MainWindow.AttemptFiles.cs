@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Text.Json;
-using WinFormsControl = System.Windows.Forms.Control;
 
 namespace GpuWindows;
 
@@ -19,7 +18,7 @@ internal sealed partial class MainWindow : Form
         bool privateOwner = current is not null && current == privateSharingOwnerAttempt;
         SellerAttemptOutcome outcome = reviewedAttemptOutcome;
         // Unless the connection is current or this attempt owns private sharing, the sharing state
-        // is reported as ReadyToAsk.
+        // is reported as None.
         return new(
             connectedListing is not null,
             busy && managedVerificationActive,
@@ -215,7 +214,7 @@ internal sealed partial class MainWindow : Form
                 new(rowWidth, 0),
                 TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding).Height) + 6;
 
-    internal static int ActionRowHeight(WinFormsControl item, int available)
+    internal static int ActionRowHeight(Control item, int available)
     {
         // Auto-sizing and size limits are cleared so the height from SetBounds is kept.
         item.AutoSize = false;
@@ -235,12 +234,12 @@ internal sealed partial class MainWindow : Form
         return Math.Max(item is ButtonBase ? 34 : item.Font.Height + item.Padding.Vertical + 4, height);
     }
 
-    private static int LayoutRows(FlowLayoutPanel host, IEnumerable<WinFormsControl> controls, int width)
+    private static int LayoutRows(FlowLayoutPanel host, IEnumerable<Control> controls, int width)
     {
         host.Width = width;
         int top = 0;
         int tabIndex = 0;
-        foreach (WinFormsControl item in controls)
+        foreach (Control item in controls)
         {
             if (!item.Visible)
                 continue;

@@ -15,7 +15,7 @@ internal sealed partial class MainWindow : Form
     public int savedAttemptsIndex;
     public List<JourneyButton> steps;
     public int? selectedVerificationView;
-    public FieldGuidePages tabs;
+    public TabControl tabs;
     public TabPage run;
     public TabPage results;
     public TabPage previous;
@@ -254,7 +254,7 @@ internal sealed partial class MainWindow : Form
         if (connectedListing is null || connectedListing.Validation.ExpiresAt <= DateTimeOffset.UtcNow)
         {
             summarizedListing = null;
-            checkDetails.Text = "Choose your listing to see its required checks.";
+            checkDetails.Text = OwnerStandardSummary.BeforeConnection;
         }
         else if (!ReferenceEquals(summarizedListing, connectedListing))
         {
