@@ -53,7 +53,7 @@ internal sealed partial class BuyerJourneyDialog : Form
     };
     private readonly Label captureDisclosure = Copy("Read GPU UUID, board serial and firmware on this computer. No workload or upload.");
     private readonly Label sharingDisclosure = Copy("Send comparison shares these identifiers privately with AlraTix for this order. They are not shown to the seller.");
-    private readonly Button enableOpening = Action("Enable browser opening");
+    private readonly Button enableOpening = ActionButton("Enable browser opening");
     private readonly Label openingSetup = Copy("One-time setup copies this verified app into your private account folder so AlraTix links can open it. No administrator access is needed.");
     private readonly LinkLabel testOpening = new()
     {
@@ -67,10 +67,10 @@ internal sealed partial class BuyerJourneyDialog : Form
         AutoSize = true,
         MinimumSize = new Size(0, 32)
     };
-    private readonly Button connect = Action("Sign in and choose my order");
-    private readonly Button capture = Action("Read identifiers");
-    private readonly Button submit = Action("Send comparison");
-    private readonly Button disconnect = Action("Disconnect and revoke");
+    private readonly Button connect = ActionButton("Sign in and choose my order");
+    private readonly Button capture = ActionButton("Read identifiers");
+    private readonly Button submit = ActionButton("Send comparison");
+    private readonly Button disconnect = ActionButton("Disconnect and revoke");
     private readonly LinkLabel browser = new()
     {
         Text = "Reopen order chooser",
@@ -310,7 +310,7 @@ internal sealed partial class BuyerJourneyDialog : Form
         Dock = DockStyle.Top,
         UseMnemonic = false
     };
-    private static Button Action(string text) => new()
+    private static Button ActionButton(string text) => new()
     {
         Text = text,
         AutoSize = true,
@@ -486,7 +486,7 @@ internal sealed partial class BuyerJourneyDialog : Form
         }
         catch { await process.Stop(); throw; }
         finally { worker = null; }
-        var json = Contract.BoundedText(capturePath, 16 * 1024);
+        var json = Contract.BoundedText(capturePath, BuyerGpuIdentity.MaximumObservationBytes);
         var observation = BuyerGpuIdentity.ValidateObservation(
             json, grant, DateTimeOffset.UtcNow);
         // captureJson is set only after the file passed size and content validation, and its

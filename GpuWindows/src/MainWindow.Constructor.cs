@@ -302,7 +302,7 @@ sealed partial class MainWindow : Form
         revealVerificationSection = index => Reveal(steps[index].SectionControl ?? requiredSection);
         checkDetails = new Label
         {
-            Text = "Choose your listing to see its required checks.",
+            Text = OwnerStandardSummary.BeforeConnection,
             AutoSize = true,
             Visible = false,
             AccessibleName = "Required listing check summary"

@@ -194,13 +194,13 @@ internal sealed partial class MainWindow : Form
             primaryVerification.AutoSize = false;
             primaryVerification.Height = Math.Max(48, primaryVerification.Font.Height + primaryVerification.Padding.Vertical + 12);
 
-            // The recognition (consent) section appears only when a listing is connected,
+            // The consent section appears only when a listing is connected,
             // advanced mode is on, or work is in progress.
-            var recognitionVisible = connectedListing is not null || advancedToggle.Checked || busy;
-            consentSection.Visible = recognitionVisible;
+            var consentVisible = connectedListing is not null || advancedToggle.Checked || busy;
+            consentSection.Visible = consentVisible;
             primaryVerification.Visible = timeCommitment.Visible = !advancedToggle.Checked;
-            var differentDevice = !advancedToggle.Checked || connectionFeedback is not null;
-            offlineBlocker.Visible = differentDevice;
+            var blockerVisible = !advancedToggle.Checked || connectionFeedback is not null;
+            offlineBlocker.Visible = blockerVisible;
             var y = actionFooter.Padding.Top;
             foreach (Control child in actionFooter.Controls)
             {
@@ -208,9 +208,9 @@ internal sealed partial class MainWindow : Form
                 // diagnosticActions takes space only in advanced mode, and the primary
                 // verification and time commitment only outside it.
                 if (child == diagnosticActions && !advancedToggle.Checked
-                    || child == consentSection && !recognitionVisible
+                    || child == consentSection && !consentVisible
                     || advancedToggle.Checked && (child == primaryVerification || child == timeCommitment)
-                    || child == offlineBlocker && !differentDevice)
+                    || child == offlineBlocker && !blockerVisible)
                 {
                     continue;
                 }
@@ -296,7 +296,7 @@ internal sealed partial class MainWindow : Form
     internal void OnPanelLayout(object? a, LayoutEventArgs e)
     {
         // Layout events can arrive before the panel has a handle. Sizing is deferred until
-        // then, and the Load handler runs it.
+        // then, and the Shown handler runs it.
         if (panel.IsHandleCreated)
         {
             LayoutSections();

@@ -83,7 +83,7 @@ internal sealed class PrivateSharingDialog : Form
         // This is a scoped beta disclosure, never an unbounded retention claim.
         string retentionText = preview.ReviewedDisclosureVersion == "SYNTHETIC-ui-fixture-v1"
             ? "Retention/access: SYNTHETIC example — authorized engineering operators; retained until requested cleanup. No automatic deletion. No real upload."
-            : preview.ReviewedDisclosureVersion == "staging-private-results-2026-11-17"
+            : preview.ReviewedDisclosureVersion == WebsiteSharingPolicy.StagingVersion
                 ? "Retention/access: Authorized engineering operators; kept until you request cleanup. No automatic deletion."
                 : preview.ReviewedRetentionAndDeletion is null
                     ? "Retention/access unavailable. Sharing is disabled."
@@ -142,7 +142,7 @@ internal sealed class PrivateSharingDialog : Form
                     contentHeight += MeasureText(title.Text, title.Font, labelWidth) + title.Margin.Vertical;
                     foreach (var label in new[] { recipient, destination, size, retention })
                         contentHeight += MeasureText(ReferenceEquals(label, destination)
-                            ? honestDestinationText(labelWidth - 4)
+                            ? wrappedDestinationText(labelWidth - 4)
                             : label.Text, label.Font, labelWidth - 4) + 6
                             + label.Margin.Vertical;
                     contentHeight += MeasureText(acknowledge.Text, acknowledge.Font,
@@ -175,7 +175,7 @@ internal sealed class PrivateSharingDialog : Form
                 title.MaximumSize = new Size(width, 0);
                 // Rebuilt at the real width so a long host breaks between characters instead of
                 // being clipped.
-                destination.Text = honestDestinationText(width - 4);
+                destination.Text = wrappedDestinationText(width - 4);
                 foreach (var label in new[] { recipient, destination, size, retention })
                 {
                     label.AutoSize = false;
@@ -215,7 +215,7 @@ internal sealed class PrivateSharingDialog : Form
         // Splits "To: " plus the host into lines, breaking before any character that would push a
         // line past the width. Each line keeps at least one character, so even a width narrower
         // than one glyph terminates. An empty host yields just "To: ".
-        string honestDestinationText(int width)
+        string wrappedDestinationText(int width)
         {
             const string prefix = "To: ";
             var lines = new System.Collections.Generic.List<string>();
